@@ -1,0 +1,300 @@
+using WellaRio.Bridge;
+using WellaRio.Core.Safety;
+using WellaRio.Oracle.Blocks;
+using WellaRio.Oracle.DataPump;
+using WellaRio.Oracle.Dictionary;
+using WellaRio.Oracle.Export;
+using WellaRio.Oracle.Storage;
+using WellaRio.Reports;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using WellaRio.Utilities;
+using Oracle.ManagedDataAccess.Client;
+
+namespace WellaRio.Services;
+
+/// <summary>
+/// Exports the selected tables and writes the run report, reporting progress back through
+/// <see cref="JobContext"/>.
+/// </summary>
+public static class ExportService
+{
+    /// <summary>Status of one table's result, as the report words it.</summary>
+    public static string StatusOf(TableExportResult r)
+    {
+        // An error outranks the clean flag, so a failed table never shows as clean.
+        if (r.Error != null) return cs.da.ab();
+        return r.Clean ? cs.da.aB() : cs.da.aa();
+    }
+
+    /// <summary>Why a table is short of "clean"; empty when it is clean, the error itself when it failed outright.</summary>
+    public static string ProblemOf(TableExportResult r)
+    {
+        if (r.Error != null) return r.Error;
+        var p = new List<string>();
+        if (r.UnreadableBlocks > 0) p.Add($"{r.UnreadableBlocks:N0}{cs.da.aC()}");
+        if (r.CompressedBlocksSkipped > 0) p.Add($"{r.CompressedBlocksSkipped:N0}{cs.da.ac()}");
+        if (r.BadRowSlots > 0) p.Add($"{r.BadRowSlots:N0}{cs.da.aD()}");
+        if (r.PartialRows > 0) p.Add($"{r.PartialRows:N0}{cs.da.ad()}");
+        if (r.LobsFailed > 0) p.Add($"{r.LobsFailed:N0}{cs.da.aE()}");
+        if (r.InvalidValues > 0) p.Add($"{r.InvalidValues:N0}{cs.da.ae()}");
+        if (r.Caveat != null) p.Add(r.Caveat);
+        if (r.SkippedBytes > 0) p.Add($"{r.SkippedBytes:N0}{cs.da.aF()}{r.Resyncs:N0}{cs.da.af()}");
+        // A negative ExpectedRows means no count was known, so no mismatch is reported.
+        if (r.ExpectedRows >= 0 && r.ExpectedRows != r.Rows)
+            p.Add($"{cs.da.aG()}{r.ExpectedRows:N0}{cs.da.ag()}{r.Rows:N0}{cs.da.aH()}");
+        if (r.RejectedRows > 0)
+            p.Add($"{r.RejectedRows:N0}{cs.da.ah()}{r.LoadProblems.FirstOrDefault()}{cs.da.aI()}");
+        // With no problems the list is empty and the join returns an empty string.
+        return string.Join(cs.da.ai(), p);
+    }
+
+    public static ExportOutcome Run(ExportRequest request, JobContext job)
+    {
+        var timer = System.Diagnostics.Stopwatch.StartNew();
+        var session = request.Session;
+        // A folder overlapping the source files is refused before anything is created, so the
+        // export never writes among the data it reads.
+        if (PathSafety.ValidateOutputFolder(request.Folder, session.SourcePaths) is { } refusal)
+            throw new IOException(refusal);
+        Directory.CreateDirectory(request.Folder);
+        var outcome = new ExportOutcome { Folder = request.Folder };
+        // A dump carries its own exporter.
+        var exporter = session.IsDump ? null : session.Exporter;
+
+        // The progress total is fixed before any table starts; Math.Max keeps it at least 1, so an
+        // export of only empty tables never divides by zero.
+        var totalWork = Math.Max(1L, request.Items.Sum(i => StartedWork(session, i)));
+        long done = 0;
+        for (var n = 0; n < request.Items.Count; n++)
+        {
+            job.Token.ThrowIfCancellationRequested();
+            var item = request.Items[n];
+            job.Report((double)done / totalWork, $"{item.Table.Owner}{cs.da.P()}{item.Table.DisplayName}{cs.da.aJ()}{n + 1}{cs.da.s()}{request.Items.Count}{cs.da.aI()}");
+
+            TableExportResult result;
+            // A dump session whose table has no stream falls through to the block exporter, which
+            // is null for dumps.
+            if (session.IsDump && session.StreamOf(item.Table) is { } stream)
+            {
+                if (request.Format == ExportFormat.Bridge)
+                {
+                    var target = request.Bridge ?? throw new InvalidOperationException(cs.da.aj());
+                    try
+                    {
+                        using var writer = new BridgeWriter(target);
+                        result = session.DumpExporter!.ExportTo(stream, writer, job.Token);
+                        // Rows the target refused are kept on the result rather than thrown, so
+                        // one bad row never stops the table.
+                        result.RejectedRows = writer.RejectedRows;     // could not be written
+                        result.LoadProblems.AddRange(writer.Problems);
+                    }
+                    catch (OracleException ex)       // the target refused outright
+                    {
+                        result = new TableExportResult { Table = item.Table, Error = cs.da.aK() + ex.Message.Trim() };
+                    }
+                }
+                else
+                    result = session.DumpExporter!.Export(stream, request.Format, request.Folder, job.Token, request.TargetOwner);
+            }
+            else if (request.Format == ExportFormat.Bridge)
+            {
+                var target = request.Bridge ?? throw new InvalidOperationException(cs.da.aj());
+                try
+                {
+                    using var writer = new BridgeWriter(target);
+                    result = exporter!.ExportTo(item.Table, writer, item.Filter, job.Token, item.Sources);
+                    result.RejectedRows = writer.RejectedRows;
+                    result.LoadProblems.AddRange(writer.Problems);
+                }
+                catch (OracleException ex)
+                {
+                    result = new TableExportResult { Table = item.Table, Error = cs.da.aK() + ex.Message.Trim() };
+                }
+            }
+            else
+                result = exporter!.Export(item.Table, request.Format, request.Folder,
+                    item.Filter, job.Token, item.Sources, item.NameSuffix,
+                    request.TargetOwner);
+            outcome.Tables.Add((item, result));
+
+            // Progress advances by the same estimate used for the total, not by what was actually
+            // read, so the bar reaches the full total after the last table.
+            done += StartedWork(session, item);
+            // A table that could not be exported cleanly is reported as a warning, never as finished.
+            long read = result.Rows + result.DeletedRows;
+            if (result.Clean) job.Log($"{item.Table.Owner}{cs.da.P()}{item.Table.DisplayName}{cs.da.ak()}{read:N0}{cs.da.aL()}");
+            else job.Warn($"{item.Table.Owner}{cs.da.P()}{item.Table.DisplayName}{cs.da.ak()}{read:N0}{cs.da.al()}{ProblemOf(result)}");
+        }
+
+        // Elapsed is taken before the reports are written, so it covers only the table exports.
+        outcome.Elapsed = timer.Elapsed;
+        job.Report(1, cs.da.aM());
+        outcome.SummaryCsv = Path.Combine(request.Folder, cs.da.am());
+        // The CSV and HTML report are written without a guard; a failure there fails the run,
+        // unlike the PDF.
+        WriteCsv(outcome, outcome.SummaryCsv);
+        var summary = BuildReport(request, outcome);
+        outcome.HtmlReport = Path.Combine(request.Folder, cs.da.aN());
+        HtmlReportWriter.Save(summary, outcome.HtmlReport);
+        try
+        {
+            outcome.PdfReport = Path.Combine(request.Folder, cs.da.an());
+            PdfReportWriter.Save(summary, outcome.PdfReport);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or NotSupportedException)
+        {
+            // A PDF that cannot be written must never fail the export.
+            outcome.PdfReport = null;
+            job.Warn(cs.da.aO() + ex.Message + cs.da.ao());
+        }
+
+        // The job points at the HTML report, which always exists at this point, not at the
+        // optional PDF.
+        job.Job.ReportPath = outcome.HtmlReport;
+        job.Job.Outcome = $"{outcome.Rows:N0}{cs.da.aP()}{Tables(outcome.Tables.Count)}"
+            + (outcome.WithProblems > 0 ? cs.da.ai() + Tables(outcome.WithProblems) + cs.da.ap() : cs.da.h());
+        return outcome;
+    }
+
+    static string Tables(int n) => n == 1 ? cs.da.aq() : $"{n:N0}{cs.da.aQ()}";
+
+    /// <summary>
+    /// How much of this table an export will actually read — what to put in the progress bar.
+    /// </summary>
+    static long StartedWork(DatabaseSession session, ExportItem item) =>
+        item.Sources != null && !session.IsDump   // a partition knows its own source
+            ? item.Sources.Sum(s => session.Db.Map.BlockCount(s.DataObj))
+            : session.BlocksOf(item.Table);
+
+    /// <summary>
+    /// The per-table summary as a CSV file. Shares the report's words for each status, so the two
+    /// never disagree.
+    /// </summary>
+    static void WriteCsv(ExportOutcome outcome, string path)
+    {
+        // A UTF-8 byte order mark is written so spreadsheet tools read non-ASCII names correctly.
+        using var f = new StreamWriter(path, false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        f.WriteLine(cs.da.aR());
+        // One line per table, in export order; numbers use the invariant culture so separators
+        // never clash with the cell delimiter.
+        foreach (var (item, r) in outcome.Tables)
+            f.WriteLine(string.Join(cs.da.ar(),
+                CsvText.Cell(item.Table.Owner), CsvText.Cell(item.Table.DisplayName), CsvText.Cell(item.Kind),
+                StatusOf(r), r.Rows.ToString(CultureInfo.InvariantCulture), r.DeletedRows.ToString(CultureInfo.InvariantCulture),
+                r.PartialRows.ToString(CultureInfo.InvariantCulture), r.UnreadableBlocks.ToString(CultureInfo.InvariantCulture),
+                r.BadRowSlots.ToString(CultureInfo.InvariantCulture), r.LobsFailed.ToString(CultureInfo.InvariantCulture),
+                r.InvalidValues.ToString(CultureInfo.InvariantCulture),
+                CsvText.Cell(r.OutputFile ?? cs.da.h()), CsvText.Cell(ProblemOf(r))));
+    }
+
+    public static ReportDocument BuildReport(ExportRequest request, ExportOutcome outcome)
+    {
+        var session = request.Session;
+        var doc = new ReportDocument { Title = cs.da.aS(), Case = request.Case };
+
+        // The breakdown of clean and problem tables is only shown when at least one table had
+        // problems.
+        var intro = outcome.WithProblems == 0
+            ? $"{outcome.Rows:N0}{cs.da.aP()}{Tables(outcome.Tables.Count)}" + cs.da.au()
+            : $"{outcome.Rows:N0}{cs.da.aP()}{Tables(outcome.Tables.Count)}" + $"{cs.da.@as()}{outcome.Clean:N0}" + cs.da.aT()
+              + cs.da.at() + $"{outcome.WithProblems:N0}" + cs.da.aU();
+        doc.Sections.Add(new ReportSection(cs.da.aV(),
+        [
+            new ReportParagraph(intro, cs.da.av())
+        ]));
+
+        doc.Sections.Add(SourceSection(session));
+
+        var format = request.Format switch
+        {
+            ExportFormat.Insert => cs.da.aW(),
+            ExportFormat.Csv => cs.da.aw(),
+            ExportFormat.Bridge => $"{cs.da.aX()}{request.Bridge?.Host}{cs.da.ax()}{request.Bridge?.Port}{cs.da.aY()}{request.Bridge?.Service}{cs.da.ay()}{request.Bridge?.User}",
+            _ => cs.da.aZ()
+        };
+        doc.Sections.Add(new ReportSection(cs.da.az(),
+        [
+            new ReportKeyValues(
+            [
+                (cs.da.BA(), format),
+                (request.Format == ExportFormat.Bridge ? cs.da.BB() : cs.da.Ba(), outcome.Folder),
+                (cs.da.Bb(), (request.Format == ExportFormat.Bridge
+                          ? request.Bridge?.Schema is { Length: > 0 } sc ? sc : null : request.TargetOwner) ?? cs.da.BC()),
+                (cs.da.Bc(), outcome.Elapsed.ToString(cs.da.BD(), CultureInfo.InvariantCulture))
+            ])
+        ]));
+
+        // The row count shown includes deleted rows, matching the log line.
+        var rows = outcome.Tables.Select(t => new[]
+        {
+            $"{t.Item1.Table.Owner}{cs.da.P()}{t.Item1.Table.DisplayName}",
+            t.Item1.Kind,
+            StatusOf(t.Item2),
+            ReportDocument.Count(t.Item2.Rows + t.Item2.DeletedRows),
+            ProblemOf(t.Item2)
+        }).ToList();
+        doc.Sections.Add(new ReportSection(cs.da.Bd(),
+        [
+            ReportDocument.Table([cs.da.BE(), cs.da.Be(), cs.da.BF(), cs.da.Bf(), cs.da.BG()], [4, 1.6, 1.3, 1.3, 4],
+                [false, false, false, true, false], rows, empty: cs.da.Bg()),
+            new ReportParagraph(cs.da.BH(), cs.da.Bh())
+        ]));
+        return doc;
+    }
+
+    /// <summary>
+    /// Where the data in this export came from, and how far to trust it — first as the reader
+    /// was told it, then as it looked on disk.
+    /// </summary>
+    public static ReportSection SourceSection(DatabaseSession session)
+    {
+        var blocks = new List<WellaRio.Reports.ReportBlock>();
+        // A dump describes itself from its own header; a database session is described from its
+        // files and dictionary.
+        if (session.Dump is {} d)
+        {
+            blocks.Add(new ReportKeyValues(
+            [
+                (cs.da.BI(), d.Path),
+                (cs.da.Be(), cs.da.Bi()),
+                (cs.da.BJ(), ByteSize.Format(d.Length)),
+                (cs.da.Bj(), ReportDocument.Dash(d.CharsetName)),
+                (cs.da.BK(), d.HeaderIntact ? cs.da.BL() : cs.da.Bk()),
+                (cs.da.Bl(), d.DamagedHeadEnd == 0 ? cs.da.Bm() : $"{d.DamagedHeadEnd:N0}{cs.da.BM()}{ByteSize.Format(d.DamagedHeadEnd)}{cs.da.aI()}"),
+                (cs.da.BN(), d.TrailerBytes == 0 ? cs.da.Bm() : $"{d.TrailerBytes}{cs.da.Bn()}"),
+                (cs.da.BO(), d.MasterTable == null ? cs.da.Bo()
+                    : $"{cs.da.BP()}{d.CatalogueEntries:N0}{cs.da.Bp()}"),
+                (cs.da.BQ(), cs.da.Bq())
+            ]));
+        }
+        else blocks.Add(new ReportKeyValues(
+        [
+            (cs.da.g(), session.Name),
+            (cs.da.BR(), session.Db.Files.Select(f => f.Header?.Version).FirstOrDefault(v => v != null) ?? cs.da.Br()),
+            (cs.da.Bj(), session.HasDictionary ? session.Dictionary.CharsetName : cs.da.BS()),
+            (cs.da.Bs(), session.HasDictionary
+                ? cs.da.Bt() : cs.da.BT() + session.DictionaryProblem),
+            (cs.da.BU(), $"{session.Db.Files.Count:N0}{cs.da.Bu()}{ByteSize.Format(session.TotalBytes)}"),
+            (cs.da.BQ(), cs.da.BV())
+        ]));
+
+        var conditions = session.FileConditions()
+            .Select(c => new[]
+            {
+                Path.GetFileName(c.Path),
+                ReportDocument.Dash(c.Tablespace),
+                c.Verdict.ToUpperInvariant() == cs.da.cR() ? cs.da.cR() : c.Verdict.ToUpperInvariant(),
+                ReportDocument.Count(c.Blocks), ReportDocument.Count(c.Damaged),
+                (c.DamagedShare * 100).ToString(cs.da.cr(), CultureInfo.InvariantCulture) + cs.da.CN()
+            }).ToList();
+        // The condition table is left out entirely when no file conditions are known.
+        if (conditions.Count > 0)
+            blocks.Add(ReportDocument.Table([cs.da.Bv(), cs.da.BW(), cs.da.BF(), cs.da.Bw(), cs.da.BX(), cs.da.Bx()],
+                [3.2, 1.8, 2.4, 1.2, 1.4, 1], [false, false, false, true, true, true], conditions,
+                cs.da.h()));
+
+        return new ReportSection(cs.da.BY(), blocks);
+    }
+}

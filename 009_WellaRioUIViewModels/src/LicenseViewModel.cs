@@ -1,0 +1,221 @@
+using WellaRio.Core.Logging;
+using WellaRio.License;
+using WellaRio.Services;
+
+namespace WellaRio.UI.ViewModels;
+
+/// <summary>
+/// Lizenz- und Aktivierungsansicht.
+/// </summary>
+public sealed class LicenseViewModel : ObservableObject
+{
+    private readonly AppServices _app;
+    private string _keyText = Texte.ErstellTextLeer;
+    private string _purchaseCode = Texte.ErstellTextLeer;
+    private string _message = Texte.ErstellTextLeer;
+
+    public LicenseViewModel(AppServices app)
+    {
+        _app = app;
+        // Offline activation is only enabled once a key has been typed; whitespace alone does not
+        // count.
+        ActivateCommand = new RelayCommand(() => Activate(), () => !string.IsNullOrWhiteSpace(KeyText));
+        OnlineCommand = new AsyncRelayCommand(ActivateOnlineAsync,
+            () => OnlineAvailable && !string.IsNullOrWhiteSpace(PurchaseCode));
+        RenewCommand = new RelayCommand(() => _app.Ui.OpenUrl(Texte.CreditsVerlängernUrl));
+        BuyCommand = new RelayCommand(() => _app.Ui.OpenUrl(Texte.CreditsProkaufenUrl));
+        CopyMachineIdCommand = new RelayCommand(() =>
+        {
+            _app.Ui.CopyText(LicenseStatus.MachineId);
+            Message = Texte.KennungKopiert;
+        });
+        RemoveCommand = new AsyncRelayCommand(RemoveAsync,
+            () => LicenseStatus.IsLicensed || LicenseStatus.State == LicenseState.Expired ||
+                LicenseStatus.State == LicenseState.WrongMachine);
+        _app.LicenseChanged += OnLicenseChanged;
+    }
+
+    private LicenseStatus LicenseStatus => _app.LicenseStatus;
+
+    public string StateText => LicenseStatus.StateText;
+    public string ProductName => LicenseStatus.ProductName;
+    public string EditionText => LicenseStatus.Edition switch
+    {
+        Edition.Full => Texte.Vollversion,
+        Edition.Trial => Texte.Testversion,
+        _ => Texte.KeineEdition,
+    };
+    public string LicensedTo => LicenseStatus.LicensedTo is { } to
+        ? LicenseStatus.Company is { Length: > 0 } c && c != to ? $"{to} — {c}" : to
+        : Texte.Bindestrich;
+    public string Expires => LicenseStatus.Expires?.ToString("yyyy-MM-dd") ?? Texte.Bindestrich;
+    public string DaysLeft => LicenseStatus.DaysLeft is { } d
+        ? d < 0 ? $"{Texte.LizenzAbgelaufenVor}{-d}{Texte.ZeitatomOhneSekundenGeviertstrich}" : $"{d}{Texte.ZeitatomOhneSekundenTageverbleibend}"
+        : Texte.Bindestrich;
+    public string MachineId => LicenseStatus.MachineId;
+    public string LicenseId => LicenseStatus.LicenseId ?? Texte.Bindestrich;
+
+    /// <summary>Auslastung der Lizenz.</summary>
+    public string Usage => LicenseStatus.Edition switch
+    {
+        Edition.Trial => Texte.LizenzSchutzzeitraum,
+        Edition.Full => $"{Texte.LizenzBisZuMaschinenBegrenztPräfix}{LicenseStatus.AllowedMachines}{Texte.LizenzBegünstigungUnklarSuffix}",
+        _ => Texte.LizenzKeineNutzungFreigefahren,
+    };
+
+    public string StatusMessage => LicenseStatus.Message;
+
+    public bool NeedsAttention => LicenseStatus.State != LicenseState.Valid;
+
+    public bool OnlineAvailable => _app.LicenseService.IsConfigured;
+
+    /// <summary>Hinweis am primären Eingabefeld, ob die Online-Aktivierung verfügbar ist.</summary>
+    public string OnlineHint => OnlineAvailable
+        ? Texte.LizenzTooltipVollversionNummerOnlinePrüfen
+        : Texte.LizenzOfflinePrüfungSratenicht;
+    public string KeyText
+    {
+        get => _keyText;
+        set
+        {
+            // Set reports whether the value changed; only then is the command's enabled state
+            // re-evaluated.
+            if (Set(ref _keyText, value))
+            {
+                ActivateCommand.Refresh();
+            }
+        }
+    }
+
+    public string PurchaseCode
+    {
+        get => _purchaseCode;
+        set
+        {
+            if (Set(ref _purchaseCode, value))
+            {
+                OnlineCommand.Refresh();
+            }
+        }
+    }
+    public string Message
+    {
+        get => _message;
+        private set => Set(ref _message, value);
+    }
+    public RelayCommand ActivateCommand { get; }
+    public AsyncRelayCommand OnlineCommand { get; }
+    public RelayCommand RenewCommand { get; }
+    public RelayCommand BuyCommand { get; }
+    public RelayCommand CopyMachineIdCommand { get; }
+    public AsyncRelayCommand RemoveCommand { get; }
+
+    private void Activate() => Activate(null);
+
+    /// <summary>Gemeinsamer Weg für manuelle und Online-Aktivierung; ein Kaufcode
+    /// wird nach erfolgreicher Aktivierung gemerkt.</summary>
+    private void Activate(string? purchaseCode)
+    {
+        var error = _app.License.Activate(KeyText);
+        if (error is not null)
+        {
+            Message = error;
+            _app.Log.Write(LogChannel.App, LogLevel.Warning, Texte.AktivierungAbgelehnt + error);
+            return;
+        }
+
+        // The key field is cleared only on success, so a rejected key stays for correction.
+        KeyText = Texte.ErstellTextLeer;
+        if (purchaseCode is not null)
+        {
+            // The purchase code is stored only after successful activation, so a later removal can
+            // sign this machine off online.
+            _app.License.RememberPurchaseCode(purchaseCode);
+        }
+
+        // The licence state is reloaded before the message below reads product, holder and expiry
+        // from it.
+        _app.RefreshLicense();
+
+        Message = $"{Texte.LizenzLizenzEntfernt}{LicenseStatus.ProductName}{Texte.LizenzAbgelaufenVor}{LicenseStatus.LicensedTo}{Texte.LizenzGiltBisPräfix}{Expires}.";
+        _app.Log.Write(LogChannel.App, LogLevel.Info,
+            $"{Texte.LizenzGiltBisPräfix}{LicenseStatus.LicenseId}{Texte.LizenzAbgelaufenVor}{EditionText}{Texte.LizenzGiltBisPräfix}{Expires}.");
+    }
+
+    /// <summary>Online-Aktivierung: Kaufcode an den Online-Dienst,
+    /// Lizenzschlüssel zurück – dann derselbe Weg wie das manuelle
+    /// Einspielen.</summary>
+    private async Task ActivateOnlineAsync()
+    {
+        Message = Texte.LizenzWirdGeprüft;
+        // The service call is given 45 seconds; the disposal at method end releases the timer.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(45));
+        // Trimmed so pasted codes with surrounding spaces still match; the same trimmed value is
+        // the one remembered.
+        var purchaseCode = PurchaseCode.Trim();
+        var result = await _app.LicenseService.ActivateAsync(purchaseCode, LicenseStatus.MachineId,
+            timeout.Token);
+        if (result.Success && result.LicenseKey is not null)
+        {
+            KeyText = result.LicenseKey;
+            Activate(purchaseCode);
+            // The purchase code field is cleared only if the key actually left a licensed state;
+            // otherwise it stays for another try.
+            if (LicenseStatus.IsLicensed)
+            {
+                PurchaseCode = Texte.ErstellTextLeer;
+            }
+        }
+        else
+        {
+            // Also reached when the service reports success but sends no key.
+            Message = result.Message;
+        }
+    }
+
+    /// <summary>Entfernt die Lizenz lokal; mit gemerktem Kaufcode wird das Gerät
+    /// vorher beim Online-Dienst abgemeldet.</summary>
+    private async Task RemoveAsync()
+    {
+        if (!_app.Ui.Confirm(Texte.LizenzLizenzEntfernen, Texte.LizenzzenEntfernen))
+        {
+            return;
+        }
+
+        var purchaseCode = _app.License.PurchaseCode;
+        var removed = false;
+        // Online sign-off is only attempted with a remembered purchase code; without one, removal
+        // is local only.
+        if (purchaseCode is not null)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            removed = await _app.LicenseService.DeactivateAsync(purchaseCode, LicenseStatus.MachineId,
+                timeout.Token);
+        }
+
+        // The local key is removed whatever the online result, so removal never depends on the
+        // service being reachable.
+        _app.License.RemoveKey();
+        _app.RefreshLicense();
+        // The message tells whether the online sign-off succeeded, as the local removal always
+        // happens.
+        Message = removed ? Texte.LizenzLizenzEntfernt : Texte.LizenzOnlineDasNachdemLokalEntfernt;
+    }
+
+    private void OnLicenseChanged()
+    {
+        // Every property derived from the licence status is raised, since none of them stores its
+        // own value.
+        foreach (var name in new[]
+        {
+            nameof(StateText), nameof(ProductName), nameof(EditionText), nameof(LicensedTo),
+            nameof(Expires), nameof(DaysLeft), nameof(MachineId), nameof(LicenseId),
+            nameof(Usage), nameof(StatusMessage), nameof(NeedsAttention),
+        })
+        {
+            OnPropertyChanged(name);
+        }
+        // RemoveCommand's condition depends on the licence state and would otherwise stay stale.
+        RemoveCommand.Refresh();
+    }
+}
