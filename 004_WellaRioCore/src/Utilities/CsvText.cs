@@ -1,0 +1,14 @@
+namespace WellaRio.Utilities;
+
+public static class CsvText
+{
+    /// <summary>One CSV cell: quoted, with quotes doubled, when it holds a comma, a quote or a line break.</summary>
+    public static string Cell(string? value)
+    {
+        if (string.IsNullOrEmpty(value))
+            return string.Empty;
+        return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+            ? "\"" + value.Replace("\"", "\"\"") + "\""
+            : value;
+    }
+}
