@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using A;
-using WellaRio.Core.Models;
 
 namespace WellaRio.License;
 

@@ -26,12 +26,12 @@ public sealed record LicenseStatus(
     public string StateText => State switch
     {
         LicenseState.Active => "Licensed",
-        LicenseState.ExpiringSoon => "Licence expiring soon",
+        LicenseState.Expiring => "Licence expiring soon",
         LicenseState.Expired => "Licence expired",
         LicenseState.Free => "Free edition",
         _ => "Licence problem"
     };
 
     /// <summary>True when a paid licence is in effect.</summary>
-    public bool IsLicensed => State is LicenseState.Active or LicenseState.ExpiringSoon;
+    public bool IsLicensed => State is LicenseState.Active or LicenseState.Expiring;
 }
