@@ -126,9 +126,9 @@ public readonly record struct RowPiece(
 
     /// <summary>Reads the columns of an uncompressed piece: each column is
     /// a length byte followed by its data, where 255 is NULL and 254 means
-    /// a two-byte length follows. With <paramref name="continuesPrevious"/>
+    /// a two-byte length follows. With <paramref name="preferContinuation"/>
     /// the first column continues the last column of the row.</summary>
-    public bool ReadColumns(ReadOnlySpan<byte> block, bool big, OraRow row, bool continuesPrevious)
+    public bool ReadColumns(ReadOnlySpan<byte> block, bool big, OraRow row, bool preferContinuation)
     {
         var limit = block.Length - 4;
         var p = DataOffset;
@@ -138,7 +138,7 @@ public readonly record struct RowPiece(
             int marker = block[p++];
             // For the continuing first column, NULL adds nothing, so the previous piece's last
             // column keeps its value.
-            if (marker == 255)        { if (i != 0 | !continuesPrevious) row.AppendNull(); continue; }
+            if (marker == 255)        { if (i != 0 | !preferContinuation) row.AppendNull(); continue; }
             if (marker == 254)  // length in the next 2 bytes
             {
                 if (p + 2 > limit) return false;
@@ -146,7 +146,7 @@ public readonly record struct RowPiece(
             }
             if (p + marker > limit) return false;
             var value = block.Slice(p, marker);
-            if (i == 0 & continuesPrevious) row.AppendToLast(value);
+            if (i == 0 & preferContinuation) row.AppendToLast(value);
             else row.AppendValue(value);
             p += marker;
         }

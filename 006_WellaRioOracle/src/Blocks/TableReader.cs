@@ -1,5 +1,4 @@
 using System;
-using System.Buffers;
 using System.Threading;
 using WellaRio.Oracle.Storage;
 
@@ -120,7 +119,7 @@ public sealed class TableReader
                     pos += 2;
                 }
                 if (pos + l > limit) { ok = false; break; }
-                _ow.Append(block.Slice(pos, l));
+                _ow.AppendValue(block.Slice(pos, l));
                 pos += l;
             }
             if (!ok || !RowPiece.TryRead(block, be, pos, out var piece)) { stats.BadRows++; continue; }
@@ -183,7 +182,7 @@ public sealed class TableReader
             if (db.Compressed)
             {
                 if (!head.ReadCompressed(block, be, db, _ow) || head.HasNext) { stats.BadRows++; continue; }
-                _ow.ColumnOrder(db.ColumnOrder(block), 0);
+                _ow.PrependFrom(db.ColumnOrder(block), 0);
             }
             else
             {
@@ -224,7 +223,7 @@ public sealed class TableReader
             // A checksum mismatch is tolerated so damaged but parseable blocks still yield their
             // pieces; any other header state, a read failure or a block owned by another object
             // breaks the chain.
-            if (!file.ReadBlock(relNext, buf) || BlockHeader.Check(buf, file.BigEndian, relNext, file.BigFile) is not (BlockState.Ok or BlockState.ChecksumMismatch)
+            if (!file.ReadBlock(relNext, buf) || BlockHeader.Check(buf, file.BigEndian, relNext, file.BigFile) is not (BlockState.Good or BlockState.ChecksumMismatch)
                 || !DataBlock.TryParse(buf, file.BigEndian, out var db) || db.ObjD != source.DataObj) return false;
 
             int cluster = db.Compressed ? 1 : source.ClusterTable;

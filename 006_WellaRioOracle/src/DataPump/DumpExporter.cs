@@ -1,4 +1,3 @@
-using WellaRio.Oracle.Blocks;
 using WellaRio.Oracle.Dictionary;
 using WellaRio.Oracle.Export;
 
@@ -79,6 +78,8 @@ public sealed class DumpExporter
         {
             ExportFormat.Csv => b + ".csv",
             ExportFormat.SqlInsert => b + ".sql",
+            ExportFormat.Json => b + ".ndjson",
+            ExportFormat.Parquet => b + ".parquet",
             _ => b + ".txt"
         };
         string output = Path.Combine(ownerDir, file);
@@ -99,12 +100,14 @@ public sealed class DumpExporter
             {
                 ExportFormat.Csv => new CsvRowWriter(output),
                 ExportFormat.SqlInsert => new SqlRowWriter(output, tableDdl, 1000, owner, table.Table.DisplayName),
+                ExportFormat.Json => new JsonRowWriter(output),
+                ExportFormat.Parquet => new ParquetRowWriter(output),
                 _ => new LoaderRowWriter(output, owner, table.Table.DisplayName)
             };
-            // The .ctl file is written only after the writer exists, so the data file is opened
-            // first; its content is the table DDL built above.
+            // The DDL file is written only after the writer exists, so the data file is opened
+            // first; its content is the table DDL built above (the writer's .ctl is the control file).
             if (format == ExportFormat.SqlLoader)
-                File.WriteAllText(Path.Combine(ownerDir, b + ".ctl"),
+                File.WriteAllText(Path.Combine(ownerDir, b + ".ddl.sql"),
                     tableDdl + Environment.NewLine);
 
             writer.Begin(table.Table, decoder.Columns);

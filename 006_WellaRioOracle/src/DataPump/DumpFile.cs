@@ -198,7 +198,7 @@ public sealed class DumpFile : IDisposable
             using var r = XmlReader.Create(new MemoryStream(head, 0, xmlLen), settings);
             var doc = new XmlDocument { XmlResolver = null };
             doc.Load(r);
-            var meta = doc.SelectSingleNode(@"//ROW[O_DESCRIPTION]/o_description");
+            var meta = doc.SelectSingleNode(@"//ROW[O_DESCRIPTION]/O_DESCRIPTION");
             if (meta is null) return null;
 
             var table = new OraTable
@@ -452,7 +452,7 @@ public sealed class DumpFile : IDisposable
             if (!TryReadRow(buf, row, flags, ref continuation, out var isNewRow, table.HeaderLost ? BlockSize : expected))
             {
                 continuation = false;
-                row.Clear();
+                row.Reset();
                 // Resync starts one byte past the failed record so the same false start is not
                 // found again.
                 buf.Seek(rowStart + 1);
@@ -468,7 +468,7 @@ public sealed class DumpFile : IDisposable
             {
                 stats.Rows++;
                 onRow(row);
-                row.Clear();
+                row.Reset();
             }
         }
         return stats;
@@ -502,7 +502,7 @@ public sealed class DumpFile : IDisposable
             pos = 2;
         }
         if (cols == 0) return false;
-        if (continued) row.Clear();
+        if (continued) row.Reset();
         // One column above the table's width is tolerated; more means the bytes are misread.
         if (row.Count + cols > expectedColumns + 1) return false;
 
@@ -528,8 +528,8 @@ public sealed class DumpFile : IDisposable
                 }
                 if (!buf.Fill(pos + len)) return false;
                 var value = buf.Bytes(pos, len);
-                if (i == 0 && first) row.Append(value);
-                else row.AddColumn(value);
+                if (i == 0 && first) row.AppendToLast(value);
+                else row.AppendValue(value);
                 pos += len;
             }
         }

@@ -65,7 +65,7 @@ public sealed partial class Bootstrap
                     // cannot hold a statement.
                     if (row.Count < 3 || row.IsNull(2)) { noise++; return; }
                     var stmt = Encoding.Latin1.GetString(row[2]);
-                    if (stmt.StartsWith("CREATE TABLE OBJNO ", StringComparison.Ordinal))
+                    if (stmt.StartsWith("CREATE ", StringComparison.Ordinal))
                     { boot.Statements++; boot.Run(stmt, OraNumber.ToInt64(row[1], -1)); }
                     else if (boot.Statements == 0 && !VersionRx().IsMatch(stmt)) noise++;
                     // Once a fifth noise row appears before any statement, the candidate is

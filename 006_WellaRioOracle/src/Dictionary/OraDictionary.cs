@@ -217,6 +217,8 @@ public sealed class OraDictionary
     public bool ReadSys(string name, DictRowHandler handler,
         CancellationToken cancel = default, RowFilter filter = RowFilter.Live)
     {
+        // A query such as "SELECT * FROM SYS.IND$" names the table in its last word.
+        name = name[(name.LastIndexOfAny([' ', '.']) + 1)..];
         // SYS is looked up as owner number 0.
         if (!_tablesByName.TryGetValue((0, name), out var table))
         {
@@ -477,9 +479,9 @@ public sealed class OraDictionary
 
         // Tablespace numbers per relative file number, for files whose header gave none.
         Dictionary<int, List<int>> segs = new();
-        ReadSys("SEGS!", new DictRowHandler(r =>
+        ReadSys("SEG$", new DictRowHandler(r =>
                 {
-                    var seg  = (int)r.Long("SEGFILE#", 0);
+                    var seg  = (int)r.Long("FILE#", 0);
                     if (!segs.TryGetValue(seg, out var owners))
                     {
                         segs[seg] = owners = [];
@@ -491,7 +493,7 @@ public sealed class OraDictionary
 
         foreach (var file in _db.Files)
         {
-            // A tablespace is assigned only when SEGS! lists exactly one for the file. When
+            // A tablespace is assigned only when SEG$ lists exactly one for the file. When
             // several are listed, the file is left as it was.
             if (file.TsNo < 0 && segs.TryGetValue(file.RelFileNo, out var ts) && ts.Count == 1)
             {
@@ -529,7 +531,7 @@ public sealed class OraDictionary
                 DataObj: (uint)r.Long("DATAOBJ#", 0),
                 Name:    PartitionName(r.Long("OBJ#", 0)),
                 TsNo:    (int)r.Long("TS#", 0),
-                HighKey: (int)r.Long("FRAGNO#", 0) * 100000,
+                Position: (int)r.Long("FRAGNO#", 0) * 100000,
                 HeaderFile:  (uint)r.Long("FILE#", 0),
                 HeaderBlock: (uint)r.Long("BLOCK#", 0)));
         }), cancel);
@@ -560,7 +562,7 @@ public sealed class OraDictionary
                     DataObj: (uint)r.Long("DATAOBJ#", 0),
                     Name:    PartitionName(r.Long("OBJ#", 0)),
                     TsNo:    (int)r.Long("TS#", 0),
-                    HighKey: o.FragNo * 100000 + (int)r.Long("F#", 0),
+                    Position: o.FragNo * 100000 + (int)r.Long("F#", 0),
                     HeaderFile:  (uint)r.Long("FILE#", 0),
                     HeaderBlock: (uint)r.Long("BLOCK#", 0)));
             }), cancel);

@@ -84,7 +84,7 @@ public sealed class OraTable
             // An IOT with no recorded primary-key segment yields nothing; the overflow segment is
             // never scanned alone, only handed along with the index source.
             if (IotIndexDataObj != 0)
-                yield return (new RowSource(IotIndexDataObj, IotIndexTsNo, 0, IsIndex: true, OverflowDataObj: IotOverflowDataObj), null);
+                yield return (new RowSource(IotIndexDataObj, IotIndexTsNo, 0, Iot: true, OverflowObj: IotOverflowDataObj), null);
             yield break;
         }
         if (Partitions.Count > 0)

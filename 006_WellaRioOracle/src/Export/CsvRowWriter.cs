@@ -62,9 +62,11 @@ public sealed class CsvRowWriter : IRowWriter
                 // A null is an empty field with nothing between the commas, unlike an empty
                 // string.
                 case ValueKind.Null:
+                case ValueKind.Column:
                     break;
 
                 case ValueKind.Text:
+                case ValueKind.TextFile:
                     string? textFile = row.LobFile[i];
                     // The "file:" prefix is written unguarded and unquoted unless the name itself
                     // needs it.
@@ -74,6 +76,7 @@ public sealed class CsvRowWriter : IRowWriter
                     break;
 
                 case ValueKind.Binary:
+                case ValueKind.BinaryFile:
                     string? binaryFile = row.LobFile[i];
                     if (binaryFile != null) Field(("file:" + binaryFile).AsSpan(), guard: false);
                     else WriteChunks(row.Text[i]);

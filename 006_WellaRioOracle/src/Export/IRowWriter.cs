@@ -2,7 +2,7 @@ using WellaRio.Oracle.Dictionary;
 
 namespace WellaRio.Oracle.Export;
 
-public enum ExportFormat { Csv, SqlInsert, SqlLoader, DirectLoad }
+public enum ExportFormat { Csv, SqlInsert, SqlLoader, DirectLoad, Json, Parquet }
 
 /// <summary>
 /// Begin takes the table and its columns, then Write runs per row, then End.

@@ -6,7 +6,7 @@ namespace WellaRio.Oracle.Export;
 public sealed class LobOptions
 {
     /// <summary>Where the per-value LOB files are written.</summary>
-    public required string Folder { get; init; }
+    public string? Folder { get; init; }
 
     /// <summary>Values up to this many bytes stay inline, above it they keep their own file.</summary>
     public long InlineLimit { get; init; } = 32 * 1024;

@@ -101,7 +101,7 @@ public sealed class RowDecoder : IDisposable
     /// Columns beyond what the row physically contains (metadata still
     /// holds columns a later ALTER TABLE ADD did NOT touch) are Null.
     /// </summary>
-    public void Decode(OraRow row, RowValues values, uint dataObj)
+    public void Decode(OraRow row, RowValues values, uint dataObj = 0)
     {
         // Must run first: Decode only writes the columns it decodes, so stale text, kinds and LOB
         // file names from the previous row would otherwise leak through.

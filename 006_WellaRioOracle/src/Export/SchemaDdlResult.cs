@@ -1,6 +1,3 @@
-using WellaRio.Oracle.Dictionary;
-using WellaRio.Oracle.Segments;
-
 namespace WellaRio.Oracle.Export;
 
 /// <summary>Outcome of a whole-schema dictionary DDL generation run.</summary>

@@ -258,6 +258,7 @@ public sealed class SqlRowWriter : IRowWriter
         {
             case ValueKind.Null:
             case ValueKind.Invalid:
+            case ValueKind.Column:
                 Emit("NULL");
                 return;
 
@@ -313,7 +314,7 @@ public sealed class SqlRowWriter : IRowWriter
 
             // A binary value with a side file is written as a BF call naming that file instead of
             // inline hex.
-            case ValueKind.Binary when row.LobFile[i] is { } blobFile:
+            case ValueKind.Binary or ValueKind.BinaryFile when row.LobFile[i] is { } blobFile:
                 Emit("BF('" + blobFile + "')");
                 return;
 

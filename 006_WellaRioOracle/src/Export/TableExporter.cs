@@ -103,7 +103,7 @@ public sealed class TableExporter(OraDatabase db, OraDictionary dict)
         // This throws before the try block, so it reaches the caller instead of becoming the
         // result's Error field.
         if (format == ExportFormat.DirectLoad) throw new NotSupportedException("Direct-load export writes its own datafiles: use DirectLoadExporter (§15.5.4).");
-        var ext = format switch { ExportFormat.Csv => ".csv", ExportFormat.SqlInsert => ".sql", _ => ".dat" };
+        var ext = format switch { ExportFormat.Csv => ".csv", ExportFormat.SqlInsert => ".sql", ExportFormat.Json => ".ndjson", ExportFormat.Parquet => ".parquet", _ => ".dat" };
         var outputFile = Path.Combine(dir, baseName + ext);
         var lobs = new LobOptions
         {
@@ -120,6 +120,8 @@ public sealed class TableExporter(OraDatabase db, OraDictionary dict)
             {
                 ExportFormat.Csv => (IRowWriter)new CsvRowWriter(outputFile, false),
                 ExportFormat.SqlInsert => new SqlRowWriter(outputFile, ddl, 1000, owner, table.DisplayName),
+                ExportFormat.Json => new JsonRowWriter(outputFile),
+                ExportFormat.Parquet => new ParquetRowWriter(outputFile),
                 _ => new LoaderRowWriter(outputFile, owner, table.DisplayName),
             };
             using (writer)

@@ -196,7 +196,7 @@ public sealed class LobReader
                 continue;
             }
             var st = BlockHeader.Check(buf, big, offset, df.BigFile);
-            if (st is not (BlockState.Ok or BlockState.ChecksumMismatch))
+            if (st is not (BlockState.Good or BlockState.ChecksumMismatch))
             {
                 continue;
             }

@@ -1,5 +1,3 @@
-using WellaRio.Oracle.Blocks;
-
 namespace WellaRio.Oracle.Recovery;
 
 /// <summary>

@@ -1,6 +1,4 @@
-using WellaRio.Oracle.Blocks;
-using WellaRio.Oracle.Dictionary;
-using WellaRio.Oracle.Values;
+using WellaRio.Oracle.Types;
 
 namespace WellaRio.Oracle.Recovery;
 
@@ -46,18 +44,18 @@ public sealed class ColumnGuess
     {
         // A column that was null in every sampled row gives nothing to test against, so Varchar2
         // is returned.
-        if (Values == 0)                      return OraDataType.Varchar2; // all-null: the safe bet
-        if (LobLocator == Values)             return OraDataType.Blob;
-        if (ValidDate == Values)              return OraDataType.Date;
-        if (ValidTimestamp == Values)         return OraDataType.Timestamp;
+        if (Values == 0)                      return OraType.Varchar2; // all-null: the safe bet
+        if (LobLocator == Values)             return OraType.Blob;
+        if (ValidDate == Values)              return OraType.Date;
+        if (ValidTimestamp == Values)         return OraType.Timestamp;
         // UTF-16 before the numeric and printable tests.
         if (Utf16 == Values && MaxLength >= 2) return NationalText;
         // Bytes that decode as numbers but are not all printable, or contain a NUL, are taken as
         // Number; bytes that are both printable and numeric fall through to Varchar2.
         if (ValidNumber == Values && (Printable < Values || ZeroByte > 0))
-            return OraDataType.Number;
-        if (Printable == Values)              return OraDataType.Varchar2;
-        if (ValidNumber == Values)            return OraDataType.Number;
-        return OraDataType.Raw;
+            return OraType.Number;
+        if (Printable == Values)              return OraType.Varchar2;
+        if (ValidNumber == Values)            return OraType.Number;
+        return OraType.Raw;
     }
 }

@@ -128,7 +128,7 @@ namespace WellaRio.Oracle.Recovery
             };
             try
             {
-                reader.Read(new RowSource(dataObj), RowFilter.All, r =>
+                reader.Read(new RowSource(dataObj, sample.TsNo), RowFilter.All, r =>
                 {
                     Observe(sample, r);
                     // Throwing is the only way out of the callback, so sampling stops once maxRows
@@ -189,7 +189,7 @@ namespace WellaRio.Oracle.Recovery
                 long ok = col.Type switch
                 {
                     OraType.Number => guess.ValidNumber,
-                    OraType.DateTime => guess.ValidDate,
+                    OraType.Date => guess.ValidDate,
                     OraType.Timestamp or OraType.TimestampLtz => guess.ValidTimestamp + guess.ValidDate,
                     OraType.Varchar2 or OraType.Char => col.National
                         ? guess.Values
@@ -238,7 +238,7 @@ namespace WellaRio.Oracle.Recovery
                     ColNo = c + 1,
                     SegCol = c + 1,
                     IntCol = c + 1,
-                    Type = (OraType)type,
+                    Type = type,
                     Length = (type is 1 or 23) ? Math.Max(1, Math.Min(guess.MaxLength, type == 23 ? 2000 : 4000)) : 22,
                     CharsetForm = unknown ? OraCharset.FormNChar : OraCharset.FormImplicit,
                 };

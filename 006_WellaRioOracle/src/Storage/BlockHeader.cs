@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 
 namespace WellaRio.Oracle.Storage;
@@ -37,7 +36,7 @@ public readonly record struct BlockHeader(
     public uint ExpectedTail => ((ScnBase & 0xFFFF) << 16) | ((uint)Type << 8) | Seq;
 
     /// <summary>Classify a block.</summary>
-    public static BlockState Check(ReadOnlySpan<byte> block, bool big, long expectedBlockNo, bool bigFile = false)
+    public static BlockState Check(ReadOnlySpan<byte> block, bool big, long expectedBlockNo = -1, bool bigFile = false)
     {
         // Zero blocks are checked first, so they are never reported as damaged.
         if (IsAllZero(block)) return BlockState.Empty;

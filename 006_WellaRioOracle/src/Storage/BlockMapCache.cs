@@ -29,7 +29,7 @@ public static class BlockMapCache
             sb.Append('\n');
         }
         // Only the first 12 bytes of the hash are kept, giving 24 hex characters.
-        return "dump-scan:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString())), 0, 12) + KeySuffix;
+        return "dump-scan-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString())), 0, 12) + KeySuffix;
     }
 
     public static void Save(BlockMap map, string path)

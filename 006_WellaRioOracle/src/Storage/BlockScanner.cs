@@ -1,5 +1,3 @@
-using System.Buffers;
-using System.Buffers.Binary;
 using WellaRio.Oracle.Blocks;
 
 namespace WellaRio.Oracle.Storage;
@@ -65,7 +63,7 @@ public static class BlockScanner
         {
             cancel.ThrowIfCancellationRequested();
             var read = file.ReadBlocks(block, perRead, buf);
-            // A short read still advances block by perRead, so the loop ends only on a read of
+            // A short read advances only past the blocks it read, so the loop ends on a read of
             // zero or at BlockCount.
             if (read == 0) break; // the file ran out of blocks
 
@@ -103,7 +101,7 @@ public static class BlockScanner
             // Progress counts only the bytes actually read, so a short file finishes below the
             // total.
             progress((long)read * bs);
-            block += perRead;
+            block += read;
         }
     }
 

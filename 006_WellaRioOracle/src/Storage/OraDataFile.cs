@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Text;
 
 namespace WellaRio.Oracle.Storage;
@@ -176,7 +175,7 @@ public sealed class OraDataFile : IDisposable
         var be = BigEndian;
         // The misc length is capped at 30 so the ASCII slice starting at 338 stays within its
         // field.
-        var miscLen = Math.Min(Endian.U16(buf, 336, be), 30);
+        var miscLen = Math.Min((int)Endian.U16(buf, 336, be), 30);
         Header = new FileHeaderInfo(
             Endian.U32(buf,  28, be),
             Ascii(buf.AsSpan(32, 8)),

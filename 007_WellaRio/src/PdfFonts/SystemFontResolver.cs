@@ -1,4 +1,4 @@
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 namespace PdfFonts;
 
@@ -9,16 +9,20 @@ namespace PdfFonts;
 internal sealed class SystemFontResolver : IFontResolver
 {
     private static bool registered;
-    private static readonly string fontFolder = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
+    // Off Windows SpecialFolder.Fonts is empty; Debian's fonts-dejavu-core puts DejaVu Sans here.
+    private static readonly string fontFolder = OperatingSystem.IsWindows()
+        ? Environment.GetFolderPath(Environment.SpecialFolder.Fonts) : "/usr/share/fonts/truetype/dejavu";
+
+    public string DefaultFontName => "Arial";
 
     public static void Register()
     {
         lock (syncRoot)
         {
-            // The flag keeps a second call from doing anything, and the ??= keeps a resolver set
-            // elsewhere from being replaced.
+            // The flag keeps a second call from doing anything. The getter never returns null (it
+            // installs PdfSharpCore's own resolver), so ours is set outright.
             if (registered) return;
-            GlobalFontSettings.FontResolver ??= new SystemFontResolver();
+            GlobalFontSettings.FontResolver = new SystemFontResolver();
             registered = true;
         }
     }

@@ -55,8 +55,8 @@ public sealed class BridgeTarget
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT banner_full FROM v$version WHERE banner LIKE 'Oracle%' AND ROWNUM = 1";
-        // If the query returns no row, the scalar converts to null and the driver's version string
-        // is returned instead.
-        return Convert.ToString(command.ExecuteScalar(), CultureInfo.InvariantCulture) ?? connection.ServerVersion;
+        // If the query returns no row, the scalar converts to an empty string and the driver's
+        // version string is returned instead.
+        return Convert.ToString(command.ExecuteScalar(), CultureInfo.InvariantCulture) is { Length: > 0 } banner ? banner : connection.ServerVersion;
     }
 }

@@ -33,6 +33,7 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
         // Runs once per writer on the freshly opened connection. Any error here escapes the
         // constructor and leaves the opened connection undisposed.
         Execute("CREATE TABLE wellario_check_tmp (c NUMBER)");
+        Execute("DROP TABLE wellario_check_tmp PURGE");
     }
 
     void Execute(string sql)
@@ -46,8 +47,8 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
     static int BindType(OraColumn column) =>
         column.Type switch
         {
-            OracleType.Long => OracleType.Clob,
-            OracleType.LongRaw => OracleType.Blob,
+            OraType.Long => OraType.Clob,
+            OraType.LongRaw => OraType.Blob,
             _ => column.Type,
         };
 
@@ -88,21 +89,21 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
             if (i > 0) sql.Append(", ");
             OracleDbType dbType = BindType(column) switch
             {
-                OracleType.Number => Append(sql, $"TO_NUMBER({parameter})"),
-                OracleType.DateTime => Append(sql, $"TO_DATE({parameter}, 'YYYY-MM-DD HH24:MI:SS')"),
-                OracleType.Timestamp => Append(sql, $"TO_TIMESTAMP({parameter}, 'YYYY-MM-DD HH24:MI:SS.FF')"),
-                OracleType.TimestampLTZ => Append(sql, $"CAST(TO_TIMESTAMP_TZ({parameter}, 'YYYY-MM-DD HH24:MI:SS.FF TZH:TZM') AS TIMESTAMP)"),
-                OracleType.TimestampTZ => Append(sql, $"TO_TIMESTAMP_TZ({parameter}, 'YYYY-MM-DD HH24:MI:SS.FF TZH:TZM')"),
-                OracleType.IntervalYM => Append(sql, $"TO_YMINTERVAL({parameter})"),
-                OracleType.IntervalDS => Append(sql, $"TO_DSINTERVAL({parameter})"),
-                OracleType.RowId => Append(sql, StringTable.LookupString28() + parameter + ")"),
-                OracleType.BinaryFloat => AndKeep(sql, parameter, OracleDbType.BinaryFloat),
-                OracleType.BinaryDouble => AndKeep(sql, parameter, OracleDbType.BinaryDouble),
-                OracleType.Raw => AndBinary(sql, parameter),
-                OracleType.Blob => Lob(sql, parameter, OracleDbType.Blob, ref large),
-                OracleType.Clob => Lob(sql, parameter, column.National ? OracleDbType.NClob : OracleDbType.Clob, ref large),
-                OracleType.Varchar2 => AndKeep(sql, parameter, column.National ? OracleDbType.NVarchar2 : OracleDbType.Varchar2),
-                OracleType.Char => AndKeep(sql, parameter, column.National ? OracleDbType.NChar : OracleDbType.Char),
+                OraType.Number => Append(sql, $"TO_NUMBER({parameter})"),
+                OraType.Date => Append(sql, $"TO_DATE({parameter}, 'YYYY-MM-DD HH24:MI:SS')"),
+                OraType.Timestamp => Append(sql, $"TO_TIMESTAMP({parameter}, 'YYYY-MM-DD HH24:MI:SS.FF')"),
+                OraType.TimestampLtz => Append(sql, $"CAST(TO_TIMESTAMP_TZ({parameter}, 'YYYY-MM-DD HH24:MI:SS.FF TZH:TZM') AS TIMESTAMP)"),
+                OraType.TimestampTz => Append(sql, $"TO_TIMESTAMP_TZ({parameter}, 'YYYY-MM-DD HH24:MI:SS.FF TZH:TZM')"),
+                OraType.IntervalYm => Append(sql, $"TO_YMINTERVAL({parameter})"),
+                OraType.IntervalDs => Append(sql, $"TO_DSINTERVAL({parameter})"),
+                OraType.RowId => Append(sql, StringTable.LookupString28() + parameter + ")"),
+                OraType.Float4 => AndKeep(sql, parameter, OracleDbType.BinaryFloat),
+                OraType.Float8 => AndKeep(sql, parameter, OracleDbType.BinaryDouble),
+                OraType.Raw => AndBinary(sql, parameter),
+                OraType.Blob => Lob(sql, parameter, OracleDbType.Blob, ref large),
+                OraType.Clob => Lob(sql, parameter, column.National ? OracleDbType.NClob : OracleDbType.Clob, ref large),
+                OraType.Varchar2 => AndKeep(sql, parameter, column.National ? OracleDbType.NVarchar2 : OracleDbType.Varchar2),
+                OraType.Char => AndKeep(sql, parameter, column.National ? OracleDbType.NChar : OracleDbType.Char),
                 _ => AndBinary(sql, parameter),
             };
             // Only the type is set here; Send attaches one array per parameter before each
@@ -150,8 +151,8 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
         {
             OraColumn column = _columns[c];
             ValueKind kind = row.Kind[c];
-            // Null and literal cells both bind as null.
-            object? value = kind == ValueKind.Null || kind == ValueKind.Literal
+            // Null and invalid cells both bind as null.
+            object? value = kind == ValueKind.Null || kind == ValueKind.Invalid
                 ? null
                 : ConvertCell(column, row, c, kind);
             _arrays[c][_pending] = value!;
@@ -167,11 +168,11 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
         int typed = BindType(column);
         return typed switch
         {
-            OracleType.BinaryFloat => float.Parse(text, CultureInfo.InvariantCulture),
-            OracleType.BinaryDouble => double.Parse(text, CultureInfo.InvariantCulture),
-            OracleType.Raw or OracleType.Blob => Convert.FromHexString(text),
-            _ => kind == ValueKind.Raw ? Convert.FromHexString(text)
-            : typed == OracleType.Clob ? text
+            OraType.Float4 => float.Parse(text, CultureInfo.InvariantCulture),
+            OraType.Float8 => double.Parse(text, CultureInfo.InvariantCulture),
+            OraType.Raw or OraType.Blob => Convert.FromHexString(text),
+            _ => kind == ValueKind.Binary ? Convert.FromHexString(text)
+            : typed == OraType.Clob ? text
             : text.Length == 0 ? null : (object)text,
         };
     }

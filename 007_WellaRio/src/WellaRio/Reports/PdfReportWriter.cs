@@ -1,9 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PdfFonts;
 using Strings;
 
@@ -33,7 +34,7 @@ public static class PdfReportWriter
     public static void Save(ReportDocument report, string path)
     {
         SystemFontResolver.Register();
-        var renderer = new PdfDocumentRenderer { Document = Build(report) };
+        var renderer = new PdfDocumentRenderer(true) { Document = Build(report) };
         renderer.RenderDocument();
         renderer.PdfDocument.Info.Title = StringTable.GetString57() + report.Title;
         renderer.PdfDocument.Info.Author = StringTable.GetString22();
@@ -95,8 +96,9 @@ public static class PdfReportWriter
         var logo = ReportAssets.LogoBytes();
         if (logo != null)
         {
-            // The logo is passed as an inline base64 image source, so no temporary file is needed.
-            var img = section.AddImage(StringTable.GetString65() + Convert.ToBase64String(logo));
+            // The logo is passed as an in-memory image source, so no temporary file is needed.
+            ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+            var img = section.AddImage(ImageSource.FromBinary(StringTable.GetString65(), () => logo));
             img.Width = "3.4cm";
             img.LockAspectRatio = true;
         }
