@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using WellaRio.Configuration;
 using WellaRio.Logging;
-using WellaRio.Localization;
 using WellaRio.Oracle.Blocks;
 using WellaRio.Oracle.Export;
 using WellaRio.Services;

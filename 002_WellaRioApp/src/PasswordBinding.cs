@@ -10,7 +10,7 @@ public static class PasswordBinding {
     /// </summary>
     public static readonly DependencyProperty TextProperty = DependencyProperty.RegisterAttached(
         "Text", typeof(string), typeof(PasswordBinding),
-        new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, Changed));
+        new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, Changed));
     /// <summary>
     /// Flags a box whose PasswordChanged handler is already hooked, so repeated value changes never
     /// add a second handler.
@@ -20,9 +20,9 @@ public static class PasswordBinding {
     public static void SetText(DependencyObject o,string value)=>o.SetValue(TextProperty,value);
     private static void Changed(DependencyObject d,DependencyPropertyChangedEventArgs e) {
         if(d is not PasswordBox box) return;
-        // The handler is hooked on the first value change only; a box whose value never changes
-        // from the default never pushes typing back. Writing back only on a difference stops the
-        // two handlers from feeding each other.
+        // The handler is hooked on the first value change; the null default differs from any bound
+        // text, so the first bound value hooks the box. Writing back only on a difference stops
+        // the two handlers from feeding each other.
         if(!(bool)box.GetValue(AttachedProperty)) {box.SetValue(AttachedProperty,true);box.PasswordChanged+=(_,_)=>{if(GetText(box)!=box.Password)SetText(box,box.Password);};}
         var newV=e.NewValue as string??"";
         // Setting Password moves the caret, so it is assigned only when the text actually differs.

@@ -5,9 +5,12 @@ namespace WellaRio.App;
 
 /// <summary>TreeView.SelectedItem ist schreibgeschützt. Attached Property macht es (OneWayToSource/TwoWay) bindbar.</summary>
 public static class TreeSelection {
+    /// <summary>
+    /// The default is an object no bound value equals, so the first bound value, null included, hooks the tree.
+    /// </summary>
     public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.RegisterAttached(
         "SelectedItem",typeof(object),typeof(TreeSelection),
-        new FrameworkPropertyMetadata(null,FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,Changed));
+        new FrameworkPropertyMetadata(new object(),FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,Changed));
     public static object GetSelectedItem(DependencyObject d)=>d.GetValue(SelectedItemProperty);
     public static void SetSelectedItem(DependencyObject d,object value)=>d.SetValue(SelectedItemProperty,value);
     private static void Changed(DependencyObject d,DependencyPropertyChangedEventArgs e) {

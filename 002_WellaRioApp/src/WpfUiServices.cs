@@ -28,9 +28,9 @@ public sealed class WpfUiServices : IUiServices {
         var dlg=new OpenFileDialog{Title=title,Filter=filter,CheckFileExists=true,Multiselect=false};
         return dlg.ShowDialog(Owner)==true?dlg.FileName:null;
     }
-    public IReadOnlyList<string>? PickOpenFiles(string title,string filter) {
+    public IReadOnlyList<string> PickOpenFiles(string title,string filter) {
         var dlg=new OpenFileDialog{Title=title,Filter=filter,CheckFileExists=true,Multiselect=true};
-        return dlg.ShowDialog(Owner)==true?dlg.FileNames:null;
+        return dlg.ShowDialog(Owner)==true?dlg.FileNames:[];
     }
     /// <summary>
     /// The path is quoted so folders with spaces open as one argument; missing folders are ignored.
@@ -41,18 +41,17 @@ public sealed class WpfUiServices : IUiServices {
     /// </summary>
     public void OpenUrl(string url) { if(Uri.TryCreate(url,UriKind.Absolute,out var u)&&u.Scheme==Uri.UriSchemeHttps) Process.Start(new ProcessStartInfo(u.AbsoluteUri) {UseShellExecute=true}); }
     public void OpenDocument(string path) {
-        // Nur Markdown — Anzeige in der Standard-Anwendung
         var ext=Path.GetExtension(path).ToLowerInvariant();
-        // Only existing .md or .markdown files are handed to the shell, compared
+        // Only existing HTML, PDF or Markdown files are handed to the shell, compared
         // case-insensitively.
-        if((ext==".md"||ext==".markdown")&&System.IO.File.Exists(path))
+        if((ext==".html"||ext==".htm"||ext==".pdf"||ext==".md"||ext==".markdown")&&System.IO.File.Exists(path))
             Process.Start(new ProcessStartInfo(Path.GetFullPath(path)) {UseShellExecute=true});
     }
     public void CopyText(string text)=>Clipboard.SetText(text);
     /// <summary>
-    /// The title is always "Export error", whatever the error's origin.
+    /// The box is titled from the error itself.
     /// </summary>
-    public void ShowError(UserFacingError error)=>MessageBox.Show(Owner,error.ToString(),"Export error",MessageBoxButton.OK,MessageBoxImage.Warning);
+    public void ShowError(UserFacingError error)=>MessageBox.Show(Owner,error.ToString(),error.Title,MessageBoxButton.OK,MessageBoxImage.Warning);
     public void ShowInfo(string title,string message)=>MessageBox.Show(Owner,message,title,MessageBoxButton.OK,MessageBoxImage.Information);
     /// <summary>
     /// True only when Yes is pressed; closing the box counts as No.

@@ -78,7 +78,7 @@ public static class ExportService
             // is null for dumps.
             if (session.IsDump && session.StreamOf(item.Table) is { } stream)
             {
-                if (request.Format == ExportFormat.Bridge)
+                if (request.Format == ExportFormat.DirectLoad)
                 {
                     var target = request.Bridge ?? throw new InvalidOperationException(cs.da.aj());
                     try
@@ -98,7 +98,7 @@ public static class ExportService
                 else
                     result = session.DumpExporter!.Export(stream, request.Format, request.Folder, job.Token, request.TargetOwner);
             }
-            else if (request.Format == ExportFormat.Bridge)
+            else if (request.Format == ExportFormat.DirectLoad)
             {
                 var target = request.Bridge ?? throw new InvalidOperationException(cs.da.aj());
                 try
@@ -209,9 +209,11 @@ public static class ExportService
 
         var format = request.Format switch
         {
-            ExportFormat.Insert => cs.da.aW(),
+            ExportFormat.SqlInsert => cs.da.aW(),
             ExportFormat.Csv => cs.da.aw(),
-            ExportFormat.Bridge => $"{cs.da.aX()}{request.Bridge?.Host}{cs.da.ax()}{request.Bridge?.Port}{cs.da.aY()}{request.Bridge?.Service}{cs.da.ay()}{request.Bridge?.User}",
+            ExportFormat.Json => "NDJSON (one JSON object per line)",
+            ExportFormat.Parquet => "Parquet",
+            ExportFormat.DirectLoad => $"{cs.da.aX()}{request.Bridge?.Host}{cs.da.ax()}{request.Bridge?.Port}{cs.da.aY()}{request.Bridge?.Service}{cs.da.ay()}{request.Bridge?.User}",
             _ => cs.da.aZ()
         };
         doc.Sections.Add(new ReportSection(cs.da.az(),
@@ -219,8 +221,8 @@ public static class ExportService
             new ReportKeyValues(
             [
                 (cs.da.BA(), format),
-                (request.Format == ExportFormat.Bridge ? cs.da.BB() : cs.da.Ba(), outcome.Folder),
-                (cs.da.Bb(), (request.Format == ExportFormat.Bridge
+                (request.Format == ExportFormat.DirectLoad ? cs.da.BB() : cs.da.Ba(), outcome.Folder),
+                (cs.da.Bb(), (request.Format == ExportFormat.DirectLoad
                           ? request.Bridge?.Schema is { Length: > 0 } sc ? sc : null : request.TargetOwner) ?? cs.da.BC()),
                 (cs.da.Bc(), outcome.Elapsed.ToString(cs.da.BD(), CultureInfo.InvariantCulture))
             ])
@@ -238,7 +240,7 @@ public static class ExportService
         doc.Sections.Add(new ReportSection(cs.da.Bd(),
         [
             ReportDocument.Table([cs.da.BE(), cs.da.Be(), cs.da.BF(), cs.da.Bf(), cs.da.BG()], [4, 1.6, 1.3, 1.3, 4],
-                [false, false, false, true, false], rows, empty: cs.da.Bg()),
+                [false, false, false, true, false], rows, cs.da.Bg()),
             new ReportParagraph(cs.da.BH(), cs.da.Bh())
         ]));
         return doc;

@@ -19,7 +19,7 @@ public sealed class JobContext
     /// <summary>
     /// Calls pass straight through to the job; the context adds no state of its own.
     /// </summary>
-    public void Log(string message) => job.Log(message);
-    public void Warn(string message) => job.Warn(message);
+    public void Log(string message) => job.AppendLog(message);
+    public void Warn(string message) => job.AppendWarning(message);
     public void Report(double fraction, string message) => job.Report(fraction, message);
 }

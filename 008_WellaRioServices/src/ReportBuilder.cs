@@ -16,9 +16,9 @@ public static class ReportBuilder
     static string Name(BlockState s) => s switch
     {
         BlockState.Good => "Good",
-        BlockState.Corrupt => "Corrupt",
-        BlockState.Missing => "Missing",
-        BlockState.NotDumped => "Not dumped",
+        BlockState.ChecksumMismatch => "Corrupt",
+        BlockState.NotOracle => "Missing",
+        BlockState.Empty => "Not dumped",
         _ => s.ToString()
     };
 
@@ -84,7 +84,7 @@ public static class ReportBuilder
     /// Builds the case report from the open session and the job list. Only finished jobs are
     /// reported, and the schema table is skipped when no database is open.
     /// </summary>
-    public static ReportDocument CaseReport(DatabaseSession session, CaseInfo? caseInfo, IReadOnlyList<Core.Jobs.Job> jobs)
+    public static ReportDocument CaseReport(DatabaseSession session, CaseInfo? caseInfo, IReadOnlyList<Job> jobs)
     {
         var doc = new ReportDocument { Title = "WellaRio Case Report", Case = caseInfo };
 
@@ -96,7 +96,7 @@ public static class ReportBuilder
         // The summary is assembled from three independent sentences: tables, block health and
         // jobs.
         string summary =
-            (session.State != StorageState.NotOpen
+            (session.State != SessionState.Closed
                 ? $"{session.Tables.Count:N0} table(s) found" +
                   (session.HasDictionary ? "" : " — the catalog tables were not found, so no table names are available") + ". "
                 : "No database is open. ") +
@@ -110,7 +110,7 @@ public static class ReportBuilder
         doc.Sections.Add(new ReportSection("Summary", new ReportBlock[] { new ReportParagraph(summary) }));
         doc.Sections.Add(ExportService.SourceSection(session));
 
-        if (session.State != StorageState.NotOpen)
+        if (session.State != SessionState.Closed)
         {
             // BlocksOf gives a block count, so schemas are sorted by blocks and converted to bytes
             // with the session block size only for display.
@@ -140,7 +140,7 @@ public static class ReportBuilder
                     completed.Select(j => new[]
                     {
                         j.Id, j.Title,
-                        j.Status switch { Core.Jobs.JobStatus.Succeeded => "Succeeded", Core.Jobs.JobStatus.Cancelled => "Cancelled", Core.Jobs.JobStatus.CompletedWithWarnings => "With warnings", _ => "Failed" },
+                        j.Status switch { Core.Jobs.JobStatus.Succeeded => "Succeeded", Core.Jobs.JobStatus.Cancelled => "Cancelled", Core.Jobs.JobStatus.FinishedWithWarnings => "With warnings", _ => "Failed" },
                         j.Outcome ?? j.Error ?? "", j.OutputFolder
                     }).ToList(), ""),
             }));

@@ -70,7 +70,7 @@ public static class SessionQuery
                         session.DumpExporter.Read(stream, row => Emit(row, q, progress), lob, cancel, long.MaxValue);
                 }
                 else
-                    session.Exporter.Read(t, RowFilter.None, row => Emit(row, q, progress), lob, cancel, null);
+                    session.Exporter.Read(t, RowFilter.All, row => Emit(row, q, progress), lob, cancel, null);
             }
         }
         catch (Done) { }

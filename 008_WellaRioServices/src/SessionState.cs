@@ -19,5 +19,10 @@ public enum SessionState
     /// Connection is open; dictionary catalog not found (graceful degradation).
     /// User can still browse and query the database.
     /// </summary>
-    ReadyWithoutDictionary
+    ReadyWithoutDictionary,
+
+    /// <summary>
+    /// The session was closed and its files released; callers treat it as no database.
+    /// </summary>
+    Closed
 }

@@ -1,5 +1,4 @@
 using WellaRio.Core.Errors;
-using WellaRio.Core.GuidedFlow;
 
 namespace WellaRio.UI.ViewModels;
 

@@ -67,7 +67,7 @@ public sealed class DamageViewModel : ObservableObject
     {
         // A session in the Empty state counts as no source, so the command and panels treat it the
         // same as null.
-        _session = _app.Workspace.Current is { State: not SessionState.Empty } d ? d : null;
+        _session = _app.Workspace.Current is { State: not SessionState.Closed } d ? d : null;
         Files.Clear();
         Runs.Clear();
         OnPropertyChanged(nameof(HasDatabase));
@@ -145,10 +145,10 @@ public sealed class DamageViewModel : ObservableObject
     /// </summary>
     private static string State(BlockState s) => s switch
     {
-        BlockState.Zeroed => "zeroed — already blank",
-        BlockState.ChecksumFailed => "checksum mismatch",
-        BlockState.Unreadable => "unreadable",
-        BlockState.NoFile => "file missing",
+        BlockState.Empty => "zeroed — already blank",
+        BlockState.ChecksumMismatch => "checksum mismatch",
+        BlockState.Fractured => "unreadable",
+        BlockState.NotOracle => "file missing",
         _ => s.ToString(),
     };
 

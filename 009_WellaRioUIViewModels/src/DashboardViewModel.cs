@@ -46,7 +46,7 @@ public sealed class DashboardViewModel : ObservableObject
     /// A session in the Empty state counts as no session for the table, dictionary and damage
     /// figures, yet Database, Size and State still read it.
     /// </summary>
-    private bool HasSession => Session is not null && Session.State != SessionState.Empty;
+    private bool HasSession => Session is not null && Session.State != SessionState.Closed;
 
     public string Database => Session?.Name ?? IO.OraStrings.NoDatabase;
 
@@ -105,7 +105,7 @@ public sealed class DashboardViewModel : ObservableObject
         foreach (var name in new[]
         {
             nameof(HasSession), nameof(Database), nameof(Files), nameof(Size), nameof(Version), nameof(Charset),
-            nameof(Tables), nameof(DictionaryState), nameof(DamagedBlocks), nameof(State)
+            nameof(Tables), nameof(DictionaryState), nameof(DamagedBlocks), nameof(HasDamage), nameof(State)
         })
             OnPropertyChanged(name);
 
@@ -117,10 +117,10 @@ public sealed class DashboardViewModel : ObservableObject
 
         var license = _app.LicenseStatus;
         SystemStatus.Add(new StatusCheck(IO.OraStrings.License,
-            license.IsLicensed ? CheckState.Ok : CheckState.Unknown,
+            license.IsLicensed ? CheckState.Ok : CheckState.Info,
             license.Message.Length > 0 ? license.Message : license.StateText));
 
-        SystemStatus.Add(new StatusCheck(IO.OraStrings.Memory, CheckState.Unknown,
+        SystemStatus.Add(new StatusCheck(IO.OraStrings.Memory, CheckState.Info,
             $"{ByteSize.Format(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes)}{IO.OraStrings.DisponiblesSlashP}{Environment.ProcessorCount}{IO.OraStrings.WorkersLocalCores}"));
         SystemStatus.Add(new StatusCheck(IO.OraStrings.PrivateMode, CheckState.Ok,
             IO.OraStrings.ActifNotesSurThePCNothingSent));
@@ -142,7 +142,7 @@ public sealed class DashboardViewModel : ObservableObject
             long free = root is null ? 0 : new DriveInfo(root).AvailableFreeSpace;
             // Less than 1 GiB (1,073,741,824 bytes) free on the folder's drive is a warning, not a
             // failure.
-            return new StatusCheck(label, free < 1024L * 1024 * 1024 ? CheckState.Warn : CheckState.Ok,
+            return new StatusCheck(label, free < 1024L * 1024 * 1024 ? CheckState.Warning : CheckState.Ok,
                 $"{directory}{IO.OraStrings.SLibresSlash}{ByteSize.Format(free)}{IO.OraStrings.Free}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)

@@ -190,7 +190,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
             _app.Ui.ShowInfo(IO.OraStrings.Nothing, IO.OraStrings.SelectAnItemFirst);
             return null;
         }
-        if (!_app.Require(Feature.ExportData) || !_app.RequireSize(session.TotalBytes))
+        if (!_app.Require(Feature.SaveRecoveredData) || !_app.RequireSize(session.TotalBytes))
             return null;
 
         // Rejects an output folder that clashes with the session's source files, checked before

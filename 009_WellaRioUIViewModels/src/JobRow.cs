@@ -13,7 +13,7 @@ public sealed class JobRow : ObservableObject
     public string Id => Job.Id;
     public string Operation => Job.Title;
     public string Source => Job.Source;
-    public string StatusText => Job.Status == JobStatus.Cancelling ? IO.OraStrings.Cancelled : Job.Status.Display();
+    public string StatusText => Job.Status == JobStatus.Cancelled ? IO.OraStrings.Cancelled : Job.Status.Display();
 
     /// <summary>
     /// Finished jobs show full; a negative Progress is clamped to 0 and drawn as indeterminate
@@ -34,8 +34,8 @@ public sealed class JobRow : ObservableObject
     /// <summary>0 ok, 1 problem, 2 needing attention, 3 neutral.</summary>
     public int Severity => Job.Status switch
     {
-        JobStatus.Completed => 0,
-        JobStatus.Failed or JobStatus.Interrupted => 1,
+        JobStatus.Succeeded => 0,
+        JobStatus.Failed => 1,
         JobStatus.Cancelled => 2,
         _ => 3
     };

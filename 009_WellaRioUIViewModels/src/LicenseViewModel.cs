@@ -31,7 +31,7 @@ public sealed class LicenseViewModel : ObservableObject
         });
         RemoveCommand = new AsyncRelayCommand(RemoveAsync,
             () => LicenseStatus.IsLicensed || LicenseStatus.State == LicenseState.Expired ||
-                LicenseStatus.State == LicenseState.WrongMachine);
+                LicenseStatus.State == LicenseState.Invalid);
         _app.LicenseChanged += OnLicenseChanged;
     }
 
@@ -41,7 +41,7 @@ public sealed class LicenseViewModel : ObservableObject
     public string ProductName => LicenseStatus.ProductName;
     public string EditionText => LicenseStatus.Edition switch
     {
-        Edition.Full => Texte.Vollversion,
+        Edition.Pro or Edition.Enterprise => Texte.Vollversion,
         Edition.Trial => Texte.Testversion,
         _ => Texte.KeineEdition,
     };
@@ -59,13 +59,13 @@ public sealed class LicenseViewModel : ObservableObject
     public string Usage => LicenseStatus.Edition switch
     {
         Edition.Trial => Texte.LizenzSchutzzeitraum,
-        Edition.Full => $"{Texte.LizenzBisZuMaschinenBegrenztPräfix}{LicenseStatus.AllowedMachines}{Texte.LizenzBegünstigungUnklarSuffix}",
+        Edition.Pro or Edition.Enterprise => $"{Texte.LizenzBisZuMaschinenBegrenztPräfix}{LicenseStatus.AllowedMachines}{Texte.LizenzBegünstigungUnklarSuffix}",
         _ => Texte.LizenzKeineNutzungFreigefahren,
     };
 
     public string StatusMessage => LicenseStatus.Message;
 
-    public bool NeedsAttention => LicenseStatus.State != LicenseState.Valid;
+    public bool NeedsAttention => LicenseStatus.State != LicenseState.Active;
 
     public bool OnlineAvailable => _app.LicenseService.IsConfigured;
 
@@ -137,9 +137,9 @@ public sealed class LicenseViewModel : ObservableObject
         // from it.
         _app.RefreshLicense();
 
-        Message = $"{Texte.LizenzLizenzEntfernt}{LicenseStatus.ProductName}{Texte.LizenzAbgelaufenVor}{LicenseStatus.LicensedTo}{Texte.LizenzGiltBisPräfix}{Expires}.";
+        Message = $"{Texte.LizenzAktiviert}{LicenseStatus.ProductName}{Texte.LizenzFür}{LicenseStatus.LicensedTo}{Texte.LizenzGiltBisPräfix}{Expires}.";
         _app.Log.Write(LogChannel.App, LogLevel.Info,
-            $"{Texte.LizenzGiltBisPräfix}{LicenseStatus.LicenseId}{Texte.LizenzAbgelaufenVor}{EditionText}{Texte.LizenzGiltBisPräfix}{Expires}.");
+            $"{Texte.LizenzAktiviert}{LicenseStatus.LicenseId}, {EditionText}{Texte.LizenzGiltBisPräfix}{Expires}.");
     }
 
     /// <summary>Online-Aktivierung: Kaufcode an den Online-Dienst,

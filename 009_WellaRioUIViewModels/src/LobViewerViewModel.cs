@@ -55,11 +55,11 @@ public sealed class LobViewerViewModel : ObservableObject
     {
         // Both the export licence and the size limit of the open workspace are checked, and a
         // missing workspace counts as zero bytes.
-        if (!app.Require(License.Feature.Export) || !app.RequireSize(app.Workspace.Current?.TotalBytes ?? 0))
+        if (!app.Require(License.Feature.SaveRecoveredData) || !app.RequireSize(app.Workspace.Current?.TotalBytes ?? 0))
         {
             return;
         }
-        string? path = app.Ui.PickSaveFile(title, $"{baseName}.{extension}", $"{extension.ToUpperInvariant()} file (*.{extension})|*.{extension}");
+        string? path = app.Ui.PickSaveFile(title, $"{baseName}{extension}", $"{extension.ToUpperInvariant()} file (*{extension})|*{extension}");
         if (path == null)
         {
             return;

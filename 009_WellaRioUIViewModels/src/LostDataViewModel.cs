@@ -1,5 +1,4 @@
 using WellaRio.Oracle.Blocks;
-using WellaRio.Oracle.Data;
 using WellaRio.Oracle.Dictionary;
 using WellaRio.Oracle.Recovery;
 using WellaRio.Services;
@@ -31,8 +30,8 @@ public sealed class LostDataRow : ObservableObject
 
     public string Evidence => Data.Evidence switch
     {
-        LostDataEvidence.ObjectId => Strings.LostEvidenceId,
-        LostDataEvidence.Probe => Strings.LostEvidenceProbe,
+        LostDataEvidence.SameSegment => Strings.LostEvidenceId,
+        LostDataEvidence.StructureOnly => Strings.LostEvidenceProbe,
         _ => Strings.LostEvidenceName,
     };
 
@@ -124,7 +123,7 @@ public sealed class LostDataViewModel : ObservableObject
     {
         // Only a connected, non-dump session can be searched, and any other state is treated as
         // having no database.
-        DatabaseSession? fresh = app.Workspace.Current is { State: not SessionState.Disconnected, IsDump: false } current ? current : null;
+        DatabaseSession? fresh = app.Workspace.Current is { State: not SessionState.Closed, IsDump: false } current ? current : null;
         // Reload keeps existing findings when the same live session is still current, while a null
         // session always resets the view.
         if (ReferenceEquals(fresh, session) && fresh != null)
@@ -182,7 +181,7 @@ public sealed class LostDataViewModel : ObservableObject
             foreach (LostData data in dropped)
             {
                 // Findings based on probe evidence are labelled ambiguous rather than dropped.
-                var row = new LostDataRow(data, data.Evidence == LostDataEvidence.Probe ? Strings.LostKindAmbiguous : Strings.LostKindDropped, blockSize);
+                var row = new LostDataRow(data, data.Evidence == LostDataEvidence.StructureOnly ? Strings.LostKindAmbiguous : Strings.LostKindDropped, blockSize);
                 row.PropertyChanged += (_, _) => ExportCommand.Refresh();
                 Findings.Add(row);
             }
@@ -218,7 +217,7 @@ public sealed class LostDataViewModel : ObservableObject
         {
             // Same decoder the normal table preview uses — but against the row sources the
             // truncated table still owns, which is what makes it work.
-            TablePreview result = await Task.Run(() => target.Preview(finding.Data.Table, 200, RowFilter.None, [finding.Data.Source], cts.Token), cts.Token);
+            TablePreview result = await Task.Run(() => target.Preview(finding.Data.Table, 200, RowFilter.All, [finding.Data.Source], cts.Token), cts.Token);
             // The token is checked again after the await because cancellation may land after the
             // work has already finished.
             if (cts.IsCancellationRequested)
@@ -243,16 +242,16 @@ public sealed class LostDataViewModel : ObservableObject
         }
         List<ExportItem> items = Findings.Where(d => d.IsChecked).Select(d => new ExportItem(
             d.Data.Table,
-            RowFilter.None,
+            RowFilter.All,
             [d.Data.Source],
-            d.Data.Evidence == LostDataEvidence.ObjectId ? d.Data.Table.Owner + "." + d.Data.Table.DisplayName + (d.Data.Partition == null ? "" : "#" + d.Data.Partition) + "#" + d.Data.DataObj : d.Data.Table.DisplayName,
+            d.Data.Evidence == LostDataEvidence.SameSegment ? (d.Data.Partition == null ? "" : "#" + d.Data.Partition) + "#" + d.Data.DataObj : null,
             d.Kind)).ToList();
         // A null job means the export did not start, so the status text and page stay unchanged.
         Job? job = Export.Start(target, items, items.Count == 1 ? "1 table" : $"{items.Count:N0} table(s)");
         if (job != null)
         {
-            Status = Strings.JobStarted + job.Id + ".";
-            Navigate?.Invoke("jobs");
+            Status = Strings.JobStarted(job.Id);
+            Navigate?.Invoke(Loc.Navigation.Jobs);
         }
     }
 }

@@ -148,7 +148,7 @@ public sealed class SettingsViewModel : ObservableObject
 
     private void Reset()
     {
-        if (!_app.Ui.Confirm(L.SettingsResetConfirm, L.SettingsResetTitle))
+        if (!_app.Ui.Confirm(L.SettingsResetTitle, L.SettingsResetConfirm))
         {
             return;
         }
@@ -209,7 +209,7 @@ public sealed class SettingsViewModel : ObservableObject
 
     private void Clear()
     {
-        if (!_app.Ui.Confirm(L.SettingsLogClearConfirm, L.SettingsLogClear))
+        if (!_app.Ui.Confirm(L.SettingsLogClear, L.SettingsLogClearConfirm))
         {
             return;
         }

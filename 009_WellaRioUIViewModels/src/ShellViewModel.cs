@@ -85,7 +85,7 @@ public sealed class ShellViewModel : ObservableObject
             var status = App.LicenseStatus;
             // The banner is empty only in the Licensed state, so HasBanner is false exactly then.
             // Demo still shows a message, but BannerIsWarning treats it as non-warning.
-            return status.State == LicenseState.Licensed ? Loc.Text.Empty : status.Message;
+            return status.State == LicenseState.Active ? Loc.Text.Empty : status.Message;
         }
     }
 
@@ -135,7 +135,7 @@ public sealed class ShellViewModel : ObservableObject
         {
             var state = App.LicenseStatus.State;
             // Every state other than Licensed and Demo is styled as a warning.
-            return state is not (LicenseState.Licensed or LicenseState.Demo);
+            return state is not (LicenseState.Active or LicenseState.Free);
         }
     }
 
@@ -173,7 +173,7 @@ public sealed class ShellViewModel : ObservableObject
     public string EditionText => App.LicenseStatus.Edition switch
     {
         Edition.Pro => Loc.Edition.Pro,
-        Edition.Standard => Loc.Edition.Standard,
+        Edition.Enterprise => Loc.Edition.Standard,
         _ => Loc.Edition.Free,
     };
 

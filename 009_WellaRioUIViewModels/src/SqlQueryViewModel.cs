@@ -3,7 +3,6 @@ using WellaRio.Core.Safety;
 using WellaRio.License;
 using WellaRio.Oracle.Query;
 using WellaRio.Services;
-using WellaRio.UI.Services;
 using WellaRio.Utilities;
 
 namespace WellaRio.UI.ViewModels;
@@ -210,8 +209,8 @@ public sealed class SqlQueryViewModel : ObservableObject
         if (result is null || session is null) return;
         // Both the export feature and the database size must pass the licence checks before the
         // file dialog is shown.
-        if (!app.Require(Feature.Export) || !app.RequireSize(session.TotalBytes)) return;
-        string? target = app.Ui.PickSaveFile(Strings.SaveCsvTitle, Strings.CsvFilter, Strings.CsvDefaultName);
+        if (!app.Require(Feature.SaveRecoveredData) || !app.RequireSize(session.TotalBytes)) return;
+        string? target = app.Ui.PickSaveFile(Strings.SaveCsvTitle, Strings.CsvDefaultName, Strings.CsvFilter);
         if (target is null) return;
 
         // A target folder that clashes with the session's source paths is refused, and the reason

@@ -1,6 +1,7 @@
 using WellaRio.Oracle.Blocks;
 using WellaRio.Oracle.Dictionary;
 using WellaRio.Utilities;
+using App = WellaRio.UI.ViewModels;
 
 namespace WellaRio.UI.ViewModels;
 

@@ -40,8 +40,8 @@ public sealed class TablesViewModel : ObservableObject
     public ObservableCollection<TableRow> Tables { get; } = [];
     public IReadOnlyList<RowsChoice> RowChoices { get; } =
     [
-        new(RowFilter.None, Strings.RowsAreCounted),
-        new(RowFilter.Current, Strings.RowsCurrent),
+        new(RowFilter.All, Strings.RowsAreCounted),
+        new(RowFilter.Live, Strings.RowsCurrent),
         new(RowFilter.Deleted, Strings.RowsDeleted),
     ];
 
@@ -202,7 +202,7 @@ public sealed class TablesViewModel : ObservableObject
     public void Reload()
     {
         DatabaseSession? current = app.Workspace.Current;
-        session = current is not null && current.State != SessionState.Disconnected ? current : null;
+        session = current is not null && current.State != SessionState.Closed ? current : null;
         // Dump sessions only offer the counted-rows choice, so the backing field is reset directly
         // rather than through the setter, which would start a preview load mid-reload.
         if (session is { IsDump: true } && Rows != RowChoices[0])
@@ -394,7 +394,7 @@ public sealed class TablesViewModel : ObservableObject
 
         Preview = result;
         PreviewStatus = result.Problem is not null ? result.Problem
-            : result.Rows.Count == 0 ? filter == RowFilter.Current ? Strings.PreviewNoCurrent : Strings.PreviewNoRows
+            : result.Rows.Count == 0 ? filter == RowFilter.Live ? Strings.PreviewNoCurrent : Strings.PreviewNoRows
             : !result.Truncated ? Strings.PreviewLoadedAll(result.Rows.Count, table.Owner, table.Name)
             : Strings.PreviewLoaded(result.Rows.Count, table.Owner, table.Name);
     }
@@ -412,7 +412,7 @@ public sealed class TablesViewModel : ObservableObject
         // suffix.
         var (suffix, label) = filter switch
         {
-            RowFilter.Current => (Strings.CurrentSuffix, Strings.CurrentLabel),
+            RowFilter.Live => (Strings.CurrentSuffix, Strings.CurrentLabel),
             RowFilter.Deleted => (Strings.DeletedSuffix, Strings.DeletedLabel),
             _ => ((string?)null, Strings.Plain),
         };
@@ -442,7 +442,7 @@ public sealed class TablesViewModel : ObservableObject
             return;
         }
 
-        if (!app.Require(Feature.ObjectsExport) || !app.RequireSize(current.TotalBytes))
+        if (!app.Require(Feature.SaveRecoveredData) || !app.RequireSize(current.TotalBytes))
         {
             return;
         }

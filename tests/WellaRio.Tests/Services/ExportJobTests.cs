@@ -1,0 +1,232 @@
+using System.Text;
+using System.Text.Json;
+using Parquet;
+using Parquet.Schema;
+using WellaRio.Core.Jobs;
+using WellaRio.Core.Logging;
+using WellaRio.Logging;
+using WellaRio.Oracle.Blocks;
+using WellaRio.Oracle.Export;
+using WellaRio.Reports;
+using WellaRio.Services;
+using WellaRio.Tests.TestData;
+using Xunit;
+using F = WellaRio.Tests.TestData.OracleTestFiles;
+
+namespace WellaRio.Tests.Services;
+
+/// <summary>The export job, its reports, the DDL job and the damage and case reports, on the tests' own files.</summary>
+public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<OracleTestFiles>, IDisposable
+{
+    private readonly TempFolder _work = new();
+    private JobQueue? _queue;
+
+    private JobQueue Queue => _queue ??= new JobQueue(new FileLogManager(_work.File("logs"), LogLevel.Info, 1 << 20, 2), () => _work.Path);
+
+    public void Dispose()
+    {
+        _queue?.Dispose();
+        _work.Dispose();
+    }
+
+    private DatabaseSession Open(string path) => DatabaseSession.Open([path], _work.File("scan-cache"));
+
+    /// <summary>Queues the export the way ExportOptionsViewModel does and waits for it.</summary>
+    private async Task<(Job Job, string Folder)> Export(DatabaseSession session, ExportFormat format, string folder, params string[] tables)
+    {
+        var items = tables.Select(name => new ExportItem(session.Tables.First(t => t.Name == name), RowFilter.Live, null, null, ""))
+            .ToList();
+        var request = new ExportRequest { Session = session, Items = items, Format = format, Folder = folder, Case = new CaseInfo() };
+        var job = Queue.Enqueue($"Export {items.Count} table(s) ({format})", session.Name, ctx => ExportService.Run(request, ctx), folder);
+        await Queue.WhenIdle();
+        return (job, folder);
+    }
+
+    [Fact]
+    public async Task CsvExportOfTwoTablesWritesTheirFilesTheSummaryAndTheReports()
+    {
+        using var session = Open(files.DataFile);
+
+        var (job, folder) = await Export(session, ExportFormat.Csv, _work.File("csv"), F.Table, F.TruncatedTable);
+
+        Assert.Equal(JobStatus.Succeeded, job.Status);
+        Assert.Equal(4, File.ReadAllLines(Path.Combine(folder, F.Owner, F.Table + ".csv")).Length);
+        Assert.Single(File.ReadAllLines(Path.Combine(folder, F.OtherOwner, F.TruncatedTable + ".csv")));
+        var summary = File.ReadAllLines(Path.Combine(folder, "summary.csv"));
+        Assert.Equal(3, summary.Length);
+        Assert.StartsWith($"{F.Owner},{F.Table},,Clean,3,0,", summary[1]);
+        Assert.Equal(Path.Combine(folder, "report.html"), job.ReportPath);
+        Assert.Contains($"{F.Owner}.{F.Table}", File.ReadAllText(job.ReportPath!));
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "report.pdf")).AsSpan(0, 4)));
+        Assert.Equal("3 rows from 2 tables", job.Outcome);
+    }
+
+    [Fact]
+    public async Task NdjsonExportWritesOneTypedObjectPerRow()
+    {
+        using var session = Open(files.DataFile);
+
+        var (job, folder) = await Export(session, ExportFormat.Json, _work.File("json"), F.Table);
+
+        Assert.Equal(JobStatus.Succeeded, job.Status);
+        var lines = File.ReadAllLines(Path.Combine(folder, F.Owner, F.Table + ".ndjson"));
+        Assert.Equal(F.LiveRows.Length, lines.Length);
+        var rows = lines.Select(l => JsonDocument.Parse(l).RootElement).ToList();
+        Assert.Equal(F.Columns, rows[0].EnumerateObject().Select(p => p.Name));
+        Assert.Equal((7369m, "SMITH", F.ClobText), (rows[0].GetProperty("EMPNO").GetDecimal(), rows[0].GetProperty("ENAME").GetString(), rows[0].GetProperty("NOTES").GetString()));
+        Assert.Equal(1600.5m, rows[1].GetProperty("SAL").GetDecimal());
+        Assert.Equal(JsonValueKind.Null, rows[1].GetProperty("NOTES").ValueKind);
+    }
+
+    [Fact]
+    public async Task ParquetExportReadsBackWithParquetNet()
+    {
+        using var session = Open(files.DataFile);
+
+        var (job, folder) = await Export(session, ExportFormat.Parquet, _work.File("parquet"), F.Table);
+
+        Assert.Equal(JobStatus.Succeeded, job.Status);
+        await using var reader = await ParquetReader.CreateAsync(Path.Combine(folder, F.Owner, F.Table + ".parquet"));
+        DataField[] fields = reader.Schema.GetDataFields();
+        Assert.Equal(F.Columns, fields.Select(f => f.Name));
+        using var group = reader.OpenRowGroupReader(0);
+        var values = new string[group.RowCount];
+        await group.ReadAsync(fields[1], values.AsMemory());
+        Assert.Equal(F.LiveRows.Select(r => r[1]), values);
+        await group.ReadAsync(fields[4], values.AsMemory());
+        Assert.Equal(F.ClobText, values[0]);
+        Assert.All(values[1..], Assert.Null);
+    }
+
+    [Fact]
+    public async Task ExportFromADumpWritesItsTable()
+    {
+        using var session = Open(files.DumpFile);
+
+        var (job, folder) = await Export(session, ExportFormat.Csv, _work.File("dump-csv"), F.DumpTable);
+
+        Assert.Equal(JobStatus.Succeeded, job.Status);
+        Assert.Equal(F.DumpRows.Select(r => string.Join(',', r)).Prepend(string.Join(',', F.DumpColumns)),
+            File.ReadAllLines(Path.Combine(folder, F.Owner, F.DumpTable + ".csv")));
+    }
+
+    [Fact]
+    public async Task ATableWithProblemsIsAWarningWithItsReason()
+    {
+        // The master table promises three rows of DEPT, the stream holds two.
+        var bytes = File.ReadAllBytes(files.DumpFile);
+        var master = bytes.AsSpan(2 * 4096);
+        var rowCount = master.IndexOf(new byte[] { 2, 0xC1, 0x03 });
+        master[rowCount + 2] = 0x04;
+        var path = Path.Combine(Directory.CreateDirectory(_work.File("dump3")).FullName, "expdp.dmp");
+        File.WriteAllBytes(path, bytes);
+        using var session = Open(path);
+
+        var (job, folder) = await Export(session, ExportFormat.Csv, _work.File("short"), F.DumpTable);
+
+        Assert.Equal(JobStatus.FinishedWithWarnings, job.Status);
+        Assert.Contains("expected 3 rows, read 2", Assert.Single(job.Warnings));
+        Assert.Contains(",With problems,", File.ReadAllLines(Path.Combine(folder, "summary.csv"))[1]);
+        Assert.Equal("2 rows from 1 table; 1 table with problems", job.Outcome);
+    }
+
+    [Fact]
+    public async Task ADirectLoadTheTargetRefusesBecomesTheTablesError()
+    {
+        using var session = Open(files.DataFile);
+        // A port on this machine that nothing listens on: the connection is refused at once.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var request = new ExportRequest
+        {
+            Session = session,
+            Items = [new ExportItem(session.Tables.First(t => t.Name == F.Table), RowFilter.Live, null, null, "")],
+            Format = ExportFormat.DirectLoad,
+            Folder = _work.File("direct"),
+            Bridge = new WellaRio.Bridge.BridgeTarget { Host = "127.0.0.1", Port = port, Service = "XEPDB1", User = "scott", Password = "tiger" },
+        };
+
+        var job = Queue.Enqueue("Direct load", session.Name, ctx => ExportService.Run(request, ctx), request.Folder);
+        await Queue.WhenIdle();
+
+        Assert.Equal(JobStatus.FinishedWithWarnings, job.Status);
+        Assert.Contains("The target database refused: ", Assert.Single(job.Warnings));
+        Assert.Contains(",Failed,", File.ReadAllLines(Path.Combine(request.Folder, "summary.csv"))[1]);
+    }
+
+    [Fact]
+    public async Task TheSourceFolderIsRefusedAsOutputBeforeAnythingIsWritten()
+    {
+        using var session = Open(files.DataFile);
+
+        var (job, folder) = await Export(session, ExportFormat.Csv, Path.Combine(files.Folder, "export"), F.Table);
+
+        Assert.Equal(JobStatus.Failed, job.Status);
+        Assert.Contains("source file", job.Error);
+        Assert.False(File.Exists(Path.Combine(folder, "summary.csv")));
+        Assert.False(Directory.Exists(Path.Combine(folder, F.Owner)));
+    }
+
+    [Fact]
+    public void TheDamageReportListsTheDamagedBlock()
+    {
+        using var session = Open(files.DataFile);
+        var file = _work.File("damage");
+
+        var doc = ReportBuilder.DamageReport(session, null);
+        HtmlReportWriter.Save(doc, file + ".html");
+        PdfReportWriter.Save(doc, file + ".pdf");
+
+        var html = File.ReadAllText(file + ".html");
+        Assert.Contains("1 of 24 blocks are corrupt", html);
+        Assert.Contains("15 – 15", html);
+        Assert.Contains("Corrupt", html);
+        Assert.True(new FileInfo(file + ".pdf").Length > 0);
+    }
+
+    [Fact]
+    public async Task TheCaseReportCarriesTheCaseAndTheFinishedJobs()
+    {
+        using var session = Open(files.DataFile);
+        var (job, _) = await Export(session, ExportFormat.Csv, _work.File("for-case"), F.Table);
+        var caseInfo = new CaseInfo { CustomerName = "Acme Clinic", CaseNumber = "C-2024-117", Technician = "R. Diaz" };
+        var file = _work.File("case");
+
+        var doc = ReportBuilder.CaseReport(session, caseInfo, Queue.Jobs.Where(j => j.Source == session.Name).ToList());
+        HtmlReportWriter.Save(doc, file + ".html");
+        PdfReportWriter.Save(doc, file + ".pdf");
+
+        var html = File.ReadAllText(file + ".html");
+        foreach (var text in new[] { "Acme Clinic", "C-2024-117", "R. Diaz", job.Id, "Completed jobs" })
+            Assert.Contains(text, html);
+        Assert.True(new FileInfo(file + ".pdf").Length > 0);
+    }
+
+    [Theory]
+    [InlineData(false, "01_tables.sql", "CREATE TABLE \"SCOTT\".\"EMP\"")]
+    [InlineData(true, "ddl_tables.sql", "DEPT")]
+    public async Task SchemaDdlJobWritesTheOwnersFiles(bool dump, string fileName, string expected)
+    {
+        using var session = Open(dump ? files.DumpFile : files.DataFile);
+        var target = _work.File("ddl");
+
+        // Queued as TablesViewModel queues its DDL export.
+        var job = Queue.Enqueue("Schema DDL " + F.Owner, session.Name, ctx =>
+        {
+            if (session.IsDump)
+            {
+                var warnings = new List<string>();
+                session.DumpExporter!.WriteTableDdl(F.Owner, target, null, warnings);
+                return;
+            }
+            var result = new SchemaDdl(session.Dictionary!).Write(F.Owner, target, null, ctx.Token);
+            foreach (var note in result.Notes) ctx.Warn(note);
+        }, target);
+        await Queue.WhenIdle();
+
+        Assert.Equal(JobStatus.Succeeded, job.Status);
+        Assert.Contains(expected, File.ReadAllText(Path.Combine(target, fileName)));
+    }
+}
