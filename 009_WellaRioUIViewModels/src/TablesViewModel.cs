@@ -258,6 +258,7 @@ public sealed class TablesViewModel : ObservableObject
         }
 
         OnPropertyChanged(nameof(Owner));
+        ExportDdlCommand.Refresh();
         OnPropertyChanged(nameof(HasDatabase));
         OnPropertyChanged(nameof(NoDatabase));
         OnPropertyChanged(nameof(DatabaseName));

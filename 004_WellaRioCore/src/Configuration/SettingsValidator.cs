@@ -1,5 +1,6 @@
 namespace WellaRio.Configuration;
 
+/// <summary>Checks the settings before they are saved.</summary>
 public static class SettingsValidator
 {
     /// <summary>What is wrong with the settings, one sentence each; empty when they can be saved.</summary>

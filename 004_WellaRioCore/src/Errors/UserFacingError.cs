@@ -3,7 +3,7 @@ namespace WellaRio.Core.Errors;
 /// <summary>An error as the user sees it: what happened, what it means and what to do.</summary>
 public sealed class UserFacingError
 {
-    public UserFacingError(string title, string summary, string advice, string? technicalDetails = null)
+    public UserFacingError(string title, string summary, string advice, string? technicalDetails)
     {
         Title = title;
         Summary = summary;

@@ -1,5 +1,6 @@
 namespace WellaRio.Core.Jobs;
 
+/// <summary>Where a queued job stands.</summary>
 public enum JobStatus
 {
     Pending,

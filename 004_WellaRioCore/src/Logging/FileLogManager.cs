@@ -37,7 +37,7 @@ public sealed class FileLogManager : IAppLog
 
     public void Warn(LogChannel channel, string message) => Write(channel, LogLevel.Warning, message);
 
-    public void Error(LogChannel channel, string message, Exception? error = null) => Write(channel, LogLevel.Error, message, error);
+    public void Error(LogChannel channel, string message, Exception? error) => Write(channel, LogLevel.Error, message, error);
 
     /// <summary>Appends one line (and the exception, if any) when the level is at least <see cref="MinimumLevel"/>.</summary>
     public void Write(LogChannel channel, LogLevel level, string message, Exception? error = null)

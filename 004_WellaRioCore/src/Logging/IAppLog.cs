@@ -5,7 +5,7 @@ public interface IAppLog
 {
     void Info(LogChannel channel, string message);
 
-    void Error(LogChannel channel, string message, Exception? error = null);
+    void Error(LogChannel channel, string message, Exception? error);
 }
 
 /// <summary>The part of the program a log line comes from.</summary>
@@ -17,6 +17,7 @@ public enum LogChannel
     Updates,
 }
 
+/// <summary>How much a log line matters; lines below the log's minimum level are not written.</summary>
 public enum LogLevel
 {
     Debug,

@@ -7,17 +7,17 @@ namespace WellaRio.Updates;
 public interface IUpdateService
 {
     /// <summary>Never throws for a failed check: the failure comes back as <see cref="UpdateCheckResult.Problem"/>.</summary>
-    Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default);
+    Task<UpdateCheckResult> CheckAsync(CancellationToken ct);
 }
 
 /// <summary>The newest version the feed offers.</summary>
-public sealed record UpdateInfo(string LatestVersion, string? ReleaseNotes, string? DownloadUrl);
+public sealed record UpdateInfo(string LatestVersion, string? ReleaseNotes);
 
 /// <summary>The answer of one check: <see cref="Latest"/> is null when the feed could not be read.</summary>
 public sealed record UpdateCheckResult(bool UpdateAvailable, UpdateInfo? Latest, string InstalledVersion, string? Problem);
 
 /// <summary>
-/// Reads a JSON feed over HTTP(S): <c>{ "latestVersion": "1.2.0", "releaseNotes": "…", "downloadUrl": "…" }</c>.
+/// Reads a JSON feed over HTTP(S): <c>{ "latestVersion": "1.2.0", "releaseNotes": "…" }</c>.
 /// </summary>
 public sealed class HttpsUpdateService : IUpdateService
 {
@@ -34,7 +34,7 @@ public sealed class HttpsUpdateService : IUpdateService
         _installedVersion = installedVersion;
     }
 
-    public async Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default)
+    public async Task<UpdateCheckResult> CheckAsync(CancellationToken ct)
     {
         UpdateInfo? latest;
         try

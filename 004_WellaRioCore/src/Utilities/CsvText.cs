@@ -1,5 +1,6 @@
 namespace WellaRio.Utilities;
 
+/// <summary>Text written into CSV files.</summary>
 public static class CsvText
 {
     /// <summary>One CSV cell: quoted, with quotes doubled, when it holds a comma, a quote or a line break.</summary>

@@ -85,8 +85,8 @@ public sealed class DumpExporter
         string output = Path.Combine(ownerDir, file);
         var lobOptions = new LobOptions
         {
-            Folder = Path.Combine(ownerDir, b + "_lobs"),
-            RelativePrefix = b + "_lobs/",
+            Folder = Path.Combine(ownerDir, b + "_lob"),
+            RelativePrefix = b + "_lob/",
             Packed = format == ExportFormat.SqlLoader,
             InlineLimit = format == ExportFormat.SqlInsert ? long.MaxValue
                         : format == ExportFormat.SqlLoader ? -1 : 32768

@@ -287,8 +287,8 @@ public sealed class OraDictionary
                 TsNo        = (int)r.Long("TS#", 0),
                 HeaderFile  = (uint)r.Long("FILE#", 0),
                 HeaderBlock = (uint)r.Long("BLOCK#", 0),
-                ClusterObj  = r.Long("CLUCOLS", 0),
-                ClusterTab  = (int)r.Long("CLUSTERID", 0),
+                ClusterObj  = r.Long("BOBJ#", 0),
+                ClusterTab  = (int)r.Long("TAB#", 0),
                 Property    = r.Long("PROPERTY", 0),
                 Flags       = r.Long("FLAGS", 0),
                 // Sentinel -1 = statistics never gathered, shown as an absence, never as 0 rows.
@@ -834,7 +834,7 @@ public sealed class OraDictionary
                 Name        = named.Name ?? $"dropped-table-{n}",
                 TsNo        = (int)r.Long("TS#", 0),
                 HeaderFile  = (uint)r.Long("FILE#", 0), HeaderBlock = (uint)r.Long("BLOCK#", 0),
-                ClusterObj  = r.Long("CLUCOLS", 0), ClusterTab = (int)r.Long("CLUSTERID", 0),
+                ClusterObj  = r.Long("BOBJ#", 0), ClusterTab = (int)r.Long("TAB#", 0),
                 Property    = r.Long("PROPERTY", 0), Dropped = true,
             };
         }), cancel, RowFilter.Deleted);

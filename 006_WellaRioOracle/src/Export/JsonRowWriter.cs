@@ -47,7 +47,6 @@ public sealed class JsonRowWriter : IRowWriter
             switch (row.Kind[i])
             {
                 case ValueKind.Null:
-                case ValueKind.Column:
                     json.WriteNullValue();
                     break;
 
@@ -57,11 +56,8 @@ public sealed class JsonRowWriter : IRowWriter
 
                 case ValueKind.Number:
                     string number = row.Text[i].ToString();
-                    // Oracle writes fractions without the leading zero (".5"), which JSON does not take.
-                    if (number.StartsWith('.')) number = "0" + number;
-                    else if (number.StartsWith("-.", StringComparison.Ordinal)) number = "-0" + number[1..];
                     if (JsonNumber.IsMatch(number)) json.WriteRawValue(number, skipInputValidation: true);
-                    else json.WriteStringValue(row.Text[i].ToString());
+                    else json.WriteStringValue(number);
                     break;
 
                 default:

@@ -36,12 +36,13 @@ public sealed class LoaderRowWriter : IRowWriter
     }
 
     /// <summary>
-    /// Name of the file that holds a LOB column's values, beside the data file.
+    /// Name of the file that holds a LOB column's values: the packed file RowDecoder writes into
+    /// the <c>{data}_lob</c> folder beside the data file.
     /// </summary>
     private string LobFileFor(OraTable t, OraColumn c) => Path.GetFileNameWithoutExtension(path)
-                                               + ".lob_"
-                                               + TableExporter.SafeName(t.DisplayName + "." + c.Name)
-                                               + ".bin";
+                                               + "_lob/"
+                                               + TableExporter.SafeName(t.DisplayName + "-" + c.Name)
+                                               + ".pack";
 
     public void Begin(OraTable table, IReadOnlyList<OraColumn> columns)
     {

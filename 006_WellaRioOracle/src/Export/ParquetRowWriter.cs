@@ -47,7 +47,7 @@ public sealed class ParquetRowWriter : IRowWriter
         {
             buffered[i].Add(row.Kind[i] switch
             {
-                ValueKind.Null or ValueKind.Column => null,
+                ValueKind.Null => null,
                 ValueKind.Invalid => "#" + row.Text[i],
                 _ => row.LobFile[i] is { } file ? "file:" + file : row.Text[i].ToString(),
             });

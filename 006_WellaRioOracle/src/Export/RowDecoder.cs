@@ -228,7 +228,7 @@ public sealed class RowDecoder : IDisposable
             using var ms = new MemoryStream();
             bool complete = isClob ? lobReader.CopyText(h, col.National, ms) : lobReader.CopyTo(h, ms);
             FileStream s = WritePacked(i, col);
-            s.Write([.. Encoding.ASCII.GetBytes(ms.Length.ToString(System.Globalization.CultureInfo.InvariantCulture))]);
+            s.Write([.. Encoding.ASCII.GetBytes(ms.Length.ToString("D10", System.Globalization.CultureInfo.InvariantCulture))]);
             ms.Position = 0;
             ms.CopyTo(s);
             // The packed file name depends only on table and column, so every row of this column
@@ -307,7 +307,7 @@ public sealed class RowDecoder : IDisposable
             // bytes are copied unchanged.
             byte[] bytes = isClob ? Encoding.UTF8.GetBytes(effective.GetString(stored)) : stored.ToArray();
             FileStream s = WritePacked(i, col);
-            s.Write([.. Encoding.ASCII.GetBytes(bytes.Length.ToString(System.Globalization.CultureInfo.InvariantCulture))]);
+            s.Write([.. Encoding.ASCII.GetBytes(bytes.Length.ToString("D10", System.Globalization.CultureInfo.InvariantCulture))]);
             s.Write(bytes);
             values.Kind[i] = isClob ? ValueKind.TextFile : ValueKind.BinaryFile;
             values.LobFile[i] = lobOptions.RelativePrefix + PackedName(col);
@@ -369,7 +369,7 @@ public sealed class RowDecoder : IDisposable
             ? Encoding.UTF8.GetBytes(charset.GetString(stored))
             : stored.ToArray();
         FileStream s = WritePacked(i, col);
-        s.Write([.. Encoding.ASCII.GetBytes(bytes.Length.ToString(System.Globalization.CultureInfo.InvariantCulture))]);
+        s.Write([.. Encoding.ASCII.GetBytes(bytes.Length.ToString("D10", System.Globalization.CultureInfo.InvariantCulture))]);
         s.Write(bytes);
         values.Kind[i] = col.Type == 8 ? ValueKind.TextFile : ValueKind.BinaryFile;
         values.LobFile[i] = lobOptions.RelativePrefix + PackedName(col);

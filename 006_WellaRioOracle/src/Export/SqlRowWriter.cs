@@ -265,14 +265,14 @@ public sealed class SqlRowWriter : IRowWriter
             case ValueKind.Number:
                 if (col.Type is 100 or 101)
                 {
-                    var sfx = col.Type == 100 ? "BINARY_DOUBLE" : "BINARY_FLOAT";
-                    // The markers ~, + and - stand for NaN and the two infinities; any other text
-                    // goes through to_binary_double or to_binary_float.
+                    var sfx = col.Type == 100 ? "BINARY_FLOAT" : "BINARY_DOUBLE";
+                    // NaN, Infinity and -Infinity (as OraValue writes them) become the constants;
+                    // any other text goes through to_binary_double or to_binary_float.
                     var lit = text.ToString() switch
                     {
-                        "~" => sfx + "_NAN",
-                        "+" => sfx + "_INFINITY",
-                        "-" => "-" + sfx + "_INFINITY",
+                        "NaN" => sfx + "_NAN",
+                        "Infinity" => sfx + "_INFINITY",
+                        "-Infinity" => "-" + sfx + "_INFINITY",
                         var d => "to_" + sfx + "('" + d + "')",
                     };
                     Emit(lit);
@@ -350,10 +350,10 @@ public sealed class SqlRowWriter : IRowWriter
         if (longRaw) Emit(")");
     }
     /// <summary>
-    /// A zone is assumed only when the text ends in UTC.
+    /// A zone is assumed only when the text ends in the +hh:mm or -hh:mm offset OraValue writes.
     /// </summary>
     private static bool HasZone(StringBuilder text)
-        => text.Length > 4 && text[^1] == 'C' && text[^2] == 'T' && text[^3] == 'U';
+        => text.Length > 6 && text[^3] == ':' && text[^6] is '+' or '-';
 
     public void End(long rows)
     {

@@ -39,7 +39,7 @@ public static class OraCharset
         switch (name?.Trim().ToUpperInvariant())
         {
             case null or "": return null;
-            case "AL32UTF8" or "UTF8" or "UTFE": return Utf8;
+            case "AL32UTF8" or "UTF8": return Utf8;
             case "AL16UTF16" or "UTF16": return Utf16Be;
             case "AL16UTF16LE": return Encoding.Unicode;
         }

@@ -64,8 +64,11 @@ public sealed class ShellPagesTests
     public async Task TablesListsPreviewsAndExportsTheCheckedTablesAndTheirDdl()
     {
         using var host = new ViewModelHost(licensed: true);
+        var ddlAnnounced = false;
+        host.Page<TablesViewModel>(Loc.Navigation.Tables).ExportDdlCommand.CanExecuteChanged += (_, _) => ddlAnnounced = true;
         var (tables, emp) = await EmpAsync(host);
 
+        Assert.True(ddlAnnounced);
         Assert.Contains(F.OtherOwner, tables.Owners);
         Assert.Equal(F.LiveRows.Length + 1, tables.Preview!.Rows.Count);
         Assert.Contains(tables.Preview.Rows, r => r[1] == F.DeletedRow[1]);

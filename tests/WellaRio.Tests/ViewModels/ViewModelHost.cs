@@ -19,8 +19,8 @@ namespace WellaRio.Tests.ViewModels;
 /// The program as the App joins it: a real <see cref="AppServices"/> and <see cref="ShellViewModel"/>
 /// over a temp data root, the tests' data files, and <see cref="TestUi"/> answering the dialogs.
 /// With <c>ownKey</c> the licence manager verifies the test's own key pair (with <c>licensed</c> a key
-/// of it is activated); without, it is the program's own. Dispatched actions run one at a time, as
-/// on a UI thread.
+/// of it is activated); without, it is the program's own. Every page is created up front, as the App
+/// does, so pages follow the workspace. Dispatched actions run one at a time, as on a UI thread.
 /// </summary>
 public sealed class ViewModelHost : IDisposable
 {
@@ -45,6 +45,7 @@ public sealed class ViewModelHost : IDisposable
             App.RefreshLicense();
         }
         Shell = new ShellViewModel(App);
+        Shell.CreateAllPages();
     }
 
     public TempFolder Root { get; } = new();

@@ -177,11 +177,14 @@ public sealed class WorkPagesTests
         using var host = new ViewModelHost();
         var licence = host.Page<SettingsViewModel>(Loc.Navigation.Settings).License;
         var title = host.Shell.WindowTitle;
+        var announced = new List<string?>();
+        host.Shell.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
 
         licence.KeyText = host.Key();
         licence.ActivateCommand.Execute(null);
 
         Assert.True(host.App.LicenseStatus.IsLicensed, licence.Message);
+        Assert.Subset(announced.ToHashSet(), new HashSet<string?> { nameof(host.Shell.Banner), nameof(host.Shell.EditionText), nameof(host.Shell.WindowTitle) });
         Assert.False(host.Shell.HasBanner);
         Assert.Equal(Loc.Edition.Pro, host.Shell.EditionText);
         Assert.NotEqual(title, host.Shell.WindowTitle);
@@ -199,10 +202,11 @@ public sealed class WorkPagesTests
         using var host = new ViewModelHost();
         File.WriteAllText(host.Root.File("feed.json"), $$"""{ "latestVersion": "{{offered}}", "releaseNotes": "Faster scans." }""");
         using var server = new LocalServer($"-m http.server --bind 127.0.0.1 --directory \"{host.Root.Path}\" {{0}}");
-        host.App.Settings.Updates.UpdateUrl = server.Url("feed.json");
+        var settings = host.Page<SettingsViewModel>(Loc.Navigation.Settings);
+        settings.UpdateUrl = server.Url("feed.json");
+        Assert.True(settings.Save());
 
         await host.Shell.CheckForUpdatesInBackgroundAsync();
-        var settings = host.Page<SettingsViewModel>(Loc.Navigation.Settings);
         await settings.CheckUpdates.ExecuteAsync();
 
         Assert.Equal(newer, host.Shell.HasUpdateNotice);
@@ -213,11 +217,12 @@ public sealed class WorkPagesTests
     public async Task UnreachableUpdateHostGivesTheProblemText()
     {
         using var host = new ViewModelHost();
+        var settings = host.Page<SettingsViewModel>(Loc.Navigation.Settings);
         using (var server = new LocalServer("-m http.server --bind 127.0.0.1 {0}"))
-            host.App.Settings.Updates.UpdateUrl = server.Url("feed.json");
+            settings.UpdateUrl = server.Url("feed.json");
+        Assert.True(settings.Save());
 
         await host.Shell.CheckForUpdatesInBackgroundAsync();
-        var settings = host.Page<SettingsViewModel>(Loc.Navigation.Settings);
         await settings.CheckUpdates.ExecuteAsync();
 
         Assert.False(host.Shell.HasUpdateNotice);
