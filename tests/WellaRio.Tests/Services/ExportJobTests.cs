@@ -89,13 +89,18 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
         await using var reader = await ParquetReader.CreateAsync(Path.Combine(folder, F.Owner, F.Table + ".parquet"));
         DataField[] fields = reader.Schema.GetDataFields();
         Assert.Equal(F.Columns, fields.Select(f => f.Name));
+        Assert.Equal((4, 0), (((DecimalDataField)fields[0]).Precision, ((DecimalDataField)fields[0]).Scale));
+        Assert.Equal((7, 2), (((DecimalDataField)fields[3]).Precision, ((DecimalDataField)fields[3]).Scale));
+        Assert.IsType<DateTimeDataField>(fields[2]);
+        Assert.Equal(typeof(ReadOnlyMemory<char>), fields[1].ClrType);   // how Parquet.Net reads a UTF-8 string
         using var group = reader.OpenRowGroupReader(0);
-        var values = new string[group.RowCount];
-        await group.ReadAsync(fields[1], values.AsMemory());
-        Assert.Equal(F.LiveRows.Select(r => r[1]), values);
-        await group.ReadAsync(fields[4], values.AsMemory());
-        Assert.Equal(F.ClobText, values[0]);
-        Assert.All(values[1..], Assert.Null);
+        var (numbers, names, dates, sal) = (new decimal?[group.RowCount], new string[group.RowCount], new DateTime?[group.RowCount], new decimal?[group.RowCount]);
+        await group.ReadAsync(fields[0], numbers.AsMemory());
+        await group.ReadAsync(fields[1], names.AsMemory());
+        await group.ReadAsync(fields[2], dates.AsMemory());
+        await group.ReadAsync(fields[3], sal.AsMemory());
+        Assert.Equal((7499m, "ALLEN", new DateTime(1981, 2, 20), 1600.5m), (numbers[1], names[1], dates[1], sal[1]));
+        Assert.Equal((7521m, "WARD", new DateTime(1981, 2, 22, 13, 45, 10), 1250.25m), (numbers[2], names[2], dates[2], sal[2]));
     }
 
     [Fact]
