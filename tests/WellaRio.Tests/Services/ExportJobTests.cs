@@ -101,6 +101,8 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
         await group.ReadAsync(fields[3], sal.AsMemory());
         Assert.Equal((7499m, "ALLEN", new DateTime(1981, 2, 20), 1600.5m), (numbers[1], names[1], dates[1], sal[1]));
         Assert.Equal((7521m, "WARD", new DateTime(1981, 2, 22, 13, 45, 10), 1250.25m), (numbers[2], names[2], dates[2], sal[2]));
+        await group.ReadAsync(fields[4], names.AsMemory());
+        Assert.Equal(F.ClobText, names[0]);
     }
 
     [Fact]
