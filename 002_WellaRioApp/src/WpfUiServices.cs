@@ -49,9 +49,9 @@ public sealed class WpfUiServices : IUiServices {
     }
     public void CopyText(string text)=>Clipboard.SetText(text);
     /// <summary>
-    /// The box is titled from the error itself.
+    /// The title is always "Export error", whatever the error's origin.
     /// </summary>
-    public void ShowError(UserFacingError error)=>MessageBox.Show(Owner,error.ToString(),error.Title,MessageBoxButton.OK,MessageBoxImage.Warning);
+    public void ShowError(UserFacingError error)=>MessageBox.Show(Owner,error.ToString(),"Export error",MessageBoxButton.OK,MessageBoxImage.Warning);
     public void ShowInfo(string title,string message)=>MessageBox.Show(Owner,message,title,MessageBoxButton.OK,MessageBoxImage.Information);
     /// <summary>
     /// True only when Yes is pressed; closing the box counts as No.

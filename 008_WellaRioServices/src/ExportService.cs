@@ -211,8 +211,8 @@ public static class ExportService
         {
             ExportFormat.SqlInsert => cs.da.aW(),
             ExportFormat.Csv => cs.da.aw(),
-            ExportFormat.Json => "NDJSON (one JSON object per line)",
-            ExportFormat.Parquet => "Parquet",
+            ExportFormat.Json => cs.da.By(),
+            ExportFormat.Parquet => cs.da.BZ(),
             ExportFormat.DirectLoad => $"{cs.da.aX()}{request.Bridge?.Host}{cs.da.ax()}{request.Bridge?.Port}{cs.da.aY()}{request.Bridge?.Service}{cs.da.ay()}{request.Bridge?.User}",
             _ => cs.da.aZ()
         };

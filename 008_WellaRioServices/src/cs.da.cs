@@ -70,6 +70,8 @@ internal static class da
     internal static string aY() => "/";
     internal static string ay() => " as ";
     internal static string aZ() => "SQL*Loader data and control files";
+    internal static string By() => "NDJSON (one JSON object per line)";
+    internal static string BZ() => "Parquet";
     internal static string az() => "Output";
     internal static string BA() => "Format";
     internal static string BB() => "Log folder";

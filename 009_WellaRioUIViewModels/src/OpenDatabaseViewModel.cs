@@ -75,12 +75,12 @@ public sealed class OpenDatabaseViewModel : ObservableObject
 
     /// <summary>
     /// Queues the scan; the job opens the files through <see cref="DatabaseSession.Open"/> and makes
-    /// the result the workspace's current session. The licence's size limit is checked first.
+    /// the result the workspace's current session.
     /// </summary>
     private void Scan()
     {
         var paths = Paths.ToList();
-        if (paths.Count == 0 || !_app.RequireSize(SizeOf(paths)))
+        if (paths.Count == 0)
             return;
 
         var name = paths.Count == 1 ? Path.GetFileName(paths[0]) : Path.GetFileName(Path.GetDirectoryName(paths[0])) ?? "";

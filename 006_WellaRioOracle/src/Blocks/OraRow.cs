@@ -1,3 +1,5 @@
+using System.Buffers;
+
 namespace WellaRio.Oracle.Blocks;
 
 /// <summary>

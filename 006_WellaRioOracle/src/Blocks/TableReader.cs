@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Threading;
 using WellaRio.Oracle.Storage;
 

@@ -1,3 +1,4 @@
+using WellaRio.Oracle.Blocks;
 using WellaRio.Oracle.Dictionary;
 using WellaRio.Oracle.Export;
 

@@ -62,7 +62,6 @@ public sealed class CsvRowWriter : IRowWriter
                 // A null is an empty field with nothing between the commas, unlike an empty
                 // string.
                 case ValueKind.Null:
-                case ValueKind.Column:
                     break;
 
                 case ValueKind.Text:

@@ -121,7 +121,7 @@ public sealed class LoaderRowWriter : IRowWriter
                 // file exists.
                 OutputStream.Write(row.LobFile[i] != null ? 'N' : 'Y');
             }
-            else if (row.Kind[i] is ValueKind.Null or ValueKind.Invalid or ValueKind.Column)
+            else if (row.Kind[i] is ValueKind.Null or ValueKind.Invalid)
             {
                 // Nulls and invalid values are written as empty fields.
                 continue;

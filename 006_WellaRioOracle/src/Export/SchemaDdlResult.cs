@@ -1,3 +1,5 @@
+using WellaRio.Oracle.Dictionary;
+
 namespace WellaRio.Oracle.Export;
 
 /// <summary>Outcome of a whole-schema dictionary DDL generation run.</summary>

@@ -258,7 +258,6 @@ public sealed class SqlRowWriter : IRowWriter
         {
             case ValueKind.Null:
             case ValueKind.Invalid:
-            case ValueKind.Column:
                 Emit("NULL");
                 return;
 

@@ -1,3 +1,5 @@
+using WellaRio.Oracle.Types;
+
 namespace WellaRio.Oracle.Lobs;
 
 /// <summary>

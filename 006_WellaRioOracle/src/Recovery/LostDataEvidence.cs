@@ -1,3 +1,5 @@
+using WellaRio.Oracle.Blocks;
+
 namespace WellaRio.Oracle.Recovery;
 
 /// <summary>

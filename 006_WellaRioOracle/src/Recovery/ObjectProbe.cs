@@ -1,3 +1,5 @@
+using WellaRio.Oracle.Blocks;
+using WellaRio.Oracle.Dictionary;
 using WellaRio.Oracle.Types;
 
 namespace WellaRio.Oracle.Recovery;

@@ -1,3 +1,5 @@
+using System.Buffers;
+using System.Buffers.Binary;
 using WellaRio.Oracle.Blocks;
 
 namespace WellaRio.Oracle.Storage;
