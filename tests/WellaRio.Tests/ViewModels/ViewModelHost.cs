@@ -28,17 +28,17 @@ public sealed class ViewModelHost : IDisposable
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     private readonly ECDsa _signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly object _dispatchGate = new();
 
     public ViewModelHost(bool licensed = false, bool ownKey = true)
     {
-        var dispatchGate = new object();
         var paths = new AppPaths(Root.Path);
         var store = new SettingsStore(paths);
         var settings = store.Load();
         SettingsStore.EnsureFolders(settings);
         var license = ownKey ? new LicenseManager(new LicenseStore(paths.LicenseFolder), _signer.ExportSubjectPublicKeyInfo(), null, Machine) : null;
         App = new AppServices(paths, store, settings, new FileLogManager(paths.Logs, LogLevel.Info, 1 << 20, 3), Ui,
-            url => new HttpsUpdateService(Http, url, Branding.Version), action => { lock (dispatchGate) action(); }, license);
+            url => new HttpsUpdateService(Http, url, Branding.Version), action => { lock (_dispatchGate) action(); }, license);
         if (licensed)
         {
             Assert.Null(App.License.Activate(Key()));
@@ -74,7 +74,8 @@ public sealed class ViewModelHost : IDisposable
     {
         var open = Page<OpenDatabaseViewModel>(Loc.Navigation.OpenDatabase);
         open.OpenPaths(paths.Length == 0 ? [Data.DataFile] : paths);
-        open.ScanCommand.Execute(null);
+        // Run as the UI thread runs it: what the job dispatches waits until the command is done.
+        lock (_dispatchGate) open.ScanCommand.Execute(null);
         await App.Jobs.WhenIdle();
         return open;
     }
