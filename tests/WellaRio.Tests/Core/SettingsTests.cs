@@ -1,5 +1,4 @@
 using WellaRio.Configuration;
-using WellaRio.Core.Logging;
 using Xunit;
 
 namespace WellaRio.Tests.Core;
@@ -21,28 +20,6 @@ public class SettingsTests
         var broken = store.Load();
         Assert.Contains(paths.SettingsFile, store.LoadProblem);
         Assert.Equal(missing.Recovery.WorkspaceDirectory, broken.Recovery.WorkspaceDirectory);
-    }
-
-    [Fact]
-    public void SavedSettingsLoadBackAndTheirFoldersAreCreated()
-    {
-        using var temp = new TempFolder();
-        var paths = new AppPaths(temp.Path);
-        var store = new SettingsStore(paths);
-        var settings = AppSettings.CreateDefault(paths);
-        settings.General.OutputDirectory = temp.File("out");
-        settings.Recovery.DefaultFormat = OutputFormat.Parquet;
-        settings.Logging.Level = LogLevel.Debug;
-
-        store.Save(settings);
-        SettingsStore.EnsureFolders(settings);
-        var loaded = store.Load();
-
-        Assert.Null(store.LoadProblem);
-        Assert.Equal(temp.File("out"), loaded.General.OutputDirectory);
-        Assert.Equal(OutputFormat.Parquet, loaded.Recovery.DefaultFormat);
-        Assert.Equal(LogLevel.Debug, loaded.Logging.Level);
-        Assert.True(Directory.Exists(temp.File("out")) && Directory.Exists(settings.Recovery.WorkspaceDirectory));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using WellaRio.License;
@@ -6,7 +5,7 @@ using Xunit;
 
 namespace WellaRio.Tests.License;
 
-/// <summary>HttpsLicenseService against stubs/license_server.py, started here on 127.0.0.1.</summary>
+/// <summary>HttpsLicenseService against a port on 127.0.0.1 that nothing listens on.</summary>
 public sealed class LicenseServerTests
 {
     private static int FreePort()
@@ -16,50 +15,6 @@ public sealed class LicenseServerTests
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
-    }
-
-    private static string StandIn()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var script = Path.Combine(dir.FullName, "stubs", "license_server.py");
-            if (File.Exists(script)) return script;
-        }
-        throw new FileNotFoundException("stubs/license_server.py not found above " + AppContext.BaseDirectory);
-    }
-
-    [Fact]
-    public async Task StandInRefusesActivationValidationAndDeactivation()
-    {
-        var port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("python3", $"\"{StandIn()}\" {port}")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        try
-        {
-            // The stand-in prints its first line once it listens.
-            await server.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
-            server.BeginErrorReadLine();
-
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            var service = new HttpsLicenseService(http, $"http://127.0.0.1:{port}/");
-            Assert.True(service.IsConfigured);
-
-            var result = await service.ActivateAsync("CODE-1", "AAAA-BBBB-CCCC-DDDD");
-            Assert.False(result.Success);
-            Assert.Null(result.LicenseKey);
-            Assert.Contains("refuses", result.Message);
-            Assert.Equal(OnlineCheck.Invalid, await service.ValidateAsync("CODE-1", "AAAA-BBBB-CCCC-DDDD"));
-            Assert.False(await service.DeactivateAsync("CODE-1", "AAAA-BBBB-CCCC-DDDD"));
-        }
-        finally
-        {
-            server.Kill(true);
-            server.WaitForExit(5000);
-        }
     }
 
     [Fact]

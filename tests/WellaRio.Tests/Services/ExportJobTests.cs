@@ -50,7 +50,10 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
         var (job, folder) = await Export(session, ExportFormat.Csv, _work.File("csv"), F.Table, F.TruncatedTable);
 
         Assert.Equal(JobStatus.Succeeded, job.Status);
-        Assert.Equal(4, File.ReadAllLines(Path.Combine(folder, F.Owner, F.Table + ".csv")).Length);
+        Assert.Equal("EMPNO,ENAME,HIREDATE,SAL,NOTES\r\n"
+            + "7369,SMITH,1980-12-17 00:00:00,800,\"" + F.ClobText + "\"\r\n"
+            + "7499,ALLEN,1981-02-20 00:00:00,1600.5,\r\n"
+            + "7521,WARD,1981-02-22 13:45:10,1250.25,\r\n", File.ReadAllText(Path.Combine(folder, F.Owner, F.Table + ".csv")));
         Assert.Single(File.ReadAllLines(Path.Combine(folder, F.OtherOwner, F.TruncatedTable + ".csv")));
         var summary = File.ReadAllLines(Path.Combine(folder, "summary.csv"));
         Assert.Equal(3, summary.Length);
@@ -212,7 +215,8 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
     }
 
     [Theory]
-    [InlineData(false, "01_tables.sql", "CREATE TABLE \"SCOTT\".\"EMP\"")]
+    [InlineData(false, "01_tables.sql", "-- schema DDL export\nALTER SESSION SET CURRENT_SCHEMA = \"SCOTT\";\n\nCREATE TABLE \"SCOTT\".\"EMP\" (\n"
+        + "    \"EMPNO\" NUMBER(4) NOT NULL,\n    \"ENAME\" VARCHAR2(10),\n    \"HIREDATE\" DATE,\n    \"SAL\" NUMBER(7,2),\n    \"NOTES\" CLOB\n)\n\n")]
     [InlineData(true, "ddl_tables.sql", "DEPT")]
     public async Task SchemaDdlJobWritesTheOwnersFiles(bool dump, string fileName, string expected)
     {
@@ -234,6 +238,6 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
         await Queue.WhenIdle();
 
         Assert.Equal(JobStatus.Succeeded, job.Status);
-        Assert.Contains(expected, File.ReadAllText(Path.Combine(target, fileName)));
+        Assert.Contains(expected, File.ReadAllText(Path.Combine(target, fileName)).ReplaceLineEndings("\n"));
     }
 }

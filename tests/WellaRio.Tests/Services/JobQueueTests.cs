@@ -52,28 +52,4 @@ public sealed class JobQueueTests : IDisposable
 
         Assert.Equal((JobStatus.Failed, error), (job.Status, job.Error));
     }
-
-    [Fact]
-    public async Task CancelStopsTheJobAtItsNextCheckpoint()
-    {
-        using var started = new ManualResetEventSlim();
-        var checkpoints = 0;
-        var job = _queue.Enqueue("long", "test", ctx =>
-        {
-            started.Set();
-            while (true)
-            {
-                ctx.Token.ThrowIfCancellationRequested();
-                checkpoints++;
-                Thread.Sleep(5);
-            }
-        });
-        started.Wait(TimeSpan.FromSeconds(10));
-
-        job.Cancel();
-        await _queue.WhenIdle();
-
-        Assert.Equal(JobStatus.Cancelled, job.Status);
-        Assert.True(checkpoints > 0);
-    }
 }

@@ -3,7 +3,6 @@ using WellaRio.Core.Jobs;
 using WellaRio.Core.Logging;
 using WellaRio.Logging;
 using WellaRio.Oracle.Blocks;
-using WellaRio.Oracle.Storage;
 using WellaRio.Services;
 using WellaRio.Tests.TestData;
 using Xunit;
@@ -85,6 +84,7 @@ public sealed class SessionTests(OracleTestFiles files) : IClassFixture<OracleTe
         Assert.Equal("deleted", all.RowNotes[all.Rows.FindIndex(r => r[0] == F.DeletedRow[0])]);
         Assert.False(all.Truncated);
         Assert.True(all.IsLobColumn(4));
+        Assert.Equal([F.DeletedRow[0]], session.Preview(emp, 200, RowFilter.Deleted).Rows.Select(r => r[0]));
 
         var two = session.Preview(emp, 2, RowFilter.Live);
         Assert.Equal(2, two.Rows.Count);
@@ -104,27 +104,6 @@ public sealed class SessionTests(OracleTestFiles files) : IClassFixture<OracleTe
 
         Assert.Null(session.ReadLob(emp, 1, 4, out problem, RowFilter.Live));
         Assert.Equal("The value is NULL.", problem);
-    }
-
-    [Fact]
-    public void FileConditionsCountTheDamagedBlock()
-    {
-        using var session = OpenDataFile();
-
-        var file = Assert.Single(session.FileConditions());
-        Assert.Equal((files.DataFile, "SYSTEM", F.BlockSize), (file.Path, file.Tablespace, file.BlockSize));
-        Assert.Equal(((long)F.BlockCount, (long)F.GoodBlocks, (long)F.EmptyBlocks, 1L), (file.Blocks, file.Good, file.Empty, file.Damaged));
-        Assert.Equal(new DamageRun(F.DamagedBlock, 1, BlockState.ChecksumMismatch), Assert.Single(file.DamageRuns));
-        Assert.Equal("Damaged", file.Verdict);
-    }
-
-    [Fact]
-    public void FinderFindsTheTruncatedTable()
-    {
-        using var session = OpenDataFile();
-
-        var lost = Assert.Single(session.Finder.FindAllTruncated());
-        Assert.Equal((F.OtherOwner, F.TruncatedTable, F.TruncatedOldDataObj), (lost.Table.Owner, lost.Table.Name, lost.DataObj));
     }
 
     [Theory]

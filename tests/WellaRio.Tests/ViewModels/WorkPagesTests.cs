@@ -3,6 +3,7 @@ using WellaRio.Core;
 using WellaRio.Core.Jobs;
 using WellaRio.Core.Logging;
 using WellaRio.License;
+using WellaRio.Oracle.Recovery;
 using WellaRio.UI.ViewModels;
 using WellaRio.UI.ViewModels.IO;
 using Xunit;
@@ -21,7 +22,8 @@ public sealed class WorkPagesTests
         var lost = host.Page<LostDataViewModel>(Loc.Navigation.LostData);
 
         await lost.SearchAsync();
-        var finding = Assert.Single(lost.Findings, f => f.Data.Table.Name == F.TruncatedTable);
+        var finding = Assert.Single(lost.Findings);
+        Assert.Equal((F.TruncatedTable, F.TruncatedOldDataObj, LostDataEvidence.SameSegment), (finding.Data.Table.Name, finding.Data.DataObj, finding.Data.Evidence));
         lost.Selected = finding;
         await lost.LoadPreviewAsync();
         Assert.Equal(F.TruncatedRows, lost.Preview!.Rows);
@@ -44,7 +46,8 @@ public sealed class WorkPagesTests
         await host.OpenAsync();
         var damage = host.Page<DamageViewModel>(Loc.Navigation.Damage);
 
-        Assert.Equal("1", Assert.Single(damage.Files).Damaged);
+        var file = Assert.Single(damage.Files);
+        Assert.Equal(("1", "SYSTEM", "Damaged", F.BlockSize), (file.Damaged, file.Tablespace, file.Verdict, file.File.BlockSize));
         Assert.Contains(damage.Runs, r => r.Range.StartsWith(F.DamagedBlock + " "));
 
         host.Ui.FolderAnswer = host.Root.File("damage");
@@ -127,6 +130,7 @@ public sealed class WorkPagesTests
         Assert.True(settings.Save());
         Assert.Equal(output, new SettingsStore(host.App.Paths).Load().General.OutputDirectory);
         Assert.Equal(output, host.App.Settings.General.OutputDirectory);
+        Assert.True(Directory.Exists(output));
         Assert.Equal(LogLevel.Debug, host.App.Log.MinimumLevel);
 
         settings.ResetCommand.Execute(null);
