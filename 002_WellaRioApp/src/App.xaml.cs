@@ -137,7 +137,12 @@ public partial class App : System.Windows.Application
         {
             // Capture runs at ApplicationIdle so the window has finished its first layout and
             // render before any page is driven or drawn.
-            window.Dispatcher.BeginInvoke(new Func<Task>(CapturePagesAsync), DispatcherPriority.ApplicationIdle);
+            // A step that throws is logged and still ends the run, so capture never hangs.
+            window.Dispatcher.BeginInvoke(new Func<Task>(async () =>
+            {
+                try { await CapturePagesAsync(); }
+                catch (Exception ex) { _log?.Error(LogChannel.App, Messages.UnhandledException, ex); Shutdown(1); }
+            }), DispatcherPriority.ApplicationIdle);
             // In capture mode the settings-problem dialog, licence revalidation and update check
             // are all skipped, so nothing modal can block the run.
             return;

@@ -29,9 +29,9 @@ public static class PreviewGrid {
         if(sender is not DataGrid grid||GetCellAction(grid) is not {} act||GetSource(grid) is not {} prev) return;
         var col=grid.CurrentCell.Column;if(col is null)return;
         if(grid.CurrentCell.Item is not PreviewLine line)return;
-        // Row index comes from the item position in the grid, which matches the source row order
-        // as long as the grid is unsorted.
-        int row=grid.Items.IndexOf(line);
+        // Row index comes from the item position in the source list, which a sorted grid view
+        // does not change.
+        int row=((List<PreviewLine>)grid.ItemsSource).IndexOf(line);
         // This test must match the one in OnSourceChanged, or the reported column shifts by one.
         int offset=prev.RowNotes.Any(n=>n.Length>0)?1:0; // Herkunftsspalte nicht mitzählen
         // Clicks on the row-source column give -1 and are ignored.
