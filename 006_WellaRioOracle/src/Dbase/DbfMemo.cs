@@ -36,9 +36,9 @@ public sealed class DbfMemo : IDisposable
         try
         {
             // The scan is the fallback for suffix spellings the direct File.Exists checks miss;
-            // only names longer than the stem plus four characters are compared.
+            // only names at least the stem plus four characters long are compared.
             return Directory.EnumerateFiles(folder, stem + OracleInfo.Tokens.Semantic())
-                .FirstOrDefault(p => System.IO.Path.GetFileName(p).Length > stem.Length + 4
+                .FirstOrDefault(p => System.IO.Path.GetFileName(p).Length >= stem.Length + 4
                     && (System.IO.Path.GetFileName(p).Substring(stem.Length, 4)
                             .Equals(OracleInfo.Tokens.GrantExe(), StringComparison.OrdinalIgnoreCase)
                      || System.IO.Path.GetFileName(p).Substring(stem.Length, 4)

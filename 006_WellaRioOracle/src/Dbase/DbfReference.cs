@@ -31,7 +31,8 @@ public static class DbfReference
     {
         try
         {
-            if (!path.Contains("STRUCTURE", StringComparison.OrdinalIgnoreCase)
+            if (!path.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)
+                && !path.Contains("STRUCTURE", StringComparison.OrdinalIgnoreCase)
                 && !path.Contains("GENERIC", StringComparison.OrdinalIgnoreCase))
             {
                 var stream = new FileByteSource(path);

@@ -100,7 +100,7 @@ public sealed class DbfStructure
         var nameColumn = Column([OracleInfo.Tokens.NameHeader1(), OracleInfo.Tokens.NameHeader2(), OracleInfo.Tokens.NameHeader3(), OracleInfo.Tokens.NameHeader4(), OracleInfo.Tokens.NameHeader5()]);
         var typeColumn = Column([OracleInfo.Tokens.TypeHeader1(), OracleInfo.Tokens.TypeHeader2(), OracleInfo.Tokens.TypeHeader3()]);
         var lengthColumn = Column([OracleInfo.Tokens.LengthHeader1(), OracleInfo.Tokens.LengthHeader2(), OracleInfo.Tokens.LengthHeader3(), OracleInfo.Tokens.LengthHeader4(), OracleInfo.Tokens.LengthHeader5()]);
-        var decimalsColumn = Column([OracleInfo.Tokens.DecimalsHeader1(), OracleInfo.Tokens.DecimalsHeader2(), OracleInfo.Tokens.DecimalsHeader3(), OracleInfo.Tokens.DecimalsHeader4(), OracleInfo.Tokens.DecimalsHeader2()]);
+        var decimalsColumn = Column([OracleInfo.Tokens.DecimalsHeader1(), OracleInfo.Tokens.DecimalsHeader2(), OracleInfo.Tokens.DecimalsHeader3(), OracleInfo.Tokens.DecimalsHeader4(), OracleInfo.Tokens.DecimalsHeader5()]);
         var nullColumn = Column([OracleInfo.Tokens.NullHeader1(), OracleInfo.Tokens.NullHeader2(), OracleInfo.Tokens.NullHeader3(), OracleInfo.Tokens.NullHeader4()]);
         if (nameColumn < 0 || typeColumn < 0 || lengthColumn < 0) return null;
         var fields = new List<DbfField>();

@@ -288,7 +288,7 @@ public sealed partial class DbfTable:IDisposable{
     if(structure.HeaderLength>0&&FirstRecord>=structure.HeaderLength&&(FirstRecord-structure.HeaderLength)%RecordLength==0)
       LostRecords=(FirstRecord-structure.HeaderLength)/RecordLength;
     ReferenceSource=structure.Source;ReferenceKind=structure.Kind;
-    Warnings.RemoveAll(IsInferenceWarning);
+    Warnings.RemoveAll(w=>IsInferenceWarning(w)||IsReferenceWarning(w));
     note=$"{Name} inferred from {file} ({structure.Kind}), {Fields.Count} fields,"
       +$" {average:P0} of the values fit"
       +(LostRecords>0?$" - {LostRecords:N0} records lost before the first slot":USV.ay);
@@ -417,6 +417,8 @@ public sealed partial class DbfTable:IDisposable{
   }
 
   void ForEachRecord(Func<ReadOnlyMemory<byte>,long,bool> onRecord,CancellationToken cancel){
+    // A layout still pending or not inferred has no record length, and so no records.
+    if(RecordLength==0)return;
     // Records are read in batches of about 4 MiB, always at least one record, to limit the number
     // of source reads.
     var batch=Math.Max(1,4*1024*1024/RecordLength);

@@ -139,20 +139,19 @@ public sealed partial class Bootstrap
     }
     private static int Logical(string t)
     {
-        if (t.StartsWith("NUMBER", StringComparison.Ordinal)) return 2;
+        if (t.StartsWith("NUMBER", StringComparison.Ordinal)) return OraType.Number;
         // The NUMBER check must come before FLOAT, and the INTERVAL prefixes must stay distinct,
-        // because the first matching prefix wins.
-        if (t.StartsWith("FLOAT", StringComparison.Ordinal)) return 1;
-        if (t.StartsWith("BINARY_FLOAT", StringComparison.Ordinal)) return 12;
-        if (t.StartsWith("BINARY_DOUBLE", StringComparison.Ordinal)) return 24;
-        if (t.StartsWith("DATE", StringComparison.Ordinal)) return 8;
-        if (t.StartsWith("TIMESTAMP", StringComparison.Ordinal)) return 23;
-        if (t.StartsWith("INTERVAL YEAR", StringComparison.Ordinal)) return 69;
-        if (t.StartsWith("INTERVAL DAY", StringComparison.Ordinal)) return 96;
-        if (t.StartsWith("RAW", StringComparison.Ordinal)) return 180;
-        // Any type that is not recognised, VARCHAR2 among them, falls back to the same code as
-        // TIMESTAMP.
-        return 23;
+        // because the first matching prefix wins. FLOAT is stored as NUMBER.
+        if (t.StartsWith("FLOAT", StringComparison.Ordinal)) return OraType.Number;
+        if (t.StartsWith("BINARY_FLOAT", StringComparison.Ordinal)) return OraType.Float4;
+        if (t.StartsWith("BINARY_DOUBLE", StringComparison.Ordinal)) return OraType.Float8;
+        if (t.StartsWith("DATE", StringComparison.Ordinal)) return OraType.Date;
+        if (t.StartsWith("TIMESTAMP", StringComparison.Ordinal)) return OraType.Timestamp;
+        if (t.StartsWith("INTERVAL YEAR", StringComparison.Ordinal)) return OraType.IntervalYm;
+        if (t.StartsWith("INTERVAL DAY", StringComparison.Ordinal)) return OraType.IntervalDs;
+        if (t.StartsWith("RAW", StringComparison.Ordinal)) return OraType.Raw;
+        // Any type that is not recognised, VARCHAR2 among them, is taken as VARCHAR2.
+        return OraType.Varchar2;
     }
     private static int Match(string s, int open)
     {

@@ -39,11 +39,11 @@ public sealed class OraColumn
                 return (National ? "NCHAR" : "CHAR") + $"({LengthLimit()})";
             case 2:
                 // Branch order matters: a null precision with a scale other than -127 gives
-                // NUMBER(scale), while a null precision with scale -127 gives plain FLOAT.
+                // NUMBER(*,scale), while a null precision with scale -127 gives plain FLOAT.
                 if (Precision == null && Scale == null)
                     return "NUMBER";
                 else if (Precision == null && Scale != -127)
-                    return $"NUMBER({Scale})";
+                    return $"NUMBER(*,{Scale})";
                 else if (Precision == null)
                     return "FLOAT";
                 else if (Scale == null || Scale == -127)

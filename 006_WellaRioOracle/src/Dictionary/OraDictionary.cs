@@ -443,6 +443,16 @@ public sealed class OraDictionary
                 }
             }
         }
+
+        // The name index is keyed by the names as first read, so re-decoded names are re-keyed.
+        foreach (var (key, table) in _tablesByName.ToList())
+        {
+            if (key.Name != table.Name)
+            {
+                _tablesByName.Remove(key);
+                _tablesByName[(key.Owner, table.Name)] = table;
+            }
+        }
     }
 
     /// <summary>

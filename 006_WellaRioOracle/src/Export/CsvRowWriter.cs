@@ -83,9 +83,9 @@ public sealed class CsvRowWriter : IRowWriter
 
 
                 case ValueKind.Invalid:
-                    // An invalid value is marked by a leading '#' before its text.
-                    OutputStream.Write("#");
-                    Field(row.Text[i], guard: false);
+                    // An invalid value is marked by a leading '#' inside its field, so quoting
+                    // wraps both.
+                    Field(("#" + row.Text[i]).AsSpan(), guard: false);
                     break;
 
                 default:

@@ -51,8 +51,9 @@ public sealed class LoaderRowWriter : IRowWriter
         sctl.AppendLine("-- Load it only onto an empty table. If Oracle")
           .AppendLine("-- disagrees with any of the column spellings here, the dictionary");
         sctl.AppendLine("-- is what is wrong, and the object will say why then.");
-        // Names the data file only, so the control file must sit in the same folder.
-        sctl.Append("LOAD DATA INFILE '").Append(Path.GetFileName(path)).AppendLine("'");
+        // Names the data file only, so the control file must sit in the same folder. Records end
+        // with Eor, so a newline inside a value stays in its field.
+        sctl.Append("LOAD DATA INFILE '").Append(Path.GetFileName(path)).AppendLine("' \"STR X'1E0A'\"");
         sctl.AppendLine("INTO TABLE " + DdlBuilder.Quote(owner ?? table.Owner) + "." + DdlBuilder.Quote(this.table ?? table.DisplayName));
         // REPLACE deletes the table's existing rows before loading. TRAILING NULLCOLS lets empty
         // trailing fields load as null.
@@ -132,6 +133,10 @@ public sealed class LoaderRowWriter : IRowWriter
                 // Infinities become the spellings the float conversions in the control file
                 // accept.
                 OutputStream.Write(ns == "-Infinity" ? "-Inf" : ns == "Infinity" ? "Inf" : ns);
+            }
+            else if (col.Type == OraType.TimestampTz)
+            {
+                OutputStream.Write(OraValue.RegionAsUtc(row.Text[i].ToString()));
             }
             else
             {

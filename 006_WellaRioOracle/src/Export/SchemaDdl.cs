@@ -27,9 +27,9 @@ public sealed class SchemaDdl
     private void LoadExtras(CancellationToken ct)
     {
         // The dictionary tables are read once per instance, so later Write calls reuse the same
-        // cached metadata.
+        // cached metadata; a read cut short is started again from empty caches.
         if (_extrasLoaded) return;
-        _extrasLoaded = true;
+        _idx.Clear(); _cols.Clear(); _ctab.Clear(); _con.Clear(); _ccol.Clear();
         _d.ReadSys("SELECT * FROM SYS.IND$", row => _idx.Add(new Idx(row.Long("OBJ#"), row.Long("BO#"), (int)row.Long("TYPE#"), row.Long("PROPERTY"))), ct, RowFilter.Live);
         _d.ReadSys("SELECT * FROM SYS.ICOL$", row => { var o = row.Long("OBJ#");
             // Bit 1 of SPARE1 marks a descending index column.
@@ -38,6 +38,7 @@ public sealed class SchemaDdl
         _d.ReadSys("SELECT * FROM SYS.CDEF$", row => _con.Add(new Con(row.Long("CON#"), row.Long("OBJ#"), (int)row.Long("TYPE#"), row.Long("RCON#", -1L), row.Long("ROBJ#", -1L), (int)row.Long("DEFERRED"), row.Text("SEARCH_CONDITION_VC", _d.Charset), !row.IsNull("SEARCH_CONDITION"))), ct, RowFilter.Live);
         _d.ReadSys("SELECT * FROM SYS.CCOL$", row => { var c = row.Long("CON#");
             if (!_ccol.TryGetValue(c, out var l)) _ccol[c] = l = new (); l.Add(((int)row.Long("POS#"), (int)row.Long("COL#"))); }, ct, RowFilter.Live);
+        _extrasLoaded = true;
     }
 
     private long UId(string u)
@@ -56,9 +57,9 @@ public sealed class SchemaDdl
         var col = t.Columns.FirstOrDefault(c => c.IntCol == x.Col);
         if (col is null) return "/*?*/";
         // A hidden column in an index is emitted as its default text, which holds the index
-        // expression. Such a column never gets DESC appended.
+        // expression (a descending column is stored this way too).
         var expr = col.Hidden && !string.IsNullOrWhiteSpace(col.Default) ? col.Default.Trim() : Q(col.Name);
-        return !x.Desc || col.Hidden ? expr : expr + " DESC";
+        return !x.Desc ? expr : expr + " DESC";
     }
 
     /// <summary>Write <c><paramref name="owner"/>.</c> schema DDL into <paramref name="folder"/>.</summary>
@@ -138,7 +139,7 @@ public sealed class SchemaDdl
                     // a parent in any other schema keeps its own owner.
                     var pOwner = pt.Owner.Equals(owner, StringComparison.OrdinalIgnoreCase) ? dstOwner : pt.Owner;
                     fks.AppendLine($"{head}FOREIGN KEY ({ColList(t, colIds)}) REFERENCES {Q(pOwner)}.{Q(pt.DisplayName)} ({ColList(pt, pci.OrderBy(x => x.Ord).Select(x => x.Col))})"
-                        + (c.Deferred == 1 ? " DEFERRABLE" : c.Deferred == 2 ? " DEFERRABLE INITIALLY DEFERRED" : "") + ";");
+                        + ((c.Deferred & 2) != 0 ? " DEFERRABLE INITIALLY DEFERRED" : (c.Deferred & 1) != 0 ? " DEFERRABLE" : "") + ";");
                     r.Constraints++;
                     break;
                 }

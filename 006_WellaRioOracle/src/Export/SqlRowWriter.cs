@@ -289,7 +289,8 @@ public sealed class SqlRowWriter : IRowWriter
             case ValueKind.Timestamp:
                 if (col.Type == 181)
                 {
-                    Emit("TO_TIMESTAMP_TZ('"); Emit(text); Emit(HasZone(text) ? "', 'SYYYY-MM-DD HH24:MI:SS.FF9TZH:TZM')" : "', 'SYYYY-MM-DD HH24:MI:SS.FF9')");
+                    Emit("TO_TIMESTAMP_TZ('"); Emit(HasZone(text) ? text.ToString() : OraValue.RegionAsUtc(text.ToString()));
+                    Emit("', 'SYYYY-MM-DD HH24:MI:SS.FF9TZH:TZM')");
                 }
                 else if (col.Type == 231)
                 {
@@ -337,8 +338,8 @@ public sealed class SqlRowWriter : IRowWriter
         // Empty LONG RAW data becomes EMPTY_BLOB(); other empty binary becomes NULL.
         if (text.Length == 0) { Emit(longRaw ? "EMPTY_BLOB()" : "NULL"); return; }
         var hex = text.ToString();
-        // TO_LOB turns the concatenated HEXTORAW pieces into a BLOB value.
-        if (longRaw) Emit("TO_LOB(");
+        // TO_BLOB turns the concatenated HEXTORAW pieces into a BLOB value.
+        if (longRaw) Emit("TO_BLOB(");
         for (var o = 0; o < hex.Length; o += Literal)
         {
             if (o > 0) { EndLine(); Emit("    || "); }

@@ -434,6 +434,11 @@ public sealed class LobReader
         {
             length = length << 8 | locator[o + i];
         }
+        // Eight bytes with the top bit set read as a negative length, which no LOB has.
+        if (length < 0)
+        {
+            return damaged;
+        }
         o += sizeW;
 
         switch (b & 0xf0)

@@ -10,6 +10,12 @@ namespace WellaRio.Oracle.Types;
 /// </summary>
 public static class OraValue
 {
+    /// <summary>Follows a TIMESTAMP WITH TIME ZONE value whose region is not decoded; the time is UTC.</summary>
+    public const string RegionMarker = " [region]";
+
+    /// <summary>The value text with a region marker as +00:00, the offset of its UTC time, so a load can parse it.</summary>
+    public static string RegionAsUtc(string text) => text.Replace(RegionMarker, " +00:00");
+
     /// <summary>
     /// Formats a column value of the given Oracle type code into the builder.
     /// </summary>
@@ -117,7 +123,7 @@ public static class OraValue
         {
             // region is not decoded; format the date/time part and append a marker
             if (!FormatTimestamp(c[..11], sb)) return false;
-            sb.Append(" [region]");
+            sb.Append(RegionMarker);
             return true;
         }
         // Biased offsets. For example, 25 and 90 give +05:30.

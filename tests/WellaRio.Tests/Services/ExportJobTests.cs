@@ -215,24 +215,27 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
     }
 
     [Theory]
-    [InlineData(false, "01_tables.sql", "-- schema DDL export\nALTER SESSION SET CURRENT_SCHEMA = \"SCOTT\";\n\nCREATE TABLE \"SCOTT\".\"EMP\" (\n"
+    [InlineData(false, F.Owner, "01_tables.sql", "-- schema DDL export\nALTER SESSION SET CURRENT_SCHEMA = \"SCOTT\";\n\nCREATE TABLE \"SCOTT\".\"EMP\" (\n"
         + "    \"EMPNO\" NUMBER(4) NOT NULL,\n    \"ENAME\" VARCHAR2(10),\n    \"HIREDATE\" DATE,\n    \"SAL\" NUMBER(7,2),\n    \"NOTES\" CLOB\n)\n\n")]
-    [InlineData(true, "ddl_tables.sql", "DEPT")]
-    public async Task SchemaDdlJobWritesTheOwnersFiles(bool dump, string fileName, string expected)
+    [InlineData(false, F.Owner, "03_constraints.fk.sql", "ALTER TABLE \"SCOTT\".\"EMP\" ADD CONSTRAINT \"FK_EMP_AUDIT\" FOREIGN KEY (\"EMPNO\") "
+        + "REFERENCES \"HR\".\"AUDIT_LOG\" (\"ID\") DEFERRABLE INITIALLY DEFERRED;\n")]
+    [InlineData(false, F.OtherOwner, "01_tables.sql", "    \"ID\" NUMBER(*,0),\n")]
+    [InlineData(true, F.Owner, "ddl_tables.sql", "DEPT")]
+    public async Task SchemaDdlJobWritesTheOwnersFiles(bool dump, string owner, string fileName, string expected)
     {
         using var session = Open(dump ? files.DumpFile : files.DataFile);
         var target = _work.File("ddl");
 
         // Queued as TablesViewModel queues its DDL export.
-        var job = Queue.Enqueue("Schema DDL " + F.Owner, session.Name, ctx =>
+        var job = Queue.Enqueue("Schema DDL " + owner, session.Name, ctx =>
         {
             if (session.IsDump)
             {
                 var warnings = new List<string>();
-                session.DumpExporter!.WriteTableDdl(F.Owner, target, null, warnings);
+                session.DumpExporter!.WriteTableDdl(owner, target, null, warnings);
                 return;
             }
-            var result = new SchemaDdl(session.Dictionary!).Write(F.Owner, target, null, ctx.Token);
+            var result = new SchemaDdl(session.Dictionary!).Write(owner, target, null, ctx.Token);
             foreach (var note in result.Notes) ctx.Warn(note);
         }, target);
         await Queue.WhenIdle();

@@ -10,12 +10,13 @@ namespace WellaRio.Tests.TestData;
 /// 0 OS header, 1 file header, 2 root, 3 bootstrap (USER$, OBJ$, TAB$, COL$), 4-10 dictionary rows
 /// (users, objects, tables, columns, LOB$, SEG$, PROPS$), 11 EMP rows, 12 the CLOB's block,
 /// 13 AUDIT_LOG's segment header, 14 AUDIT_LOG's rows from before the truncate (data object
-/// <see cref="TruncatedOldDataObj"/>), 15 an EMP block with a bad checksum, 16-23 never written.</para>
+/// <see cref="TruncatedOldDataObj"/>), 15 an EMP block with a bad checksum, 16-18 the constraints (CON$, CDEF$,
+/// CCOL$: EMP's and AUDIT_LOG's primary keys, and EMP's deferred foreign key to AUDIT_LOG), 19-23 never written.</para>
 /// </summary>
 public sealed class OracleTestFiles : IDisposable
 {
     public const string DbName = "WELLA";
-    public const int BlockSize = 8192, BlockCount = 24, GoodBlocks = 15, EmptyBlocks = 8, DamagedBlock = 15;
+    public const int BlockSize = 8192, BlockCount = 24, GoodBlocks = 18, EmptyBlocks = 5, DamagedBlock = 15;
     public const string Owner = "SCOTT", OtherOwner = "HR";
 
     /// <summary>SCOTT.EMP: NUMBER, VARCHAR2, DATE, NUMBER and CLOB columns; three live rows and one deleted.</summary>
@@ -87,7 +88,7 @@ public sealed class OracleTestFiles : IDisposable
     // ---- the data file ----
 
     private const uint DbId = 0x5EED1234, ScnBase = 0x00012340;
-    private const uint BootObj = 59, UserObj = 22, ObjObj = 18, TabObj = 4, ColObj = 21, LobSysObj = 80, SegObj = 14, PropsObj = 98;
+    private const uint BootObj = 59, UserObj = 22, ObjObj = 18, TabObj = 4, ColObj = 21, LobSysObj = 80, SegObj = 14, PropsObj = 98, ConObj = 28, CdefObj = 31, CcolObj = 32;
     private const long LobObj = 1002, AuditObj = 1003, ScottNo = 101, HrNo = 102;
     private static readonly byte[] LobId = [0, 0, 0, 1, 0, 0, 0, 0, 0x12, 0x34];
 
@@ -137,11 +138,12 @@ public sealed class OracleTestFiles : IDisposable
         Rows(Block(5), 5, ObjObj,
             Obj(LobSysObj, LobSysObj, 0, "LOB$", 2), Obj(SegObj, SegObj, 0, "SEG$", 2), Obj(PropsObj, PropsObj, 0, "PROPS$", 2),
             Obj(TableObj, TableObj, ScottNo, Table, 2), Obj(LobObj, LobObj, ScottNo, "SYS_LOB0000001001C00005$$", 21),
-            Obj(AuditObj, TruncatedDataObj, HrNo, TruncatedTable, 2));
+            Obj(AuditObj, TruncatedDataObj, HrNo, TruncatedTable, 2),
+            Obj(ConObj, ConObj, 0, "CON$", 2), Obj(CdefObj, CdefObj, 0, "CDEF$", 2), Obj(CcolObj, CcolObj, 0, "CCOL$", 2));
 
         static byte[][] Tab(long no, long dataObj, int headerBlock) => [Num(no), Num(dataObj), Num(0), Num(1), Num(headerBlock), Num(0)];
         Rows(Block(6), 6, TabObj, Tab(LobSysObj, LobSysObj, 8), Tab(SegObj, SegObj, 9), Tab(PropsObj, PropsObj, 10),
-            Tab(TableObj, TableObj, 11), Tab(AuditObj, TruncatedDataObj, 13));
+            Tab(TableObj, TableObj, 11), Tab(AuditObj, TruncatedDataObj, 13), Tab(ConObj, ConObj, 16), Tab(CdefObj, CdefObj, 17), Tab(CcolObj, CcolObj, 18));
 
         var cols = new List<byte[][]>();
         void Cols(long obj, params (string Name, int Type, int Length, int? Precision, int? Scale, bool NotNull)[] list)
@@ -159,7 +161,11 @@ public sealed class OracleTestFiles : IDisposable
         Cols(PropsObj, ("NAME", 1, 128, null, null, true), ("VALUE$", 1, 4000, null, null, false));
         Cols(TableObj, ("EMPNO", 2, 22, 4, 0, true), ("ENAME", 1, 10, null, null, false), ("HIREDATE", 12, 7, null, null, false),
             ("SAL", 2, 22, 7, 2, false), ("NOTES", 112, 4000, null, null, false));
-        Cols(AuditObj, ("ID", 2, 22, null, null, false), ("MSG", 1, 40, null, null, false));
+        Cols(AuditObj, ("ID", 2, 22, null, 0, false), ("MSG", 1, 40, null, null, false));
+        Cols(ConObj, ("OWNER#", 2, 22, null, null, true), ("NAME", 1, 128, null, null, true), ("CON#", 2, 22, null, null, true));
+        Cols(CdefObj, ("CON#", 2, 22, null, null, true), ("OBJ#", 2, 22, null, null, true), ("TYPE#", 2, 22, null, null, true),
+            ("RCON#", 2, 22, null, null, false), ("ROBJ#", 2, 22, null, null, false), ("DEFERRED", 2, 22, null, null, false));
+        Cols(CcolObj, ("CON#", 2, 22, null, null, true), ("POS#", 2, 22, null, null, true), ("COL#", 2, 22, null, null, true));
         Rows(Block(7), 7, ColObj, [.. cols]);
 
         Rows(Block(8), 8, LobSysObj, [Num(TableObj), Num(5), Num(LobObj), Num(0), Num(1)]);
@@ -190,6 +196,12 @@ public sealed class OracleTestFiles : IDisposable
 
         Rows(Block(15), 15, (uint)TableObj, Emp(7900, "JAMES", Date(1981, 12, 3), 950, null));
         Block(15)[16] ^= 0x5A;                    // the stored checksum no longer matches
+
+        // Constraints 1 and 2 are the primary keys; 3 is deferrable and initially deferred (DEFERRED 3).
+        Rows(Block(16), 16, ConObj, [Num(ScottNo), Str("PK_EMP"), Num(1)], [Num(HrNo), Str("PK_AUDIT"), Num(2)], [Num(ScottNo), Str("FK_EMP_AUDIT"), Num(3)]);
+        Rows(Block(17), 17, CdefObj, [Num(1), Num(TableObj), Num(2), null, null, Num(0)], [Num(2), Num(AuditObj), Num(2), null, null, Num(0)],
+            [Num(3), Num(TableObj), Num(4), Num(2), Num(AuditObj), Num(3)]);
+        Rows(Block(18), 18, CcolObj, [Num(1), Num(1), Num(1)], [Num(2), Num(1), Num(1)], [Num(3), Num(1), Num(1)]);
         return file;
     }
 

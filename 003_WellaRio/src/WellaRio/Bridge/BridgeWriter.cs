@@ -171,6 +171,7 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
             OraType.Float4 => float.Parse(text, CultureInfo.InvariantCulture),
             OraType.Float8 => double.Parse(text, CultureInfo.InvariantCulture),
             OraType.Raw or OraType.Blob => Convert.FromHexString(text),
+            OraType.TimestampTz => OraValue.RegionAsUtc(text),
             _ => kind == ValueKind.Binary ? Convert.FromHexString(text)
             : typed == OraType.Clob ? text
             : text.Length == 0 ? null : (object)text,
