@@ -31,9 +31,17 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
         _connection.Open();
 
         // Runs once per writer on the freshly opened connection. Any error here escapes the
-        // constructor and leaves the opened connection undisposed.
-        Execute("CREATE TABLE wellario_check_tmp (c NUMBER)");
-        Execute("DROP TABLE wellario_check_tmp PURGE");
+        // constructor after the opened connection is disposed.
+        try
+        {
+            Execute("CREATE TABLE wellario_check_tmp (c NUMBER)");
+            Execute("DROP TABLE wellario_check_tmp PURGE");
+        }
+        catch
+        {
+            _connection.Dispose();
+            throw;
+        }
     }
 
     void Execute(string sql)
