@@ -74,8 +74,8 @@ public static class ExportService
             job.Report((double)done / totalWork, $"{item.Table.Owner}{cs.da.P()}{item.Table.DisplayName}{cs.da.aJ()}{n + 1}{cs.da.s()}{request.Items.Count}{cs.da.aI()}");
 
             TableExportResult result;
-            // A dump session whose table has no stream falls through to the block exporter, which
-            // is null for dumps.
+            // A dump session whose table has no stream has no block exporter either: that table
+            // fails on its own.
             if (session.IsDump && session.StreamOf(item.Table) is { } stream)
             {
                 if (request.Format == ExportFormat.DirectLoad)
@@ -98,6 +98,8 @@ public static class ExportService
                 else
                     result = session.DumpExporter!.Export(stream, request.Format, request.Folder, job.Token, request.TargetOwner);
             }
+            else if (exporter is null)
+                result = new TableExportResult { Table = item.Table, Error = cs.da.Ca() };
             else if (request.Format == ExportFormat.DirectLoad)
             {
                 var target = request.Bridge ?? throw new InvalidOperationException(cs.da.aj());

@@ -37,6 +37,7 @@ internal static class da
     internal static string aJ() => " (table ";
     internal static string aj() => "A direct load needs a target database.";
     internal static string aK() => "The target database refused: ";
+    internal static string Ca() => "The dump holds no data stream for this table.";
     internal static string ak() => ": ";
     internal static string aL() => " rows exported";
     internal static string al() => " rows exported, with problems: ";

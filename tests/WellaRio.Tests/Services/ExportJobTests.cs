@@ -6,6 +6,7 @@ using WellaRio.Core.Jobs;
 using WellaRio.Core.Logging;
 using WellaRio.Logging;
 using WellaRio.Oracle.Blocks;
+using WellaRio.Oracle.Dictionary;
 using WellaRio.Oracle.Export;
 using WellaRio.Reports;
 using WellaRio.Services;
@@ -32,10 +33,12 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
     private DatabaseSession Open(string path) => DatabaseSession.Open([path], _work.File("scan-cache"));
 
     /// <summary>Queues the export the way ExportOptionsViewModel does and waits for it.</summary>
-    private async Task<(Job Job, string Folder)> Export(DatabaseSession session, ExportFormat format, string folder, params string[] tables)
+    private Task<(Job Job, string Folder)> Export(DatabaseSession session, ExportFormat format, string folder, params string[] tables) =>
+        Export(session, format, folder, tables.Select(name => session.Tables.First(t => t.Name == name)).ToList());
+
+    private async Task<(Job Job, string Folder)> Export(DatabaseSession session, ExportFormat format, string folder, List<OraTable> tables)
     {
-        var items = tables.Select(name => new ExportItem(session.Tables.First(t => t.Name == name), RowFilter.Live, null, null, ""))
-            .ToList();
+        var items = tables.Select(table => new ExportItem(table, RowFilter.Live, null, null, "")).ToList();
         var request = new ExportRequest { Session = session, Items = items, Format = format, Folder = folder, Case = new CaseInfo() };
         var job = Queue.Enqueue($"Export {items.Count} table(s) ({format})", session.Name, ctx => ExportService.Run(request, ctx), folder);
         await Queue.WhenIdle();
@@ -109,15 +112,18 @@ public sealed class ExportJobTests(OracleTestFiles files) : IClassFixture<Oracle
     }
 
     [Fact]
-    public async Task ExportFromADumpWritesItsTable()
+    public async Task ExportFromADumpWritesItsTableAndFailsATableItHoldsNoStreamFor()
     {
         using var session = Open(files.DumpFile);
+        using var other = Open(files.DataFile);
 
-        var (job, folder) = await Export(session, ExportFormat.Csv, _work.File("dump-csv"), F.DumpTable);
+        // EMP is another session's table, as a page may still list it after the workspace switched.
+        var (job, folder) = await Export(session, ExportFormat.Csv, _work.File("dump-csv"), [session.Tables[0], other.Tables.First(t => t.Name == F.Table)]);
 
-        Assert.Equal(JobStatus.Succeeded, job.Status);
+        Assert.Equal(JobStatus.FinishedWithWarnings, job.Status);
         Assert.Equal(F.DumpRows.Select(r => string.Join(',', r)).Prepend(string.Join(',', F.DumpColumns)),
             File.ReadAllLines(Path.Combine(folder, F.Owner, F.DumpTable + ".csv")));
+        Assert.Contains("no data stream", Assert.Single(job.Warnings));
     }
 
     [Fact]
