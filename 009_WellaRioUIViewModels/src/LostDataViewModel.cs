@@ -169,6 +169,12 @@ public sealed class LostDataViewModel : ObservableObject
                 LostDataFinder finder = target.Finder;
                 return (finder.FindAllTruncated(), finder.FindDropped());
             });
+            // A session switched away during the search (closed, or no longer the page's) leaves
+            // these findings to the old session.
+            if (Switched())
+            {
+                return;
+            }
             int blockSize = target.BlockSize;
             // The system-owner filter applies only to truncated tables, and dropped findings are
             // always listed.
@@ -187,6 +193,10 @@ public sealed class LostDataViewModel : ObservableObject
             }
             Status = Findings.Count == 0 ? Strings.LostNone : string.Format(Strings.LostFound, Findings.Count);
         }
+        catch (Exception) when (Switched())
+        {
+            // The switch closed the old session under the search; the page follows the new one.
+        }
         catch (Exception ex) when (ex is IOException or InvalidDataException)
         {
             Status = Strings.LostError + ex.Message;
@@ -196,6 +206,8 @@ public sealed class LostDataViewModel : ObservableObject
             searching = false;
             SearchCommand.Refresh();
         }
+
+        bool Switched() => target.State == SessionState.Closed || !ReferenceEquals(target, session);
     }
 
     public async Task LoadPreviewAsync()

@@ -102,10 +102,11 @@ public sealed class SqlQueryViewModel : ObservableObject
             if (!Set(ref selectedTable, value) || value is null) return;
 
             string current = Sql.Trim();
-            // A lone "SELECT * FROM x;" counts as a previous starter, so clicking another table
-            // replaces it, while any edited query survives.
+            // A lone "SELECT * FROM x;" on a listed table counts as a previous starter, so clicking
+            // another table replaces it, while any edited query survives.
             if (current.Length == 0 || Sql == Hint || (current.StartsWith("SELECT * FROM ", StringComparison.Ordinal) &&
-                                                       current.EndsWith(";", StringComparison.Ordinal)))
+                                                       current.EndsWith(";", StringComparison.Ordinal) &&
+                                                       tableNames.Contains(current["SELECT * FROM ".Length..^1])))
                 Sql = "SELECT * FROM " + value + ";";
         }
     }
@@ -133,11 +134,11 @@ public sealed class SqlQueryViewModel : ObservableObject
     /// </summary>
     private static string Quote(string name)
     {
-        // A name must start with a letter or underscore and use only letters, digits, #, $ or _ to
-        // stay bare; "my table" becomes "\"my table\"", and an empty name is quoted as "\"\"".
+        // A name must start with a letter or underscore and use only upper-case letters, digits, #,
+        // $ or _ to stay bare; "my table" becomes "\"my table\"", and an empty name is quoted as "\"\"".
         bool plain = name.Length > 0 &&
                      (char.IsLetter(name[0]) || name[0] == '_') &&
-                     name.All(c => char.IsLetterOrDigit(c) || c is '#' or '$' or '_');
+                     name.All(c => char.IsLetterOrDigit(c) && !char.IsLower(c) || c is '#' or '$' or '_');
         return plain ? name : "\"" + name + "\"";
     }
 

@@ -100,7 +100,7 @@ public sealed class TablesViewModel : ObservableObject
         // A problem reported by the read takes precedence over the success text, even when content
         // was still returned.
         PreviewStatus =
-            problem ?? Strings.LobOpened(row + 1, preview.Columns[column]);
+            problem ?? (content is null ? Strings.LobOpenFailedText : Strings.LobOpened(row + 1, preview.Columns[column]));
 
         if (content is null)
         {
@@ -263,6 +263,8 @@ public sealed class TablesViewModel : ObservableObject
         OnPropertyChanged(nameof(NoDatabase));
         OnPropertyChanged(nameof(DatabaseName));
 
+        // A preview still loading belongs to the old session.
+        opening?.Cancel();
         Preview = null;
         PreviewStatus = "";
         Refresh();

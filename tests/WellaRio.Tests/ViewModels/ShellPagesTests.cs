@@ -126,6 +126,13 @@ public sealed class ShellPagesTests
         await host.OpenAsync();
         var sql = host.Page<SqlQueryViewModel>(Loc.Navigation.SqlQuery);
 
+        // A click fills in a starter, and replaces only a starter, never a typed query.
+        sql.SelectedTable = sql.Tables[0];
+        var typed = $"SELECT * FROM {sql.Tables[0]} WHERE ID > 1;";
+        sql.Sql = typed;
+        sql.SelectedTable = sql.Tables[1];
+        Assert.Equal(typed, sql.Sql);
+
         sql.Sql = $"SELECT ENAME, SAL FROM {F.Owner}.{F.Table} WHERE SAL > 1000 LIMIT 1";
         await sql.ExecuteAsync();
         Assert.Equal([F.LiveRows[1][1], F.LiveRows[1][3]], Assert.Single(sql.Result!.Rows));

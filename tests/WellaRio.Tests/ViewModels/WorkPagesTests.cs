@@ -4,6 +4,7 @@ using WellaRio.Core.Jobs;
 using WellaRio.Core.Logging;
 using WellaRio.License;
 using WellaRio.Oracle.Recovery;
+using WellaRio.Services;
 using WellaRio.UI.ViewModels;
 using WellaRio.UI.ViewModels.IO;
 using Xunit;
@@ -37,6 +38,13 @@ public sealed class WorkPagesTests
         var file = Path.GetFileName(Assert.Single(Directory.GetFiles(job.OutputFolder, F.TruncatedTable + "*.csv", SearchOption.AllDirectories)));
         Assert.DoesNotContain(F.TruncatedTable + F.TruncatedTable, file);
         Assert.DoesNotContain(F.OtherOwner, file);
+
+        // The workspace switches while a search runs: its findings are the old session's.
+        var dump = DatabaseSession.Open([host.Data.DumpFile], host.Root.File("dump-cache"));
+        var stale = lost.SearchAsync();
+        host.App.Workspace.Current = dump;
+        await stale;
+        Assert.Empty(lost.Findings);
     }
 
     [Fact]
