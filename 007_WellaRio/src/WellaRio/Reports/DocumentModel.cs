@@ -111,5 +111,5 @@ public sealed class ReportDocument
             ? new ReportTable(headers, widths, numeric, rows)
             : new ReportTable(headers, widths, numeric,
                 rows.Take(MaxTableRows).ToList(),
-                $"Showing the first {MaxTableRows:N0} of {rows.Count:N0} — {fullListHint}");
+                $"Showing the first {Count(MaxTableRows)} of {Count(rows.Count)} — {fullListHint}");
 }
