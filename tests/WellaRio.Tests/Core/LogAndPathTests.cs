@@ -5,6 +5,9 @@ using Xunit;
 
 namespace WellaRio.Tests.Core;
 
+/// <summary>Runs apart from the other tests: each log manager sets the static log file list.</summary>
+[CollectionDefinition(nameof(LogAndPathTests), DisableParallelization = true)]
+[Collection(nameof(LogAndPathTests))]
 public class LogAndPathTests
 {
     [Fact]
