@@ -15,15 +15,15 @@ public sealed class FileLogManager : IAppLog
 
     private readonly object _gate = new();
     private readonly long _maxBytes;
-    private readonly int _files;
+    private readonly int _filesKept;
 
-    public FileLogManager(string folder, LogLevel minimumLevel, long maxBytes, int files)
+    public FileLogManager(string folder, LogLevel minimumLevel, long maxBytes, int filesKept)
     {
         Folder = folder;
         MinimumLevel = minimumLevel;
         _maxBytes = maxBytes;
-        _files = Math.Max(1, files);
-        LogFiles = Enumerable.Range(0, _files).Select(NameOf).ToArray();
+        _filesKept = Math.Max(1, filesKept);
+        LogFiles = Enumerable.Range(0, _filesKept).Select(NameOf).ToArray();
     }
 
     public string Folder { get; }
@@ -98,7 +98,7 @@ public sealed class FileLogManager : IAppLog
         lock (_gate)
         {
             int removed = 0;
-            for (int i = 1; i < _files; i++)
+            for (int i = 1; i < _filesKept; i++)
             {
                 var path = Path.Combine(Folder, NameOf(i));
                 if (!File.Exists(path)) continue;
@@ -111,8 +111,8 @@ public sealed class FileLogManager : IAppLog
 
     private void Rotate()
     {
-        File.Delete(Path.Combine(Folder, NameOf(_files - 1)));
-        for (int i = _files - 2; i >= 0; i--)
+        File.Delete(Path.Combine(Folder, NameOf(_filesKept - 1)));
+        for (int i = _filesKept - 2; i >= 0; i--)
         {
             var from = Path.Combine(Folder, NameOf(i));
             if (File.Exists(from))
