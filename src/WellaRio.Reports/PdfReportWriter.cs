@@ -36,13 +36,13 @@ public static class PdfReportWriter
         SystemFontResolver.Register();
         var renderer = new PdfDocumentRenderer(true) { Document = Build(report) };
         renderer.RenderDocument();
-        renderer.PdfDocument.Info.Title = StringTable.GetString57() + report.Title;
-        renderer.PdfDocument.Info.Author = StringTable.GetString22();
-        renderer.PdfDocument.Info.Creator = StringTable.GetString58() + report.SoftwareVersion;
+        renderer.PdfDocument.Info.Title = StringTable.PdfTitlePrefix() + report.Title;
+        renderer.PdfDocument.Info.Author = StringTable.ProductName();
+        renderer.PdfDocument.Info.Creator = StringTable.PdfCreatorPrefix() + report.SoftwareVersion;
         // The subject uses the case number when the case exists and its number is non-empty,
         // otherwise falls back to the report title.
         renderer.PdfDocument.Info.Subject = report.Case?.CaseNumber is { Length: > 0 } cn
-            ? StringTable.GetString59() + cn : report.Title;
+            ? StringTable.PdfSubjectCasePrefix() + cn : report.Title;
         // FileMode.Create truncates an existing file at the path.
         using var s = new FileStream(path, FileMode.Create, FileAccess.Write);
         renderer.PdfDocument.Save(s, closeStream: false);
@@ -53,12 +53,12 @@ public static class PdfReportWriter
     {
         var doc = new Document { Info = { Title = r.Title } };
         // Adjusts the document's existing built-in styles rather than creating new ones.
-        var normal = doc.Styles[StringTable.GetString60()];
-        normal.Font.Name = StringTable.GetString61();
+        var normal = doc.Styles[StringTable.NormalStyle()];
+        normal.Font.Name = StringTable.BodyFontName();
         normal.Font.Size = 9;
         normal.Font.Color = InkText;
 
-        var heading = doc.Styles[StringTable.GetString62()];
+        var heading = doc.Styles[StringTable.Heading1Style()];
         heading.Font.Size = 12;
         heading.Font.Bold = true;
         heading.ParagraphFormat.SpaceBefore = "14pt";
@@ -80,17 +80,17 @@ public static class PdfReportWriter
         // fractions of this, so margin changes must update it too.
         double contentPts = Unit.FromCentimeter(17.4).Point;   // A4 عرض 21.0 سم − الهوامش
 
-        var header = section.Headers.Primary.AddParagraph($"{StringTable.GetString22()}{StringTable.GetString28()}{StringTable.GetString5()}{StringTable.GetString28()}{r.Title}");
+        var header = section.Headers.Primary.AddParagraph($"{StringTable.ProductName()}{StringTable.ItemSeparator()}{StringTable.ReportHeading()}{StringTable.ItemSeparator()}{r.Title}");
         header.Format.Font.Size = 7.5;
         header.Format.Font.Color = Muted;
         var footer = section.Footers.Primary.AddParagraph();
         footer.Format.Font.Size = 7.5;
         footer.Format.Font.Color = Muted;
-        footer.AddText(StringTable.GetString63());
+        footer.AddText(StringTable.PageLabel());
         // Footer reads as a page number followed by the total page count, both filled in at render
         // time.
         footer.AddPageField();
-        footer.AddText(StringTable.GetString64());
+        footer.AddText(StringTable.PageOfLabel());
         footer.AddNumPagesField();
 
         var logo = ReportAssets.LogoBytes();
@@ -98,20 +98,20 @@ public static class PdfReportWriter
         {
             // The logo is passed as an in-memory image source, so no temporary file is needed.
             ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
-            var img = section.AddImage(ImageSource.FromBinary(StringTable.GetString65(), () => logo));
+            var img = section.AddImage(ImageSource.FromBinary(StringTable.LogoImageName(), () => logo));
             img.Width = "3.4cm";
             img.LockAspectRatio = true;
         }
-        var brandParagraph = section.AddParagraph(StringTable.GetString22());
+        var brandParagraph = section.AddParagraph(StringTable.ProductName());
         brandParagraph.Format.Font.Color = Accent;
         brandParagraph.Format.Font.Bold = true;
         brandParagraph.Format.Font.Size = 10;
         brandParagraph.Format.SpaceBefore = "10pt";
-        var title = section.AddParagraph(StringTable.GetString5());
+        var title = section.AddParagraph(StringTable.ReportHeading());
         title.Format.Font.Size = 20;
         title.Format.Font.Bold = true;
         section.AddParagraph(r.Title).Format.Font.Size = 13;
-        var meta = section.AddParagraph($"{StringTable.GetString66()}{ReportDocument.Date(r.Generated)}{StringTable.GetString27()}{r.SoftwareVersion}{StringTable.GetString28()}{r.LicenseEdition}");
+        var meta = section.AddParagraph($"{StringTable.GeneratedLabel()}{ReportDocument.Date(r.Generated)}{StringTable.VersionSeparator()}{r.SoftwareVersion}{StringTable.ItemSeparator()}{r.LicenseEdition}");
         meta.Format.Font.Color = Muted;
         meta.Format.SpaceAfter = "4pt";
         meta.Format.Borders.Bottom.Width = 2;
@@ -120,14 +120,14 @@ public static class PdfReportWriter
 
         foreach (var sec in r.AllSections())
         {
-            section.AddParagraph(sec.Title, StringTable.GetString62());
+            section.AddParagraph(sec.Title, StringTable.Heading1Style());
             foreach (var block in sec.Blocks)
             {
                 switch (block)
                 {
                     // This case must precede the general paragraph case; otherwise every paragraph
                     // would match it first and this kind would lose its shaded box.
-                    case ReportParagraph pDec when pDec.Kind == StringTable.GetString67():
+                    case ReportParagraph pDec when pDec.Kind == StringTable.DecisionKind():
                         var dec = section.AddParagraph(pDec.Text);
                         dec.Format.Shading.Color = AccentSoft;
                         dec.Format.Borders.Distance = 5;
@@ -137,7 +137,7 @@ public static class PdfReportWriter
                         break;
                     case ReportParagraph pa:
                         var para = section.AddParagraph(pa.Text);
-                        if (pa.Kind == StringTable.GetString68()) { para.Format.Font.Color = Muted; para.Format.Font.Size = 8; }
+                        if (pa.Kind == StringTable.MutedKind()) { para.Format.Font.Color = Muted; para.Format.Font.Size = 8; }
                         para.Format.SpaceAfter = "2pt";
                         break;
                     case ReportKeyValues kv:
@@ -181,16 +181,16 @@ public static class PdfReportWriter
     {
         // A null status would throw here; table cells are expected to be non-null.
         string upper = status.ToUpperInvariant();
-        if (upper == StringTable.GetString69() || upper == StringTable.GetString70() || upper == StringTable.GetString73()
-            || upper == StringTable.GetString71() || upper == StringTable.GetString72())
-            return StringTable.GetString83();
-        if (upper == StringTable.GetString74() || upper == StringTable.GetString76() || upper == StringTable.GetString79()
-            || upper == StringTable.GetString75() || upper == StringTable.GetString81())
-            return StringTable.GetString84();
-        if (upper == StringTable.GetString77() || upper == StringTable.GetString78() || upper == StringTable.GetString80()
-            || upper == StringTable.GetString82())
-            return StringTable.GetString85();
-        return StringTable.GetString0();
+        if (upper == StringTable.StatusOk() || upper == StringTable.StatusClean() || upper == StringTable.StatusSucceeded()
+            || upper == StringTable.StatusGood() || upper == StringTable.StatusIntact())
+            return StringTable.SeverityOkClass();
+        if (upper == StringTable.StatusFailed() || upper == StringTable.StatusCorrupt() || upper == StringTable.StatusDamaged()
+            || upper == StringTable.StatusError() || upper == StringTable.StatusUnreadable())
+            return StringTable.SeverityBadClass();
+        if (upper == StringTable.StatusWarning() || upper == StringTable.StatusPartial() || upper == StringTable.StatusWithWarnings()
+            || upper == StringTable.StatusCancelled())
+            return StringTable.SeverityWarnClass();
+        return StringTable.EmptyText();
     }
 
     private static void AddTable(Section section, ReportTable t, double contentPts)
@@ -214,7 +214,7 @@ public static class PdfReportWriter
         for (int i = 0; i < t.Headers.Length; i++)
             head.Cells[i].AddParagraph(t.Headers[i]);
 
-        int statusCol = Array.IndexOf(t.Headers, StringTable.GetString40());
+        int statusCol = Array.IndexOf(t.Headers, StringTable.StatusHeader());
         foreach (var r in t.Rows)
         {
             var row = table.AddRow();
@@ -232,9 +232,9 @@ public static class PdfReportWriter
                     string severity = LocalizeSeverity(r[i]);
                     // Colour is picked by comparing against the same class values LocalizeSeverity
                     // returns, so the two must stay in sync.
-                    cell.Format.Font.Color = severity == StringTable.GetString83() ? StGood
-                        : severity == StringTable.GetString84() ? StFail
-                        : severity == StringTable.GetString85() ? StWarn
+                    cell.Format.Font.Color = severity == StringTable.SeverityOkClass() ? StGood
+                        : severity == StringTable.SeverityBadClass() ? StFail
+                        : severity == StringTable.SeverityWarnClass() ? StWarn
                         : InkText;
                 }
             }

@@ -16,7 +16,7 @@ public static class ReportAssets
         if (logo != null) return logo;
         // Embedded resource lookup; a null stream means the logo was not embedded and callers skip
         // the image.
-        using var s = typeof(ReportAssets).Assembly.GetManifestResourceStream(StringTable.GetString86());
+        using var s = typeof(ReportAssets).Assembly.GetManifestResourceStream(StringTable.LogoResourceName());
         if (s is null) return null;
         using var ms = new MemoryStream();
         s.CopyTo(ms);
