@@ -97,7 +97,7 @@ public static class HtmlReportWriter
                                 // Numeric styling wins over status styling for the same column.
                                 string style = t.Numeric[i]
                                     ? StringTable.NumericClass()
-                                    : (i == statusCol ? PdfReportWriter.LocalizeSeverity(row[i]) : StringTable.EmptyText());
+                                    : (i == statusCol ? PdfReportWriter.SeverityClass(row[i]) : StringTable.EmptyText());
                                 // An empty style emits the plain cell opening instead of an empty
                                 // attribute.
                                 h.Append(style.Length > 0 ? StringTable.HtmlCellClassOpen() + style + StringTable.HtmlClassClose() : StringTable.HtmlCellOpen())

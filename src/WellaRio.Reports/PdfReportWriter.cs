@@ -177,7 +177,7 @@ public static class PdfReportWriter
     }
 
     /// <summary>يحوّل نص الحالة إلى رمز فئتها اللونية (نجاح/إخفاق/تحذير)، أو نص فارغ.</summary>
-    internal static string LocalizeSeverity(string status)
+    internal static string SeverityClass(string status)
     {
         // A null status would throw here; table cells are expected to be non-null.
         string upper = status.ToUpperInvariant();
@@ -229,8 +229,8 @@ public static class PdfReportWriter
                 if (i == statusCol)                                        // ترفيعة الحالة تُلوَّن باللون الدلالي
                 {
                     cell.Format.Font.Bold = true;
-                    string severity = LocalizeSeverity(r[i]);
-                    // Colour is picked by comparing against the same class values LocalizeSeverity
+                    string severity = SeverityClass(r[i]);
+                    // Colour is picked by comparing against the same class values SeverityClass
                     // returns, so the two must stay in sync.
                     cell.Format.Font.Color = severity == StringTable.SeverityOkClass() ? StGood
                         : severity == StringTable.SeverityBadClass() ? StFail

@@ -99,7 +99,7 @@ internal static class StringTable
     internal static string StatusUnreadable() => "UNREADABLE";
     internal static string StatusCancelled() => "CANCELLED";
 
-    // The severity classes LocalizeSeverity returns (styled by CssCellClasses).
+    // The severity classes SeverityClass returns (styled by CssCellClasses).
     internal static string SeverityOkClass() => "ok";
     internal static string SeverityBadClass() => "bad";
     internal static string SeverityWarnClass() => "warn";
