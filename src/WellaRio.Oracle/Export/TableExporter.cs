@@ -9,7 +9,7 @@ using System.Diagnostics;
 namespace WellaRio.Oracle.Export;
 
 /// <summary>
-/// Reads rows from a table and exports them (§15.5.4).
+/// Reads rows from a table and exports them.
 /// </summary>
 public sealed class TableExporter(OraDatabase db, OraDictionary dict)
 {
@@ -67,7 +67,7 @@ public sealed class TableExporter(OraDatabase db, OraDictionary dict)
     }
 
     /// <summary>
-    /// Streams every row into an <see cref="IRowWriter"/> (§15.8). Read errors propagate; I/O
+    /// Streams every row into an <see cref="IRowWriter"/>. Read errors propagate; I/O
     /// errors become the result's Error field, matching <see cref="Export"/>.
     /// </summary>
     public TableExportResult ExportTo(OraTable table, IRowWriter writer, RowFilter filter = RowFilter.Live, CancellationToken cancel = default, IEnumerable<RowSource>? sources = null)
@@ -91,7 +91,7 @@ public sealed class TableExporter(OraDatabase db, OraDictionary dict)
 
     /// <summary>
     /// Exports to <c>{folder}/{owner}/{table}.{ext}</c>. LOBs go to a sibling folder named
-    /// <c>{table}_lob</c> (§15.5.4). <see cref="ExportFormat.DirectLoad"/> is handled by
+    /// <c>{table}_lob</c>. <see cref="ExportFormat.DirectLoad"/> is handled by
     /// <see cref="DirectLoadExporter"/>; whole-instance export passes the source tablespace as
     /// <paramref name="nameSuffix"/> so names stay unique after the merge.
     /// </summary>
