@@ -121,10 +121,10 @@ public sealed class RowDecoder : IDisposable
                 // The "&&" on Folder binds before "||", so packing applies to LOB types and to
                 // types 8 and 24 alike, matching the packed checks further down.
                 bool packLob = lobOptions.Packed && lobOptions.Folder != null
-                               && (OraType.IsLob(col.Type) || col.Type is 8 or 24);
+                               && (OraType.IsLob(col.Type) || col.Type is OraType.Long or OraType.LongRaw);
                 // Every absent value still writes one record so the packed file keeps one entry
                 // per row; ten ASCII zeros read back as a length of zero.
-                if (packLob) WritePacked(i, col).Write([.. "0000000000"u8]);   // Lens:0
+                if (packLob) PackedStream(i, col).Write([.. "0000000000"u8]);   // Lens:0
 
                 // Columns added by ALTER with DEFAULT are NOT written to
                 // existing rows — Oracle reads them below the row's column
@@ -159,7 +159,7 @@ public sealed class RowDecoder : IDisposable
 
             // LONG and LONG RAW cells arrive whole in the row, so packed mode copies them straight
             // to the stream without a LOB reader.
-            bool packRaw = lobOptions.Packed && lobOptions.Folder != null && col.Type is 8 or 24;
+            bool packRaw = lobOptions.Packed && lobOptions.Folder != null && col.Type is OraType.Long or OraType.LongRaw;
             if (packRaw) WriteRawPacked(col, raw, values, i);
             else Fill(col, raw, values, i);
         }
@@ -193,7 +193,7 @@ public sealed class RowDecoder : IDisposable
 
     private void WriteLob(OraColumn col, ReadOnlySpan<byte> locator, RowValues values, int i)
     {
-        bool isClob = col.Type == 112;
+        bool isClob = col.Type == OraType.Clob;
 
         if (dictionaryFree)
         {
@@ -217,7 +217,7 @@ public sealed class RowDecoder : IDisposable
         {
             // NULL LOB → packed stream "Lens:0"; inline stays empty,
             // exactly like an Oracle client
-            if (lobOptions.Packed && lobOptions.Folder != null) WritePacked(i, col).Write([.. "0000000000"u8]);
+            if (lobOptions.Packed && lobOptions.Folder != null) PackedStream(i, col).Write([.. "0000000000"u8]);
             return;
         }
 
@@ -227,7 +227,7 @@ public sealed class RowDecoder : IDisposable
             // length as ASCII digits, followed by the data.
             using var ms = new MemoryStream();
             bool complete = isClob ? lobReader.CopyText(h, col.National, ms) : lobReader.CopyTo(h, ms);
-            FileStream s = WritePacked(i, col);
+            FileStream s = PackedStream(i, col);
             s.Write([.. Encoding.ASCII.GetBytes(ms.Length.ToString("D10", System.Globalization.CultureInfo.InvariantCulture))]);
             ms.Position = 0;
             ms.CopyTo(s);
@@ -306,7 +306,7 @@ public sealed class RowDecoder : IDisposable
             // CLOB text is re-encoded to UTF-8 so packed text records share one encoding; BLOB
             // bytes are copied unchanged.
             byte[] bytes = isClob ? Encoding.UTF8.GetBytes(effective.GetString(stored)) : stored.ToArray();
-            FileStream s = WritePacked(i, col);
+            FileStream s = PackedStream(i, col);
             s.Write([.. Encoding.ASCII.GetBytes(bytes.Length.ToString("D10", System.Globalization.CultureInfo.InvariantCulture))]);
             s.Write(bytes);
             values.Kind[i] = isClob ? ValueKind.TextFile : ValueKind.BinaryFile;
@@ -365,18 +365,18 @@ public sealed class RowDecoder : IDisposable
     {
         // Type 8 is the NLS-encoded LONG and uses the database charset, never the national one;
         // type 24 stays raw.
-        byte[] bytes = col.Type == 8
+        byte[] bytes = col.Type == OraType.Long
             ? Encoding.UTF8.GetBytes(charset.GetString(stored))
             : stored.ToArray();
-        FileStream s = WritePacked(i, col);
+        FileStream s = PackedStream(i, col);
         s.Write([.. Encoding.ASCII.GetBytes(bytes.Length.ToString("D10", System.Globalization.CultureInfo.InvariantCulture))]);
         s.Write(bytes);
-        values.Kind[i] = col.Type == 8 ? ValueKind.TextFile : ValueKind.BinaryFile;
+        values.Kind[i] = col.Type == OraType.Long ? ValueKind.TextFile : ValueKind.BinaryFile;
         values.LobFile[i] = lobOptions.RelativePrefix + PackedName(col);
     }
 
     /// <summary>Lazily opened per-column packed stream.</summary>
-    private FileStream WritePacked(int column, OraColumn col)
+    private FileStream PackedStream(int column, OraColumn col)
     {
         // The file is created, truncating any earlier one, on first use per column, so one decoder
         // must produce all of that column's records.
@@ -422,14 +422,14 @@ public sealed class RowValues
     {
         this.columns = columns;
         Kind = new ValueKind[columns.Count];
-        Text = new System.Text.StringBuilder[columns.Count];
+        Text = new StringBuilder[columns.Count];
         LobFile = new string?[columns.Count];
-        for (int i = 0; i < Text.Length; i++) Text[i] = new System.Text.StringBuilder();
+        for (int i = 0; i < Text.Length; i++) Text[i] = new StringBuilder();
     }
 
     public IReadOnlyList<OraColumn> Columns => columns;
     public ValueKind[] Kind { get; }
-    public System.Text.StringBuilder[] Text { get; }
+    public StringBuilder[] Text { get; }
     public string?[] LobFile { get; }
     public string? Rowid { get; set; }
     public bool Deleted { get; set; }

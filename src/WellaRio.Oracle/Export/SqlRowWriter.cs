@@ -19,7 +19,7 @@ public sealed class SqlRowWriter : IRowWriter
     private readonly StreamWriter _wr;
     private readonly int _commitEvery;
     private readonly string? _owner, _tableName;   // target override (CREATE+LOAD)
-    private long _n;
+    private long _rowsSinceCommit;
     private int _col;                     // chars written on the current line
     private string _insertPrefix = "";
 
@@ -84,18 +84,18 @@ public sealed class SqlRowWriter : IRowWriter
     }
 
     // Type code actually dumped for a column (LONG → CLOB, LONG RAW → BLOB).
-    private static int StorageType(OraColumn c) => c.Type switch { 8 => 112, 24 => 113, _ => c.Type };
+    private static int StorageType(OraColumn c) => c.Type switch { OraType.Long => OraType.Clob, OraType.LongRaw => OraType.Blob, _ => c.Type };
     /// <summary>
     /// True only for a column stored as CLOB or BLOB whose text is over 4000 characters and not
     /// written to a side file; NULL and invalid values never qualify.
     /// </summary>
-    private static bool RowIsPlain(RowValues row, int i)
+    private static bool NeedsLobBlock(RowValues row, int i)
     {
         if (row.LobFile[i] is not null || row.Kind[i] is ValueKind.Null or ValueKind.Invalid) return false;
         return StorageType(row.Columns[i]) switch
         {
-            112 => row.Text[i].Length > 4000,
-            113 => row.Text[i].Length > 4000,
+            OraType.Clob => row.Text[i].Length > 4000,
+            OraType.Blob => row.Text[i].Length > 4000,
             _ => false,
         };
     }
@@ -106,7 +106,7 @@ public sealed class SqlRowWriter : IRowWriter
         // The loop stops at the first column that needs a LOB block; the increment assigns plsql
         // before i moves on, so one such column is enough to switch the whole row to a PL/SQL
         // block.
-        for (var i = 0; i < row.Kind.Length && !plsql; plsql = RowIsPlain(row, i), i++) { }
+        for (var i = 0; i < row.Kind.Length && !plsql; plsql = NeedsLobBlock(row, i), i++) { }
 
         if (plsql) WritePlsqlRow(row);
         else
@@ -114,12 +114,12 @@ public sealed class SqlRowWriter : IRowWriter
             WriteInsertStatement(row, null);
             Emit(";"); EndLine();
         }
-        // _n counts rows since the last COMMIT, so with the default of 1000 a COMMIT follows every
+        // _rowsSinceCommit counts rows since the last COMMIT, so with the default of 1000 a COMMIT follows every
         // thousandth row; End adds a final one regardless.
-        if (++_n >= _commitEvery)
+        if (++_rowsSinceCommit >= _commitEvery)
         {
             Emit("COMMIT;"); EndLine();
-            _n = 0;
+            _rowsSinceCommit = 0;
         }
     }
 
@@ -152,9 +152,9 @@ public sealed class SqlRowWriter : IRowWriter
         Emit("DECLARE"); EndLine();
         for (var i = 0; i < row.Kind.Length; i++)
         {
-            if (!RowIsPlain(row, i)) continue;
+            if (!NeedsLobBlock(row, i)) continue;
             var col = row.Columns[i];
-            var raw = StorageType(col) == 113;
+            var raw = StorageType(col) == OraType.Blob;
             Emit($"  pl_v{i} {(raw ? "BLOB" : (col.National ? "NCLOB" : "CLOB"))};"); EndLine();
             // Empty LOBs make the INSERT create the locators that the writeappend calls below
             // fill.
@@ -174,7 +174,7 @@ public sealed class SqlRowWriter : IRowWriter
         {
             var col = row.Columns[i];
             var text = row.Text[i].ToString();
-            if (StorageType(col) == 113)
+            if (StorageType(col) == OraType.Blob)
             {
                 // Chunks step by Literal so each hextoraw literal stays within the 2000-character
                 // string-literal limit.
@@ -236,17 +236,17 @@ public sealed class SqlRowWriter : IRowWriter
     private void WriteChunks(StringBuilder text, OraColumn col)
     {
         // An empty CLOB gets EMPTY_CLOB(); other empty text becomes NULL.
-        if (text.Length == 0) { Emit(StorageType(col) == 112 ? "EMPTY_CLOB()" : "NULL"); return; }
+        if (text.Length == 0) { Emit(StorageType(col) == OraType.Clob ? "EMPTY_CLOB()" : "NULL"); return; }
         // CLOB columns and text over 1000 characters wrap each chunk in TO_CLOB or TO_NCLOB so the
         // concatenation is built as a LOB.
-        var utf16 = StorageType(col) == 112 || text.Length > 1000;
-        var prefix = utf16 ? (col.National ? "TO_NCLOB(" : "TO_CLOB(") : "";
+        var asLob = StorageType(col) == OraType.Clob || text.Length > 1000;
+        var prefix = asLob ? (col.National ? "TO_NCLOB(" : "TO_CLOB(") : "";
         var first = true;
         foreach (var (s, _) in Chunks(text.ToString(), col.National ? "N'" : "'", col.National ? "NCHR(" : "CHR("))
         {
             if (!first) { EndLine(); Emit("    || "); }
             first = false;
-            Emit(prefix); Emit(s); if (utf16) Emit(")");
+            Emit(prefix); Emit(s); if (asLob) Emit(")");
         }
     }
 
@@ -262,9 +262,9 @@ public sealed class SqlRowWriter : IRowWriter
                 return;
 
             case ValueKind.Number:
-                if (col.Type is 100 or 101)
+                if (col.Type is OraType.Float4 or OraType.Float8)
                 {
-                    var sfx = col.Type == 100 ? "BINARY_FLOAT" : "BINARY_DOUBLE";
+                    var sfx = col.Type == OraType.Float4 ? "BINARY_FLOAT" : "BINARY_DOUBLE";
                     // NaN, Infinity and -Infinity (as OraValue writes them) become the constants;
                     // any other text goes through to_binary_double or to_binary_float.
                     var lit = text.ToString() switch
@@ -287,12 +287,12 @@ public sealed class SqlRowWriter : IRowWriter
                 return;
 
             case ValueKind.Timestamp:
-                if (col.Type == 181)
+                if (col.Type == OraType.TimestampTz)
                 {
                     Emit("TO_TIMESTAMP_TZ('"); Emit(HasZone(text) ? text.ToString() : OraValue.RegionAsUtc(text.ToString()));
                     Emit("', 'SYYYY-MM-DD HH24:MI:SS.FF9TZH:TZM')");
                 }
-                else if (col.Type == 231)
+                else if (col.Type == OraType.TimestampLtz)
                 {
                     Emit("TO_TIMESTAMP('"); Emit(text); Emit("', 'SYYYY-MM-DD HH24:MI:SS.FF9')");
                 }
@@ -303,7 +303,7 @@ public sealed class SqlRowWriter : IRowWriter
                 return;
 
             case ValueKind.Interval:
-                Emit(col.Type == 182 ? "TO_YMINTERVAL('" : "TO_DSINTERVAL('");
+                Emit(col.Type == OraType.IntervalYm ? "TO_YMINTERVAL('" : "TO_DSINTERVAL('");
                 Emit(text);
                 Emit("')");
                 return;
@@ -319,7 +319,7 @@ public sealed class SqlRowWriter : IRowWriter
                 return;
 
             case ValueKind.Binary:
-                WriteHex(text, StorageType(col) == 113);
+                WriteHex(text, StorageType(col) == OraType.Blob);
                 return;
         }
 

@@ -205,7 +205,7 @@ public sealed class LobReader
                 // SecureFile data blocks are type 6 with 5 at offset 20; the
                 // LobId sits 44 bytes before the payload length word.
                 int size = SecureMinKey + SecureEntry * buf[SecureHdrOff] + 60;
-                if (buf[0] == 6 && buf[SecureLevelOff] == 5 &&
+                if (buf[0] == BlockHeader.TypeData && buf[SecureLevelOff] == 5 &&
                     size + 4 < buf.Length &&
                     buf.Slice(size - SecureMinKey, 10).SequenceEqual(lob.LobId))
                 {
@@ -214,7 +214,7 @@ public sealed class LobReader
                 continue;
             }
             // A BasicFile data block has type 40, with the 10-byte LOB id at offset 24.
-            if (buf[0] == 40 && buf.Slice(24, 10).SequenceEqual(lob.LobId))
+            if (buf[0] == BlockHeader.TypeLobData && buf.Slice(24, 10).SequenceEqual(lob.LobId))
             {
                 return true;
             }
