@@ -99,7 +99,7 @@ public sealed class CsvRowWriter : IRowWriter
         OutputStream.Write("\r\n");
     }
 
-    private void WriteChunks(System.Text.StringBuilder value)
+    private void WriteChunks(StringBuilder value)
     {
         foreach (ReadOnlyMemory<char> chunk in value.GetChunks()) OutputStream.Write(chunk.Span);
     }
@@ -121,8 +121,7 @@ public sealed class CsvRowWriter : IRowWriter
         // Reads value[0] and the last char, so the builder must not be empty; Write sends empty
         // text elsewhere.
         char start = value[0];
-        bool strip = guard && (start is '=' or '+' or '-' or '@' or '\t' or '\r');
-        bool sensitive = strip;
+        bool sensitive = guard && (start is '=' or '+' or '-' or '@' or '\t' or '\r');
 
         // Leading or trailing spaces are quoted so readers that trim fields keep them.
         if (start == ' ' || value[value.Length - 1] == ' ') mustQuote = true;

@@ -20,13 +20,13 @@ public sealed class LoaderRowWriter : IRowWriter
     /// </summary>
     private const string Eor = "\u001E\n";
 
-    private readonly string path, table, owner;
+    private readonly string path, tableName, owner;
     private readonly StreamWriter OutputStream;
 
     public LoaderRowWriter(string dataPath, string? owner = null, string? tableName = null)
     {
         // A null owner or table name falls back to the table passed to Begin.
-        this.owner = owner; table = tableName; path = dataPath;
+        this.owner = owner; this.tableName = tableName; path = dataPath;
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dataPath))!);
 
@@ -54,7 +54,7 @@ public sealed class LoaderRowWriter : IRowWriter
         // Names the data file only, so the control file must sit in the same folder. Records end
         // with Eor, so a newline inside a value stays in its field.
         sctl.Append("LOAD DATA INFILE '").Append(Path.GetFileName(path)).AppendLine("' \"STR X'1E0A'\"");
-        sctl.AppendLine("INTO TABLE " + DdlBuilder.Quote(owner ?? table.Owner) + "." + DdlBuilder.Quote(this.table ?? table.DisplayName));
+        sctl.AppendLine("INTO TABLE " + DdlBuilder.Quote(owner ?? table.Owner) + "." + DdlBuilder.Quote(tableName ?? table.DisplayName));
         // REPLACE deletes the table's existing rows before loading. TRAILING NULLCOLS lets empty
         // trailing fields load as null.
         sctl.AppendLine("REPLACE FIELDS TERMINATED BY X'1F' TRAILING NULLCOLS");

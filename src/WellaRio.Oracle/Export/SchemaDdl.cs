@@ -19,7 +19,7 @@ public sealed class SchemaDdl
     private readonly Dictionary<long, List<(int Ord, int Col, bool Desc)>> _cols = new ();
     private sealed record Idx(long Obj, long TabObj, int Type, long Property);
     private readonly List<Idx> _idx = new ();
-    private readonly Dictionary<long, (long Owner, string Name)> _ctab = new ();
+    private readonly Dictionary<long, (long Owner, string Name)> _conNames = new ();
     private sealed record Con(long Id, long Obj, int Type, long RefCon, long RefObj, int Deferred, string? Search, bool SearchLong);
     private readonly List<Con> _con = new ();
     private readonly Dictionary<long, List<(int Ord, int Col)>> _ccol = new ();
@@ -29,12 +29,12 @@ public sealed class SchemaDdl
         // The dictionary tables are read once per instance, so later Write calls reuse the same
         // cached metadata; a read cut short is started again from empty caches.
         if (_extrasLoaded) return;
-        _idx.Clear(); _cols.Clear(); _ctab.Clear(); _con.Clear(); _ccol.Clear();
+        _idx.Clear(); _cols.Clear(); _conNames.Clear(); _con.Clear(); _ccol.Clear();
         _d.ReadSys("SELECT * FROM SYS.IND$", row => _idx.Add(new Idx(row.Long("OBJ#"), row.Long("BO#"), (int)row.Long("TYPE#"), row.Long("PROPERTY"))), ct, RowFilter.Live);
         _d.ReadSys("SELECT * FROM SYS.ICOL$", row => { var o = row.Long("OBJ#");
             // Bit 1 of SPARE1 marks a descending index column.
             if (!_cols.TryGetValue(o, out var l)) _cols[o] = l = new (); l.Add(((int)row.Long("POS#"), (int)row.Long("COL#"), (row.Long("SPARE1") & 1L) != 0)); }, ct, RowFilter.Live);
-        _d.ReadSys("SELECT * FROM SYS.CON$", row => _ctab[row.Long("CON#")] = (row.Long("OWNER#"), row.Text("NAME", _d.Charset) ?? ""), ct, RowFilter.Live);
+        _d.ReadSys("SELECT * FROM SYS.CON$", row => _conNames[row.Long("CON#")] = (row.Long("OWNER#"), row.Text("NAME", _d.Charset) ?? ""), ct, RowFilter.Live);
         _d.ReadSys("SELECT * FROM SYS.CDEF$", row => _con.Add(new Con(row.Long("CON#"), row.Long("OBJ#"), (int)row.Long("TYPE#"), row.Long("RCON#", -1L), row.Long("ROBJ#", -1L), (int)row.Long("DEFERRED"), row.Text("SEARCH_CONDITION_VC", _d.Charset), !row.IsNull("SEARCH_CONDITION"))), ct, RowFilter.Live);
         _d.ReadSys("SELECT * FROM SYS.CCOL$", row => { var c = row.Long("CON#");
             if (!_ccol.TryGetValue(c, out var l)) _ccol[c] = l = new (); l.Add(((int)row.Long("POS#"), (int)row.Long("COL#"))); }, ct, RowFilter.Live);
@@ -102,7 +102,7 @@ public sealed class SchemaDdl
         Save("01_tables.sql", tab);
 
         // ---- constraints (PK/UNIQUE/CHECK, FK)
-        var working = new HashSet<string>();
+        var keyColumnSets = new HashSet<string>();
         var con = new StringBuilder();
         var fks = new StringBuilder();
         // Ordering by constraint type puts checks, then primary keys, then unique keys, then
@@ -111,17 +111,17 @@ public sealed class SchemaDdl
         foreach (var c in _con.Where(c => tabById.ContainsKey(c.Obj)).OrderBy(c => c.Type).ThenBy(c => c.Id))
         {
             var t = tabById[c.Obj];
-            var tsql = _ctab.TryGetValue(c.Id, out var ctx) ? ctx.Name : "";
+            var conName = _conNames.TryGetValue(c.Id, out var ctx) ? ctx.Name : "";
             // Constraints with no name, or with a BEO_ name, are added without a CONSTRAINT
             // clause.
-            var cname = tsql.Length == 0 || tsql.StartsWith("BEO_", StringComparison.Ordinal) ? "" : "CONSTRAINT " + Q(tsql) + " ";
+            var cname = conName.Length == 0 || conName.StartsWith("BEO_", StringComparison.Ordinal) ? "" : "CONSTRAINT " + Q(conName) + " ";
             var colIds = _ccol.TryGetValue(c.Id, out var cl) ? cl.OrderBy(x => x.Ord).Select(x => x.Col).ToList() : new List<int>();
             var head = $"ALTER TABLE {Q(dstOwner)}.{Q(t.DisplayName)} ADD {cname}";
             switch (c.Type)
             {
                 case 2: case 3:
                     con.AppendLine($"{head}{(c.Type == 2 ? "PRIMARY KEY" : "UNIQUE")} ({ColList(t, colIds)});");
-                    working.Add(t.ObjNo + ":" + string.Join(",", colIds));
+                    keyColumnSets.Add(t.ObjNo + ":" + string.Join(",", colIds));
                     r.Constraints++;
                     break;
                 case 1:
@@ -134,7 +134,7 @@ public sealed class SchemaDdl
                     var pt = _d.Table(c.RefObj);
                     // When the parent key, the parent table or the parent's column list cannot be
                     // found, the foreign key is recorded as a note instead of being emitted.
-                    if (pk is null || pt is null || !_ccol.TryGetValue(c.RefCon, out var pci)) { r.Notes.Add(t.FullName + ": FK " + tsql + " parent not resolved"); break; }
+                    if (pk is null || pt is null || !_ccol.TryGetValue(c.RefCon, out var pci)) { r.Notes.Add(t.FullName + ": FK " + conName + " parent not resolved"); break; }
                     // A parent table in the exported schema is referenced under the target owner;
                     // a parent in any other schema keeps its own owner.
                     var pOwner = pt.Owner.Equals(owner, StringComparison.OrdinalIgnoreCase) ? dstOwner : pt.Owner;
@@ -162,7 +162,7 @@ public sealed class SchemaDdl
             // same table is skipped. For example, a key on columns 1,2 of object 500 records
             // "500:1,2", and an index on the same columns produces the same key. This works
             // because constraints are written before indexes.
-            if (working.Contains(t.ObjNo + ":" + string.Join(",", list.Select(x => x.Col)))) continue;   // PK backing
+            if (keyColumnSets.Contains(t.ObjNo + ":" + string.Join(",", list.Select(x => x.Col)))) continue;   // PK backing
             var exprs = list.Select(x => IndexColumn(t, x));
             var pre = ix.Type == 2 ? "BITMAP " : ((ix.Property & 1L) != 0 ? "UNIQUE " : "");
             idx.AppendLine($"CREATE {pre}INDEX {Q(dstOwner)}.{Q(obj.Name)} ON {Q(dstOwner)}.{Q(t.DisplayName)} ({string.Join(", ", exprs)});");
