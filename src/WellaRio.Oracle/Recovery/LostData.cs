@@ -69,16 +69,16 @@ public sealed class LostDataFinder
     }
 
     // Segment header blocks per (tablespace, file), sorted; built on first use.
-    private Dictionary<(int Ts, uint File), uint[]>? TableMaps;
+    private Dictionary<(int Ts, uint File), uint[]>? SegmentHeaderBlocks;
 
     private bool InTableSegment(uint dataObj, int ts, uint file, uint block)
     {
         // Block 0 never holds a segment header, so a zero header address never matches.
         if (block == 0) return false;
-        TableMaps ??= Dict.SegmentHeaders(default)
-            .GroupBy(h => (h.Item1, h.Item2))
-            .ToDictionary(g => g.Key, g => g.Select(h => h.Item3).Distinct().OrderBy(b => b).ToArray());
-        return TableMaps.TryGetValue((ts, file), out var starts)
+        SegmentHeaderBlocks ??= Dict.SegmentHeaders(default)
+            .GroupBy(h => (h.TsNo, h.File))
+            .ToDictionary(g => g.Key, g => g.Select(h => h.Block).Distinct().OrderBy(b => b).ToArray());
+        return SegmentHeaderBlocks.TryGetValue((ts, file), out var starts)
                // The run must start after a segment header of this file, within 2048 blocks.
                && Db.Map.TableBlocks(dataObj).Any(r =>
                    {

@@ -230,8 +230,8 @@ namespace WellaRio.Oracle.Recovery
             {
                 var guess = sample.Columns[c];
                 int type = guess.GuessType();
-                bool unknown = type == -1;
-                if (unknown) type = (int)OraType.Varchar2;
+                bool national = type == ColumnGuess.NationalText;
+                if (national) type = OraType.Varchar2;
                 var col = new OraColumn
                 {
                     Name = OraCharset.UnrecoverablePrefix + "c" + (c + 1),
@@ -239,8 +239,8 @@ namespace WellaRio.Oracle.Recovery
                     SegCol = c + 1,
                     IntCol = c + 1,
                     Type = type,
-                    Length = (type is 1 or 23) ? Math.Max(1, Math.Min(guess.MaxLength, type == 23 ? 2000 : 4000)) : 22,
-                    CharsetForm = unknown ? OraCharset.FormNChar : OraCharset.FormImplicit,
+                    Length = (type is OraType.Varchar2 or OraType.Raw) ? Math.Max(1, Math.Min(guess.MaxLength, type == OraType.Raw ? 2000 : 4000)) : 22,
+                    CharsetForm = national ? OraCharset.FormNChar : OraCharset.FormImplicit,
                 };
                 table.Columns.Add(col);
             }
