@@ -3,6 +3,7 @@ using System.Text;
 using WellaRio.Oracle.Blocks;
 using WellaRio.Oracle.Dictionary;
 using WellaRio.Oracle.Storage;
+using WellaRio.Oracle.Types;
 
 namespace WellaRio.Oracle.Lobs;
 
@@ -42,10 +43,10 @@ public sealed class LobReader
     public Encoding TextEncoding(LobHandle lob, bool national)
     {
         var enc = national
-            ? (Dict?.NationalCharset ?? WellaRio.Oracle.Types.OraCharset.Utf16Be)
-            : (Dict?.Charset ?? WellaRio.Oracle.Types.OraCharset.Utf8);
-        return WellaRio.Oracle.Types.OraCharset.IsMultiByte(enc)
-            ? WellaRio.Oracle.Types.OraCharset.Utf16Be
+            ? (Dict?.NationalCharset ?? OraCharset.Utf16Be)
+            : (Dict?.Charset ?? OraCharset.Utf8);
+        return OraCharset.IsMultiByte(enc)
+            ? OraCharset.Utf16Be
             : enc;
     }
 
