@@ -333,13 +333,13 @@ public sealed class SqlRowWriter : IRowWriter
         WriteChunks(text, col);
     }
 
-    private void WriteHex(StringBuilder text, bool longRaw)
+    private void WriteHex(StringBuilder text, bool blob)
     {
-        // Empty LONG RAW data becomes EMPTY_BLOB(); other empty binary becomes NULL.
-        if (text.Length == 0) { Emit(longRaw ? "EMPTY_BLOB()" : "NULL"); return; }
+        // Empty data stored as BLOB (BLOB or LONG RAW) becomes EMPTY_BLOB(); other empty binary becomes NULL.
+        if (text.Length == 0) { Emit(blob ? "EMPTY_BLOB()" : "NULL"); return; }
         var hex = text.ToString();
         // TO_BLOB turns the concatenated HEXTORAW pieces into a BLOB value.
-        if (longRaw) Emit("TO_BLOB(");
+        if (blob) Emit("TO_BLOB(");
         for (var o = 0; o < hex.Length; o += Literal)
         {
             if (o > 0) { EndLine(); Emit("    || "); }
@@ -347,7 +347,7 @@ public sealed class SqlRowWriter : IRowWriter
             Emit(hex.AsSpan(o, Math.Min(Literal, hex.Length - o)));
             Emit("')");
         }
-        if (longRaw) Emit(")");
+        if (blob) Emit(")");
     }
     /// <summary>
     /// A zone is assumed only when the text ends in the +hh:mm or -hh:mm offset OraValue writes.
