@@ -24,8 +24,8 @@ public static class ExportService
     public static string StatusOf(TableExportResult r)
     {
         // An error outranks the clean flag, so a failed table never shows as clean.
-        if (r.Error != null) return cs.da.ab();
-        return r.Clean ? cs.da.aB() : cs.da.aa();
+        if (r.Error != null) return ExportTexts.StatusFailed();
+        return r.Clean ? ExportTexts.StatusClean() : ExportTexts.StatusWithProblems();
     }
 
     /// <summary>Why a table is short of "clean"; empty when it is clean, the error itself when it failed outright.</summary>
@@ -33,21 +33,21 @@ public static class ExportService
     {
         if (r.Error != null) return r.Error;
         var p = new List<string>();
-        if (r.UnreadableBlocks > 0) p.Add($"{r.UnreadableBlocks:N0}{cs.da.aC()}");
-        if (r.CompressedBlocksSkipped > 0) p.Add($"{r.CompressedBlocksSkipped:N0}{cs.da.ac()}");
-        if (r.BadRowSlots > 0) p.Add($"{r.BadRowSlots:N0}{cs.da.aD()}");
-        if (r.PartialRows > 0) p.Add($"{r.PartialRows:N0}{cs.da.ad()}");
-        if (r.LobsFailed > 0) p.Add($"{r.LobsFailed:N0}{cs.da.aE()}");
-        if (r.InvalidValues > 0) p.Add($"{r.InvalidValues:N0}{cs.da.ae()}");
+        if (r.UnreadableBlocks > 0) p.Add($"{r.UnreadableBlocks:N0}{ExportTexts.UnreadableBlocks()}");
+        if (r.CompressedBlocksSkipped > 0) p.Add($"{r.CompressedBlocksSkipped:N0}{ExportTexts.CompressedBlocksSkipped()}");
+        if (r.BadRowSlots > 0) p.Add($"{r.BadRowSlots:N0}{ExportTexts.BadRowSlots()}");
+        if (r.PartialRows > 0) p.Add($"{r.PartialRows:N0}{ExportTexts.PartialRows()}");
+        if (r.LobsFailed > 0) p.Add($"{r.LobsFailed:N0}{ExportTexts.LobsNotRead()}");
+        if (r.InvalidValues > 0) p.Add($"{r.InvalidValues:N0}{ExportTexts.InvalidValues()}");
         if (r.Caveat != null) p.Add(r.Caveat);
-        if (r.SkippedBytes > 0) p.Add($"{r.SkippedBytes:N0}{cs.da.aF()}{r.Resyncs:N0}{cs.da.af()}");
+        if (r.SkippedBytes > 0) p.Add($"{r.SkippedBytes:N0}{ExportTexts.BytesSkippedIn()}{r.Resyncs:N0}{ExportTexts.Resyncs()}");
         // A negative ExpectedRows means no count was known, so no mismatch is reported.
         if (r.ExpectedRows >= 0 && r.ExpectedRows != r.Rows)
-            p.Add($"{cs.da.aG()}{r.ExpectedRows:N0}{cs.da.ag()}{r.Rows:N0}{cs.da.aH()}");
+            p.Add($"{ExportTexts.Expected()}{r.ExpectedRows:N0}{ExportTexts.RowsRead()}{r.Rows:N0}{ExportTexts.RowCountEnd()}");
         if (r.RejectedRows > 0)
-            p.Add($"{r.RejectedRows:N0}{cs.da.ah()}{r.LoadProblems.FirstOrDefault()}{cs.da.aI()}");
+            p.Add($"{r.RejectedRows:N0}{ExportTexts.RowsRejectedByTarget()}{r.LoadProblems.FirstOrDefault()}{ExportTexts.CloseParen()}");
         // With no problems the list is empty and the join returns an empty string.
-        return string.Join(cs.da.ai(), p);
+        return string.Join(ExportTexts.Semicolon(), p);
     }
 
     public static ExportOutcome Run(ExportRequest request, JobContext job)
@@ -71,7 +71,7 @@ public static class ExportService
         {
             job.Token.ThrowIfCancellationRequested();
             var item = request.Items[n];
-            job.Report((double)done / totalWork, $"{item.Table.Owner}{cs.da.P()}{item.Table.DisplayName}{cs.da.aJ()}{n + 1}{cs.da.s()}{request.Items.Count}{cs.da.aI()}");
+            job.Report((double)done / totalWork, $"{item.Table.Owner}{ExportTexts.Dot()}{item.Table.DisplayName}{ExportTexts.TableCounter()}{n + 1}{ExportTexts.Of()}{request.Items.Count}{ExportTexts.CloseParen()}");
 
             TableExportResult result;
             // A dump session whose table has no stream has no block exporter either: that table
@@ -80,7 +80,7 @@ public static class ExportService
             {
                 if (request.Format == ExportFormat.DirectLoad)
                 {
-                    var target = request.Bridge ?? throw new InvalidOperationException(cs.da.aj());
+                    var target = request.Bridge ?? throw new InvalidOperationException(ExportTexts.DirectLoadNeedsTarget());
                     try
                     {
                         using var writer = new BridgeWriter(target);
@@ -92,17 +92,17 @@ public static class ExportService
                     }
                     catch (OracleException ex)       // the target refused outright
                     {
-                        result = new TableExportResult { Table = item.Table, Error = cs.da.aK() + ex.Message.Trim() };
+                        result = new TableExportResult { Table = item.Table, Error = ExportTexts.TargetRefused() + ex.Message.Trim() };
                     }
                 }
                 else
                     result = session.DumpExporter!.Export(stream, request.Format, request.Folder, job.Token, request.TargetOwner);
             }
             else if (exporter is null)
-                result = new TableExportResult { Table = item.Table, Error = cs.da.Ca() };
+                result = new TableExportResult { Table = item.Table, Error = ExportTexts.TableNoStream() };
             else if (request.Format == ExportFormat.DirectLoad)
             {
-                var target = request.Bridge ?? throw new InvalidOperationException(cs.da.aj());
+                var target = request.Bridge ?? throw new InvalidOperationException(ExportTexts.DirectLoadNeedsTarget());
                 try
                 {
                     using var writer = new BridgeWriter(target);
@@ -112,7 +112,7 @@ public static class ExportService
                 }
                 catch (OracleException ex)
                 {
-                    result = new TableExportResult { Table = item.Table, Error = cs.da.aK() + ex.Message.Trim() };
+                    result = new TableExportResult { Table = item.Table, Error = ExportTexts.TargetRefused() + ex.Message.Trim() };
                 }
             }
             else
@@ -126,41 +126,41 @@ public static class ExportService
             done += StartedWork(session, item);
             // A table that could not be exported cleanly is reported as a warning, never as finished.
             long read = result.Rows + result.DeletedRows;
-            if (result.Clean) job.Log($"{item.Table.Owner}{cs.da.P()}{item.Table.DisplayName}{cs.da.ak()}{read:N0}{cs.da.aL()}");
-            else job.Warn($"{item.Table.Owner}{cs.da.P()}{item.Table.DisplayName}{cs.da.ak()}{read:N0}{cs.da.al()}{ProblemOf(result)}");
+            if (result.Clean) job.Log($"{item.Table.Owner}{ExportTexts.Dot()}{item.Table.DisplayName}{ExportTexts.ColonSpace()}{read:N0}{ExportTexts.RowsExported()}");
+            else job.Warn($"{item.Table.Owner}{ExportTexts.Dot()}{item.Table.DisplayName}{ExportTexts.ColonSpace()}{read:N0}{ExportTexts.RowsExportedWithProblems()}{ProblemOf(result)}");
         }
 
         // Elapsed is taken before the reports are written, so it covers only the table exports.
         outcome.Elapsed = timer.Elapsed;
-        job.Report(1, cs.da.aM());
-        outcome.SummaryCsv = Path.Combine(request.Folder, cs.da.am());
+        job.Report(1, ExportTexts.WritingReports());
+        outcome.SummaryCsv = Path.Combine(request.Folder, ExportTexts.SummaryCsvFileName());
         // The CSV and HTML report are written without a guard; a failure there fails the run,
         // unlike the PDF.
         WriteCsv(outcome, outcome.SummaryCsv);
         var summary = BuildReport(request, outcome);
-        outcome.HtmlReport = Path.Combine(request.Folder, cs.da.aN());
+        outcome.HtmlReport = Path.Combine(request.Folder, ExportTexts.HtmlReportFileName());
         HtmlReportWriter.Save(summary, outcome.HtmlReport);
         try
         {
-            outcome.PdfReport = Path.Combine(request.Folder, cs.da.an());
+            outcome.PdfReport = Path.Combine(request.Folder, ExportTexts.PdfReportFileName());
             PdfReportWriter.Save(summary, outcome.PdfReport);
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or NotSupportedException)
         {
             // A PDF that cannot be written must never fail the export.
             outcome.PdfReport = null;
-            job.Warn(cs.da.aO() + ex.Message + cs.da.ao());
+            job.Warn(ExportTexts.PdfNotWritten() + ex.Message + ExportTexts.HtmlHoldsSameContent());
         }
 
         // The job points at the HTML report, which always exists at this point, not at the
         // optional PDF.
         job.Job.ReportPath = outcome.HtmlReport;
-        job.Job.Outcome = $"{outcome.Rows:N0}{cs.da.aP()}{Tables(outcome.Tables.Count)}"
-            + (outcome.WithProblems > 0 ? cs.da.ai() + Tables(outcome.WithProblems) + cs.da.ap() : cs.da.h());
+        job.Job.Outcome = $"{outcome.Rows:N0}{ExportTexts.RowsFrom()}{Tables(outcome.Tables.Count)}"
+            + (outcome.WithProblems > 0 ? ExportTexts.Semicolon() + Tables(outcome.WithProblems) + ExportTexts.WithProblems() : ExportTexts.Empty());
         return outcome;
     }
 
-    static string Tables(int n) => n == 1 ? cs.da.aq() : $"{n:N0}{cs.da.aQ()}";
+    static string Tables(int n) => n == 1 ? ExportTexts.OneTable() : $"{n:N0}{ExportTexts.Tables()}";
 
     /// <summary>
     /// How much of this table an export will actually read — what to put in the progress bar.
@@ -178,72 +178,72 @@ public static class ExportService
     {
         // A UTF-8 byte order mark is written so spreadsheet tools read non-ASCII names correctly.
         using var f = new StreamWriter(path, false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
-        f.WriteLine(cs.da.aR());
+        f.WriteLine(ExportTexts.SummaryCsvHeader());
         // One line per table, in export order; numbers use the invariant culture so separators
         // never clash with the cell delimiter.
         foreach (var (item, r) in outcome.Tables)
-            f.WriteLine(string.Join(cs.da.ar(),
+            f.WriteLine(string.Join(ExportTexts.Comma(),
                 CsvText.Cell(item.Table.Owner), CsvText.Cell(item.Table.DisplayName), CsvText.Cell(item.Kind),
                 StatusOf(r), r.Rows.ToString(CultureInfo.InvariantCulture), r.DeletedRows.ToString(CultureInfo.InvariantCulture),
                 r.PartialRows.ToString(CultureInfo.InvariantCulture), r.UnreadableBlocks.ToString(CultureInfo.InvariantCulture),
                 r.BadRowSlots.ToString(CultureInfo.InvariantCulture), r.LobsFailed.ToString(CultureInfo.InvariantCulture),
                 r.InvalidValues.ToString(CultureInfo.InvariantCulture),
-                CsvText.Cell(r.OutputFile ?? cs.da.h()), CsvText.Cell(ProblemOf(r))));
+                CsvText.Cell(r.OutputFile ?? ExportTexts.Empty()), CsvText.Cell(ProblemOf(r))));
     }
 
     public static ReportDocument BuildReport(ExportRequest request, ExportOutcome outcome)
     {
         var session = request.Session;
-        var doc = new ReportDocument { Title = cs.da.aS(), Case = request.Case };
+        var doc = new ReportDocument { Title = ExportTexts.ReportTitle(), Case = request.Case };
 
         // The breakdown of clean and problem tables is only shown when at least one table had
         // problems.
         var intro = outcome.WithProblems == 0
-            ? $"{outcome.Rows:N0}{cs.da.aP()}{Tables(outcome.Tables.Count)}" + cs.da.au()
-            : $"{outcome.Rows:N0}{cs.da.aP()}{Tables(outcome.Tables.Count)}" + $"{cs.da.@as()}{outcome.Clean:N0}" + cs.da.aT()
-              + cs.da.at() + $"{outcome.WithProblems:N0}" + cs.da.aU();
-        doc.Sections.Add(new ReportSection(cs.da.aV(),
+            ? $"{outcome.Rows:N0}{ExportTexts.RowsFrom()}{Tables(outcome.Tables.Count)}" + ExportTexts.AllTablesClean()
+            : $"{outcome.Rows:N0}{ExportTexts.RowsFrom()}{Tables(outcome.Tables.Count)}" + $"{ExportTexts.Exported()}{outcome.Clean:N0}" + ExportTexts.Clean()
+              + ExportTexts.CommaSpace() + $"{outcome.WithProblems:N0}" + ExportTexts.WithProblemsSeeTables();
+        doc.Sections.Add(new ReportSection(ExportTexts.SummaryHeading(),
         [
-            new ReportParagraph(intro, cs.da.av())
+            new ReportParagraph(intro, ExportTexts.DecisionKind())
         ]));
 
         doc.Sections.Add(SourceSection(session));
 
         var format = request.Format switch
         {
-            ExportFormat.SqlInsert => cs.da.aW(),
-            ExportFormat.Csv => cs.da.aw(),
-            ExportFormat.Json => cs.da.By(),
-            ExportFormat.Parquet => cs.da.BZ(),
-            ExportFormat.DirectLoad => $"{cs.da.aX()}{request.Bridge?.Host}{cs.da.ax()}{request.Bridge?.Port}{cs.da.aY()}{request.Bridge?.Service}{cs.da.ay()}{request.Bridge?.User}",
-            _ => cs.da.aZ()
+            ExportFormat.SqlInsert => ExportTexts.FormatSqlInsert(),
+            ExportFormat.Csv => ExportTexts.FormatCsv(),
+            ExportFormat.Json => ExportTexts.FormatJson(),
+            ExportFormat.Parquet => ExportTexts.FormatParquet(),
+            ExportFormat.DirectLoad => $"{ExportTexts.FormatDirectLoad()}{request.Bridge?.Host}{ExportTexts.Colon()}{request.Bridge?.Port}{ExportTexts.Slash()}{request.Bridge?.Service}{ExportTexts.As()}{request.Bridge?.User}",
+            _ => ExportTexts.FormatSqlLoader()
         };
-        doc.Sections.Add(new ReportSection(cs.da.az(),
+        doc.Sections.Add(new ReportSection(ExportTexts.OutputHeading(),
         [
             new ReportKeyValues(
             [
-                (cs.da.BA(), format),
-                (request.Format == ExportFormat.DirectLoad ? cs.da.BB() : cs.da.Ba(), outcome.Folder),
-                (cs.da.Bb(), (request.Format == ExportFormat.DirectLoad
-                          ? request.Bridge?.Schema is { Length: > 0 } sc ? sc : null : request.TargetOwner) ?? cs.da.BC()),
-                (cs.da.Bc(), outcome.Elapsed.ToString(cs.da.BD(), CultureInfo.InvariantCulture))
+                (ExportTexts.Format(), format),
+                (request.Format == ExportFormat.DirectLoad ? ExportTexts.LogFolder() : ExportTexts.Folder(), outcome.Folder),
+                (ExportTexts.TargetSchema(), (request.Format == ExportFormat.DirectLoad
+                          ? request.Bridge?.Schema is { Length: > 0 } sc ? sc : null : request.TargetOwner) ?? ExportTexts.AsInSource()),
+                (ExportTexts.ExportTime(), outcome.Elapsed.ToString(ExportTexts.ElapsedFormat(), CultureInfo.InvariantCulture))
             ])
         ]));
 
         // The row count shown includes deleted rows, matching the log line.
         var rows = outcome.Tables.Select(t => new[]
         {
-            $"{t.Item1.Table.Owner}{cs.da.P()}{t.Item1.Table.DisplayName}",
+            $"{t.Item1.Table.Owner}{ExportTexts.Dot()}{t.Item1.Table.DisplayName}",
             t.Item1.Kind,
             StatusOf(t.Item2),
             ReportDocument.Count(t.Item2.Rows + t.Item2.DeletedRows),
             ProblemOf(t.Item2)
         }).ToList();
-        doc.Sections.Add(new ReportSection(cs.da.Bd(),
+        doc.Sections.Add(new ReportSection(ExportTexts.TablesHeading(),
         [
-            ReportDocument.Table([cs.da.BE(), cs.da.Be(), cs.da.BF(), cs.da.Bf(), cs.da.BG()], [4, 1.6, 1.3, 1.3, 4],
-                [false, false, false, true, false], rows, cs.da.Bg()),
-            new ReportParagraph(cs.da.BH(), cs.da.Bh())
+            ReportDocument.Table([ExportTexts.Table(), ExportTexts.Kind(), ExportTexts.Status(), ExportTexts.Rows(), ExportTexts.Problems()], [4, 1.6, 1.3, 1.3, 4],
+                [false, false, false, true, false], rows, ExportTexts.FullListInSummaryCsv()),
+            new ReportParagraph(ExportTexts.RowCountsNote(), ExportTexts.MutedKind())
         ]));
         return doc;
     }
@@ -261,27 +261,27 @@ public static class ExportService
         {
             blocks.Add(new ReportKeyValues(
             [
-                (cs.da.BI(), d.Path),
-                (cs.da.Be(), cs.da.Bi()),
-                (cs.da.BJ(), ByteSize.Format(d.Length)),
-                (cs.da.Bj(), ReportDocument.Dash(d.CharsetName)),
-                (cs.da.BK(), d.HeaderIntact ? cs.da.BL() : cs.da.Bk()),
-                (cs.da.Bl(), d.DamagedHeadEnd == 0 ? cs.da.Bm() : $"{d.DamagedHeadEnd:N0}{cs.da.BM()}{ByteSize.Format(d.DamagedHeadEnd)}{cs.da.aI()}"),
-                (cs.da.BN(), d.TrailerBytes == 0 ? cs.da.Bm() : $"{d.TrailerBytes}{cs.da.Bn()}"),
-                (cs.da.BO(), d.MasterTable == null ? cs.da.Bo()
-                    : $"{cs.da.BP()}{d.CatalogueEntries:N0}{cs.da.Bp()}"),
-                (cs.da.BQ(), cs.da.Bq())
+                (ExportTexts.DumpFile(), d.Path),
+                (ExportTexts.Kind(), ExportTexts.DataPumpDump()),
+                (ExportTexts.Size(), ByteSize.Format(d.Length)),
+                (ExportTexts.CharacterSet(), ReportDocument.Dash(d.CharsetName)),
+                (ExportTexts.FileHeader(), d.HeaderIntact ? ExportTexts.HeaderIntact() : ExportTexts.HeaderDamaged()),
+                (ExportTexts.DamagedHead(), d.DamagedHeadEnd == 0 ? ExportTexts.None() : $"{d.DamagedHeadEnd:N0}{ExportTexts.BytesParen()}{ByteSize.Format(d.DamagedHeadEnd)}{ExportTexts.CloseParen()}"),
+                (ExportTexts.Trailer(), d.TrailerBytes == 0 ? ExportTexts.None() : $"{d.TrailerBytes}{ExportTexts.BytesAfterLastBlock()}"),
+                (ExportTexts.MasterTable(), d.MasterTable == null ? ExportTexts.NotFound()
+                    : $"{ExportTexts.Found()}{d.CatalogueEntries:N0}{ExportTexts.CatalogueEntries()}"),
+                (ExportTexts.Access(), ExportTexts.DumpReadOnly())
             ]));
         }
         else blocks.Add(new ReportKeyValues(
         [
-            (cs.da.g(), session.Name),
-            (cs.da.BR(), session.Db.Files.Select(f => f.Header?.Version).FirstOrDefault(v => v != null) ?? cs.da.Br()),
-            (cs.da.Bj(), session.HasDictionary ? session.Dictionary.CharsetName : cs.da.BS()),
-            (cs.da.Bs(), session.HasDictionary
-                ? cs.da.Bt() : cs.da.BT() + session.DictionaryProblem),
-            (cs.da.BU(), $"{session.Db.Files.Count:N0}{cs.da.Bu()}{ByteSize.Format(session.TotalBytes)}"),
-            (cs.da.BQ(), cs.da.BV())
+            (ExportTexts.Database(), session.Name),
+            (ExportTexts.OracleVersion(), session.Db.Files.Select(f => f.Header?.Version).FirstOrDefault(v => v != null) ?? ExportTexts.Unknown()),
+            (ExportTexts.CharacterSet(), session.HasDictionary ? session.Dictionary.CharsetName : ExportTexts.UnknownNoDictionary()),
+            (ExportTexts.Dictionary(), session.HasDictionary
+                ? ExportTexts.ReadFromDataFiles() : ExportTexts.NotAvailable() + session.DictionaryProblem),
+            (ExportTexts.DataFiles(), $"{session.Db.Files.Count:N0}{ExportTexts.Files()}{ByteSize.Format(session.TotalBytes)}"),
+            (ExportTexts.Access(), ExportTexts.DataFilesReadOnly())
         ]));
 
         var conditions = session.FileConditions()
@@ -289,16 +289,16 @@ public static class ExportService
             {
                 Path.GetFileName(c.Path),
                 ReportDocument.Dash(c.Tablespace),
-                c.Verdict.ToUpperInvariant() == cs.da.cR() ? cs.da.cR() : c.Verdict.ToUpperInvariant(),
+                c.Verdict.ToUpperInvariant() == ExportTexts.Ok() ? ExportTexts.Ok() : c.Verdict.ToUpperInvariant(),
                 ReportDocument.Count(c.Blocks), ReportDocument.Count(c.Damaged),
-                (c.DamagedShare * 100).ToString(cs.da.cr(), CultureInfo.InvariantCulture) + cs.da.CN()
+                (c.DamagedShare * 100).ToString(ExportTexts.PercentFormat(), CultureInfo.InvariantCulture) + ExportTexts.Percent()
             }).ToList();
         // The condition table is left out entirely when no file conditions are known.
         if (conditions.Count > 0)
-            blocks.Add(ReportDocument.Table([cs.da.Bv(), cs.da.BW(), cs.da.BF(), cs.da.Bw(), cs.da.BX(), cs.da.Bx()],
+            blocks.Add(ReportDocument.Table([ExportTexts.File(), ExportTexts.Tablespace(), ExportTexts.Status(), ExportTexts.Blocks(), ExportTexts.Damaged(), ExportTexts.DamagedPercent()],
                 [3.2, 1.8, 2.4, 1.2, 1.4, 1], [false, false, false, true, true, true], conditions,
-                cs.da.h()));
+                ExportTexts.Empty()));
 
-        return new ReportSection(cs.da.BY(), blocks);
+        return new ReportSection(ExportTexts.SourceHeading(), blocks);
     }
 }
