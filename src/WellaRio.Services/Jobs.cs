@@ -205,7 +205,7 @@ public sealed class Job
 /// Runs jobs one at a time, in submission order, on a background thread.
 ///
 /// One-at-a-time is deliberate: the operations queue to avoid write bursts on the source and
-/// exhausting the connection pool (Part 8.3.1).
+/// exhausting the connection pool.
 /// </summary>
 public sealed class JobQueue : IDisposable
 {
