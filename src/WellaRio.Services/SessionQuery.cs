@@ -6,6 +6,7 @@ using System.Threading;
 using WellaRio.Oracle.Blocks;
 using WellaRio.Oracle.Export;
 using WellaRio.Oracle.Query;
+using WellaRio.Oracle.Types;
 
 namespace WellaRio.Services;
 
@@ -51,7 +52,7 @@ public static class SessionQuery
         var selected = matches[0].Visible.Where(c => !c.Unused).ToList();
         // Without a LIMIT the smaller of the default and maximum row counts applies. With one,
         // maxRows is the ceiling handed to Bind.
-        var q = parsed.Bind(selected.Select(c => c.Name).ToList(), selected.Select(c => c.Type is 2 or 100 or 101).ToList(),
+        var q = parsed.Bind(selected.Select(c => c.Name).ToList(), selected.Select(c => c.Type is OraType.Number or OraType.Float4 or OraType.Float8).ToList(),
                             parsed.Limit < 0 ? Math.Min(defaultRows, maxRows) : maxRows);
 
         var result = new TablePreview { Columns = q.ColumnNames };

@@ -1,3 +1,5 @@
+using WellaRio.Oracle.Types;
+
 namespace WellaRio.Services;
 
 public sealed class TablePreview
@@ -18,11 +20,11 @@ public sealed class TablePreview
         if (column < 0 || column >= ColumnTypes.Length) return false;
         var t = ColumnTypes[column];
         // Oracle internal type codes: LONG, RAW, LONG RAW, CLOB, BLOB.
-        return t == 8
-            || t == 23
-            || t == 24
-            || t == 112
-            || t == 113;
+        return t == OraType.Long
+            || t == OraType.Raw
+            || t == OraType.LongRaw
+            || t == OraType.Clob
+            || t == OraType.Blob;
     }
 
     public long RowsRead { get; set; }
