@@ -222,7 +222,7 @@ public sealed class DatabaseSession : IDisposable
         var preview = new TablePreview
         {
             Columns = columns.Select(c => c.Name).ToArray(),
-            ColumnTypes = columns.Select(c => (int)c.Type).ToArray(),
+            ColumnTypes = columns.Select(c => c.Type).ToArray(),
         };
         try
         {
