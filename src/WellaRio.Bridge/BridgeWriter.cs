@@ -105,14 +105,14 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
                 OraType.IntervalYm => Append(sql, $"TO_YMINTERVAL({parameter})"),
                 OraType.IntervalDs => Append(sql, $"TO_DSINTERVAL({parameter})"),
                 OraType.RowId => Append(sql, StringTable.LookupString28() + parameter + ")"),
-                OraType.Float4 => AndKeep(sql, parameter, OracleDbType.BinaryFloat),
-                OraType.Float8 => AndKeep(sql, parameter, OracleDbType.BinaryDouble),
-                OraType.Raw => AndBinary(sql, parameter),
+                OraType.Float4 => AppendAs(sql, parameter, OracleDbType.BinaryFloat),
+                OraType.Float8 => AppendAs(sql, parameter, OracleDbType.BinaryDouble),
+                OraType.Raw => AppendAsRaw(sql, parameter),
                 OraType.Blob => Lob(sql, parameter, OracleDbType.Blob, ref large),
                 OraType.Clob => Lob(sql, parameter, column.National ? OracleDbType.NClob : OracleDbType.Clob, ref large),
-                OraType.Varchar2 => AndKeep(sql, parameter, column.National ? OracleDbType.NVarchar2 : OracleDbType.Varchar2),
-                OraType.Char => AndKeep(sql, parameter, column.National ? OracleDbType.NChar : OracleDbType.Char),
-                _ => AndBinary(sql, parameter),
+                OraType.Varchar2 => AppendAs(sql, parameter, column.National ? OracleDbType.NVarchar2 : OracleDbType.Varchar2),
+                OraType.Char => AppendAs(sql, parameter, column.National ? OracleDbType.NChar : OracleDbType.Char),
+                _ => AppendAsRaw(sql, parameter),
             };
             // Only the type is set here; Send attaches one array per parameter before each
             // execute.
@@ -138,16 +138,16 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
     static OracleDbType Lob(StringBuilder sql, string expression, OracleDbType kind, ref bool large)
     {
         large = true;
-        return AndKeep(sql, expression, kind);
+        return AppendAs(sql, expression, kind);
     }
 
-    static OracleDbType AndKeep(StringBuilder sql, string expression, OracleDbType kind)
+    static OracleDbType AppendAs(StringBuilder sql, string expression, OracleDbType kind)
     {
         sql.Append(expression);
         return kind;
     }
 
-    static OracleDbType AndBinary(StringBuilder sql, string expression)
+    static OracleDbType AppendAsRaw(StringBuilder sql, string expression)
     {
         sql.Append(expression);
         return OracleDbType.Raw;
@@ -173,16 +173,16 @@ public sealed class BridgeWriter : IRowWriter, IDisposable
     static object? ConvertCell(OraColumn column, RowValues row, int col, ValueKind kind)
     {
         string text = row.Text[col].ToString();
-        int typed = BindType(column);
-        return typed switch
+        int type = BindType(column);
+        return type switch
         {
             OraType.Float4 => float.Parse(text, CultureInfo.InvariantCulture),
             OraType.Float8 => double.Parse(text, CultureInfo.InvariantCulture),
             OraType.Raw or OraType.Blob => Convert.FromHexString(text),
             OraType.TimestampTz => OraValue.RegionAsUtc(text),
             _ => kind == ValueKind.Binary ? Convert.FromHexString(text)
-            : typed == OraType.Clob ? text
-            : text.Length == 0 ? null : (object)text,
+            : type == OraType.Clob ? text
+            : text.Length == 0 ? null : text,
         };
     }
 
