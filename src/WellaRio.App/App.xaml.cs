@@ -72,14 +72,14 @@ public partial class App : System.Windows.Application
         }
 
         DispatcherUnhandledException += OnDispatcherUnhandledException;
-        AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
-            _log?.Error(LogChannel.App, Messages.UnhandledException, ex.ExceptionObject as Exception);
-        TaskScheduler.UnobservedTaskException += (_, ex) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+            _log?.Error(LogChannel.App, Messages.UnhandledException, args.ExceptionObject as Exception);
+        TaskScheduler.UnobservedTaskException += (_, args) =>
         {
-            _log?.Error(LogChannel.App, Messages.UnobservedTaskException, ex.Exception);
+            _log?.Error(LogChannel.App, Messages.UnobservedTaskException, args.Exception);
             // Marking the exception observed keeps an unobserved task fault from escalating once
             // it has been logged.
-            ex.SetObserved();
+            args.SetObserved();
         };
 
         // This runs once per startup on the shared static client, so the header is added a single

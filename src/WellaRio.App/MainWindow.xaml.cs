@@ -9,7 +9,7 @@ public partial class MainWindow:Window
  private void Open_Url(object sender,RequestNavigateEventArgs e){if(DataContext is ShellViewModel shell)shell.App.Ui.OpenUrl(e.Uri.AbsoluteUri);e.Handled=true;}
 /// <summary>QA-Hilfsfunktion: rendert jede Seite der NavRail und einen Einstellungs-Reiter als PNG.</summary>
 public void RenderAllPages(string folder)
-{Directory.CreateDirectory(folder);if(DataContext is not ShellViewModel shell)return;var targets=shell.Items.Select((n,i)=>(n,i,n.Title,-1)).ToList();targets.Add((shell.Items.First(n=>n.Title=="Settings"),shell.Items.Count,"Settings Scanning",4));
+{Directory.CreateDirectory(folder);if(DataContext is not ShellViewModel shell)return;var targets=shell.Items.Select((n,i)=>(n,i,n.Title,-1)).ToList();targets.Add((shell.Items.First(n=>n.Title==Loc.Navigation.Settings),shell.Items.Count,"Settings Scanning",4));
 // The ApplicationIdle dispatch lets bindings and layout settle before the capture. The pixel size
 // is scaled by DPI, e.g. 1200x800 at 150% gives 1800x1200. Invalid file-name characters are
 // dropped and spaces become underscores.

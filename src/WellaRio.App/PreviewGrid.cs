@@ -26,16 +26,16 @@ public static class PreviewGrid {
     }
     private static void Grid_DoubleClick(object sender,System.Windows.Input.MouseButtonEventArgs e) {
         // Needs both an action and a source; without either a double-click does nothing.
-        if(sender is not DataGrid grid||GetCellAction(grid) is not {} act||GetSource(grid) is not {} prev) return;
+        if(sender is not DataGrid grid||GetCellAction(grid) is not {} action||GetSource(grid) is not {} preview) return;
         var col=grid.CurrentCell.Column;if(col is null)return;
         if(grid.CurrentCell.Item is not PreviewLine line)return;
         // Row index comes from the item position in the source list, which a sorted grid view
         // does not change.
         int row=((List<PreviewLine>)grid.ItemsSource).IndexOf(line);
         // This test must match the one in OnSourceChanged, or the reported column shifts by one.
-        int offset=prev.RowNotes.Any(n=>n.Length>0)?1:0; // Herkunftsspalte nicht mitzählen
+        int offset=preview.RowNotes.Any(n=>n.Length>0)?1:0; // Herkunftsspalte nicht mitzählen
         // Clicks on the row-source column give -1 and are ignored.
-        int colIndex=grid.Columns.IndexOf(col)-offset;if(row>=0&&colIndex>=0)act(row,colIndex);
+        int colIndex=grid.Columns.IndexOf(col)-offset;if(row>=0&&colIndex>=0)action(row,colIndex);
     }
     public static Action<int,int>? GetCellAction(DependencyObject o)=>(Action<int,int>?)o.GetValue(CellActionProperty);
     public static void SetCellAction(DependencyObject o,Action<int,int>? value)=>o.SetValue(CellActionProperty,value);
@@ -50,18 +50,18 @@ public static class PreviewGrid {
     private static void OnSourceChanged(DependencyObject d,DependencyPropertyChangedEventArgs e) {
         if(d is not DataGrid grid) return;
         grid.ItemsSource=null;grid.Columns.Clear();
-        if(e.NewValue is not TablePreview prev) return;
-        if(prev.RowNotes.Any(n=>n.Length>0)) {
+        if(e.NewValue is not TablePreview preview) return;
+        if(preview.RowNotes.Any(n=>n.Length>0)) {
             // Herkunftsspalte: Notiz, welche Quelle die Zeile lieferte
             grid.Columns.Add(new DataGridTextColumn{Header="Row source",Binding=new System.Windows.Data.Binding(nameof(PreviewLine.Note)){Mode=System.Windows.Data.BindingMode.OneTime},Width=90});
         }
         // Each column binds by index into Values; OneTime because rows are fixed snapshots, and
         // null cells show as empty text.
-        for(int c=0;c<prev.Columns.Length;c++)
-            grid.Columns.Add(new DataGridTextColumn{Header=new System.Windows.Controls.TextBlock{Text=prev.Columns[c]},Binding=new System.Windows.Data.Binding($"Values[{c}]"){Mode=System.Windows.Data.BindingMode.OneTime,TargetNullValue="" } ,MaxWidth=420});
-        var records=new List<PreviewLine>(prev.Rows.Count);
+        for(int c=0;c<preview.Columns.Length;c++)
+            grid.Columns.Add(new DataGridTextColumn{Header=new System.Windows.Controls.TextBlock{Text=preview.Columns[c]},Binding=new System.Windows.Data.Binding($"Values[{c}]"){Mode=System.Windows.Data.BindingMode.OneTime,TargetNullValue="" } ,MaxWidth=420});
+        var records=new List<PreviewLine>(preview.Rows.Count);
         // RowNotes must have at least as many entries as Rows, or this indexing throws.
-        for(int i=0;i<prev.Rows.Count;i++) records.Add(new PreviewLine(prev.Rows[i],prev.RowNotes[i]));
+        for(int i=0;i<preview.Rows.Count;i++) records.Add(new PreviewLine(preview.Rows[i],preview.RowNotes[i]));
         grid.ItemsSource=records;
     }
 }
