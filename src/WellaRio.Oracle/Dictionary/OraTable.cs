@@ -50,7 +50,7 @@ public sealed class OraTable
     /// <summary>IOT_DATA (overflow) segment DATAOBJ.</summary>
     public uint IotOverflowDataObj { get; set; }
 
-    public string FullName => Owner + gg.ik.ax() + Name;
+    public string FullName => Owner + DictionaryText.OwnerSeparator() + Name;
 
     /// <summary>
     /// Cached on first read and built only from columns with a positive SegCol, ordered by it; call
@@ -123,7 +123,7 @@ public readonly ref struct DictRow
         _ordinals.TryGetValue(column, out var i) && !_row.IsNull(i) && OraNumber.TryToInt64(_row[i], out var v) ? v : null;
 
     public string Number(string column) =>
-        _ordinals.TryGetValue(column, out var i) && !_row.IsNull(i) ? OraNumber.ToText(_row[i]) ?? gg.ik.dH() : gg.ik.dH();
+        _ordinals.TryGetValue(column, out var i) && !_row.IsNull(i) ? OraNumber.ToText(_row[i]) ?? DictionaryText.UnreadableNumber() : DictionaryText.UnreadableNumber();
 
     public string? Raw(string column) =>
         _ordinals.TryGetValue(column, out var i) && !_row.IsNull(i) ? System.Text.Encoding.Latin1.GetString(_row[i]) : null;

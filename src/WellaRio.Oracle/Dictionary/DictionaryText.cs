@@ -1,11 +1,11 @@
-namespace gg;
+namespace WellaRio.Oracle.Dictionary;
 
 /// <summary>Texts the dictionary tables use.</summary>
-internal static class ik
+internal static class DictionaryText
 {
     /// <summary>Separator between owner and object name.</summary>
-    public static string ax() => ".";
+    public static string OwnerSeparator() => ".";
 
     /// <summary>Text for a number that is null or cannot be read.</summary>
-    public static string dH() => "NULL";
+    public static string UnreadableNumber() => "NULL";
 }
