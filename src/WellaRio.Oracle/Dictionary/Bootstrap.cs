@@ -77,7 +77,7 @@ public sealed partial class Bootstrap
             catch (Bail) { continue; }
             // A candidate is accepted only when all three core objects were rebuilt. If no
             // candidate qualifies, Load returns null.
-            if (boot.Find(BootTable.TabS) != null && boot.Find(BootTable.ObjS) != null && boot.Find(BootTable.UserS) != null)
+            if (boot.Find(BootTable.Tab) != null && boot.Find(BootTable.Obj) != null && boot.Find(BootTable.User) != null)
                 return boot;
         }
         return null;
@@ -128,7 +128,7 @@ public sealed partial class Bootstrap
         _objects[m.Groups[2].Value] = new BootObject
         {
             Name = m.Groups[2].Value,
-            IsCluster = m.Groups[1].Value == BootTable.KtK,
+            IsCluster = m.Groups[1].Value == BootTable.Cluster,
             ObjNo = no,
             Columns = cols, Cluster = cm.Success ? cm.Groups[1].Value : null,
             TabNo = tm.Success ? int.Parse(tm.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0,
@@ -197,13 +197,13 @@ public static class ObjType
         TableSubpartition = 34, IndexSubpartition = 35, LobPartition = 40, LobSubpartition = 41;
     public static string Name(int type) => type switch
     {
-        Index => BootTable.InT, Table => BootTable.TbT, Cluster => BootTable.KtK, View => BootTable.ViT, Synonym => BootTable.SnT,
-        Sequence => BootTable.SqT, Procedure => BootTable.PrT, Function => BootTable.FnT, Package => BootTable.PkT,
-        PackageBody => BootTable.PbT, Trigger => BootTable.TrT, Type => BootTable.TyT, TypeBody => BootTable.TgT,
-        TablePartition => BootTable.TopT, IndexPartition => BootTable.InpT, Lob => BootTable.LbT,
-        TableSubpartition => BootTable.TpsT, IndexSubpartition => BootTable.IspT,
-        LobPartition => BootTable.LobpT, LobSubpartition => BootTable.LobsT,
-        _ => BootTable.UnkT + type
+        Index => BootTable.Index, Table => BootTable.Table, Cluster => BootTable.Cluster, View => BootTable.View, Synonym => BootTable.Synonym,
+        Sequence => BootTable.Sequence, Procedure => BootTable.Procedure, Function => BootTable.Function, Package => BootTable.Package,
+        PackageBody => BootTable.PackageBody, Trigger => BootTable.Trigger, Type => BootTable.Type, TypeBody => BootTable.TypeBody,
+        TablePartition => BootTable.TablePartition, IndexPartition => BootTable.IndexPartition, Lob => BootTable.Lob,
+        TableSubpartition => BootTable.TableSubpartition, IndexSubpartition => BootTable.IndexSubpartition,
+        LobPartition => BootTable.LobPartition, LobSubpartition => BootTable.LobSubpartition,
+        _ => BootTable.UnknownTypePrefix + type
     };
 }
 
@@ -213,7 +213,7 @@ public sealed class OraObject
     public long ObjNo { get; init; }
     public uint DataObj { get; init; }
     public long Owner { get; init; }
-    public string Name { get; set; } = BootTable.N;
+    public string Name { get; set; } = BootTable.UnknownName;
     public string? SubName { get; set; }
     public int Type { get; init; }
     public string? Created { get; init; }

@@ -6,18 +6,18 @@ namespace WellaRio.Oracle.Types;
 public static class BootTable
 {
     /// <summary>Core tables a bootstrap must rebuild to be accepted.</summary>
-    public const string TabS = "TAB$", ObjS = "OBJ$", UserS = "USER$";
+    public const string Tab = "TAB$", Obj = "OBJ$", User = "USER$";
 
-    /// <summary>Object type names; KtK is also the keyword of CREATE CLUSTER.</summary>
-    public const string InT = "INDEX", TbT = "TABLE", KtK = "CLUSTER", ViT = "VIEW", SnT = "SYNONYM",
-        SqT = "SEQUENCE", PrT = "PROCEDURE", FnT = "FUNCTION", PkT = "PACKAGE", PbT = "PACKAGE BODY",
-        TrT = "TRIGGER", TyT = "TYPE", TgT = "TYPE BODY", TopT = "TABLE PARTITION", InpT = "INDEX PARTITION",
-        LbT = "LOB", TpsT = "TABLE SUBPARTITION", IspT = "INDEX SUBPARTITION", LobpT = "LOB PARTITION",
-        LobsT = "LOB SUBPARTITION";
+    /// <summary>Object type names; Cluster is also the keyword of CREATE CLUSTER.</summary>
+    public const string Index = "INDEX", Table = "TABLE", Cluster = "CLUSTER", View = "VIEW", Synonym = "SYNONYM",
+        Sequence = "SEQUENCE", Procedure = "PROCEDURE", Function = "FUNCTION", Package = "PACKAGE", PackageBody = "PACKAGE BODY",
+        Trigger = "TRIGGER", Type = "TYPE", TypeBody = "TYPE BODY", TablePartition = "TABLE PARTITION", IndexPartition = "INDEX PARTITION",
+        Lob = "LOB", TableSubpartition = "TABLE SUBPARTITION", IndexSubpartition = "INDEX SUBPARTITION", LobPartition = "LOB PARTITION",
+        LobSubpartition = "LOB SUBPARTITION";
 
     /// <summary>Prefix of an unknown object type's name, followed by its code.</summary>
-    public const string UnkT = "TYPE#";
+    public const string UnknownTypePrefix = "TYPE#";
 
     /// <summary>Name of an object whose name is not known.</summary>
-    public const string N = "";
+    public const string UnknownName = "";
 }
