@@ -18,7 +18,7 @@ public sealed class OraRow
 
     public int Count { get; private set; }
     public byte Flags { get; internal set; }
-    public bool Deleted => (Flags & 0x10) != 0;
+    public bool Deleted => (Flags & RowFlag.Deleted) != 0;
 
     /// <summary>Block address and directory slot of the row's head piece,
     /// and the index of the file it was read from.</summary>

@@ -11,11 +11,11 @@ public readonly record struct RowPiece(
     byte Flags, byte Lock, int ColumnCount, int DataOffset,
     int ClusterKeyIndex, uint NextDba, int NextSlot, bool HasNext)
 {
-    public bool IsHead => (Flags & 0x20) != 0;
-    public bool IsDeleted => (Flags & 0x10) != 0;
-    public bool IsFirst => (Flags & 0x08) != 0;
-    public bool IsLast => (Flags & 0x04) != 0;
-    public bool IsClusterKey => (Flags & 0x80) != 0;
+    public bool IsHead => (Flags & RowFlag.Head) != 0;
+    public bool IsDeleted => (Flags & RowFlag.Deleted) != 0;
+    public bool IsFirst => (Flags & RowFlag.First) != 0;
+    public bool IsLast => (Flags & RowFlag.Last) != 0;
+    public bool IsClusterKey => (Flags & RowFlag.ClusterKey) != 0;
 
     public static bool TryRead(ReadOnlySpan<byte> block, bool big, int offset, out RowPiece piece)
     {
@@ -31,7 +31,7 @@ public readonly record struct RowPiece(
         var nextSlot = 0;
         var hasNext = false;
 
-        if ((flags & 0x80) != 0)
+        if ((flags & RowFlag.ClusterKey) != 0)
         {
             // Cluster key pieces have a fixed 16-byte header and no next-piece pointer, so HasNext
             // stays false.
@@ -39,15 +39,15 @@ public readonly record struct RowPiece(
         }
         else
         {
-            if ((flags & 0x40) != 0)
+            if ((flags & RowFlag.ClusterMember) != 0)
                 clusterIdx = block[p++];                        // cluster table index
             // A piece that is not a head but has the first flag carries 6 extra header bytes,
             // which are skipped.
-            if ((flags & 0x20) == 0 && (flags & 0x08) != 0)
+            if ((flags & RowFlag.Head) == 0 && (flags & RowFlag.First) != 0)
                 p += 6;
             // A piece without the last flag is continued elsewhere, so a 6-byte next-piece address
             // follows.
-            if ((flags & 0x04) == 0)
+            if ((flags & RowFlag.Last) == 0)
             {
                 if (p + 6 > limit) return false;
                 nextDba = Endian.U32(block, p, big: true);       // next piece address: always big-endian

@@ -126,7 +126,7 @@ public sealed class TableReader
             if (!ok || !RowPiece.TryRead(block, be, pos, out var piece)) { stats.BadRows++; continue; }
 
             // Bit 0x10 is added to the piece's flags to mark the leaf entry as deleted.
-            _ow.Flags = (byte)(piece.Flags | (deleted ? 0x10 : 0));
+            _ow.Flags = (byte)(piece.Flags | (deleted ? RowFlag.Deleted : 0));
             _ow.KeyColumns = _ow.Count;
             // Columns beyond the leaf live in the overflow segment, so the chain is followed under
             // the overflow object id.
@@ -210,7 +210,7 @@ public sealed class TableReader
         if (!piece.ReadColumns(block, be, _ow, preferContinuation: false)) return false;
 
         var next = piece;
-        bool hadNext = (piece.Flags & 0x01) != 0;
+        bool hadNext = (piece.Flags & RowFlag.NextContinues) != 0;
         int tsNo = source.TsNo >= 0 ? source.TsNo : headFile.TsNo;
         // Each hop follows the previous piece's next pointer; the 2000 cap keeps a looping or
         // corrupt chain from running forever, and leaving with HasNext still set makes the return
@@ -240,8 +240,8 @@ public sealed class TableReader
             if (chainedOnly) { if (!ReadKeyRow(buf, file.BigEndian, db, pc)) return false; chainedOnly = false; }
             // Continuation handling is asked for only when the previous piece said it continues
             // and this piece is flagged as continued.
-            if (!pc.ReadColumns(buf, file.BigEndian, _ow, preferContinuation: hadNext && (pc.Flags & 0x02) != 0)) return false;
-            hadNext = (pc.Flags & 0x01) != 0;
+            if (!pc.ReadColumns(buf, file.BigEndian, _ow, preferContinuation: hadNext && (pc.Flags & RowFlag.PrevContinues) != 0)) return false;
+            hadNext = (pc.Flags & RowFlag.NextContinues) != 0;
 
             next = pc;
         }
