@@ -60,7 +60,7 @@ public readonly struct DataBlock
         layout = default;
         // Rejects buffers too short to hold the fixed headers or whose first byte is not 6; such
         // blocks are not parsed at all.
-        if (block.Length < 128 || block[0] != 6)
+        if (block.Length < 128 || block[0] != BlockHeader.TypeData)
             return false;
         if (block[20] != 1) return false; // not a table data block
         var itl = block[36];

@@ -36,14 +36,14 @@ public readonly struct IndexLeaf
     {
         leaf = default;
         if (block.Length < 256
-            || block[0] != 6
+            || block[0] != BlockHeader.TypeData
             || block[20] != 2)
             return false;
         // Same ITL count byte as in data blocks; the index header follows 44 bytes of fixed header
         // plus 24 bytes per ITL entry.
-        var originalListSize = block[36];
-        if (originalListSize == 0) return false;
-        var kdxbhOff = 44 + originalListSize * 24;
+        var itl = block[36];
+        if (itl == 0) return false;
+        var kdxbhOff = 44 + itl * DataBlock.ItlSize;
         var bcp = (block[38] & 0x30) != 0;
         // As in DataBlock, flag bits 0x30 pick which of the two header positions is tried first.
         return TryAt(block, big, kdxbhOff + (bcp ? 8 : 0), out leaf)

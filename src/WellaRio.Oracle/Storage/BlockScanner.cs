@@ -87,15 +87,15 @@ public static class BlockScanner
                 if (state != BlockState.Good) continue;
                 var type = h[0];
                 r.TypeCounts[type]++;
-                if (type == 6)
+                if (type == BlockHeader.TypeData)
                 {
-                    var (objd, rdba) = DataBlock.Peek(h, isBig);
+                    var (objd, ktbType) = DataBlock.Peek(h, isBig);
                     // Type 6 blocks go to the table or index map by the value Peek returns; other
                     // values are counted by type but not mapped.
-                    if (rdba == 1) result.Add(objd, index, (uint)n);
-                    else if (rdba == 2) result.AddIndex(objd, index, (uint)n);
+                    if (ktbType == 1) result.Add(objd, index, (uint)n);
+                    else if (ktbType == 2) result.AddIndex(objd, index, (uint)n);
                 }
-                else if (type != 2 && type != 32)
+                else if (type != BlockHeader.TypeUndo && type != BlockHeader.TypeBitmapL1)
                 {
                     result.AddType(type, index, (uint)n);
                 }

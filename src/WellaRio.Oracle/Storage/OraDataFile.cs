@@ -163,7 +163,7 @@ public sealed class OraDataFile : IDisposable
         var buf = new byte[BlockSize];
         // Block 1 holds the file header; it must carry type 0x0b and a sound header, though a bad
         // checksum alone is tolerated.
-        if (!ReadBlock(1, buf) || buf[0] != 0x0b
+        if (!ReadBlock(1, buf) || buf[0] != BlockHeader.TypeFileHeader
             || BlockHeader.Check(buf, BigEndian) is not (BlockState.Good or BlockState.ChecksumMismatch))
         {
             HeaderDamaged = true;
@@ -216,7 +216,7 @@ public sealed class OraDataFile : IDisposable
         {
             // Only blocks whose header checks fully good vote; a checksum mismatch is skipped
             // here.
-            if (!ReadBlock(block, buf) || BlockHeader.Check(buf, BigEndian) != 0) continue;
+            if (!ReadBlock(block, buf) || BlockHeader.Check(buf, BigEndian) != BlockState.Good) continue;
 
             var h = BlockHeader.Read(buf, BigEndian);
             if (h.Rdba == (uint)block && block >= 1 << 22 ||
