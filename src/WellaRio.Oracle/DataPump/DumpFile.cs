@@ -204,8 +204,8 @@ public sealed class DumpFile : IDisposable
             var table = new OraTable
             {
                 ObjNo = Long(meta, "OBJ_NUM"),
-                Owner = OwnerColumn(meta, "OWNER_NAME") ?? "",
-                Name = OwnerColumn(meta, "NAME") ?? "",
+                Owner = NodeText(meta, "OWNER_NAME") ?? "",
+                Name = NodeText(meta, "NAME") ?? "",
                 Property = Long(meta, "PROPERTY"),
             };
 
@@ -223,7 +223,7 @@ public sealed class DumpFile : IDisposable
                 var segCol = pseudo ? ++internal_ : ++seg;
                 table.Columns.Add(new OraColumn
                 {
-                    Name = OwnerColumn(c, "NAME") ?? "GCS$COLUMN_" + segCol, ColNo = (int)Long(c, "COL_NUM"), SegCol = segCol,
+                    Name = NodeText(c, "NAME") ?? "GCS$COLUMN_" + segCol, ColNo = (int)Long(c, "COL_NUM"), SegCol = segCol,
                     IntCol = (int)Long(c, "INT_COL_NUM"), Type = (int)Long(c, "TYPE_NUM"), Length = (int)Long(c, "LENGTH"),
                     Precision = (int?)LongOrNull(c, "PRECISION"), Scale = (int?)LongOrNull(c, "SCALE"), NotNull = Long(c, "NULL_FLAG") != 0,
                     Property = Long(c, "PROPERTY"), CharsetForm = (int)Long(c, "TYPE_CHARSET_FORM"),
@@ -236,20 +236,20 @@ public sealed class DumpFile : IDisposable
             return new DumpTable
             {
                 HeaderOffset = offset, DataOffset = offset + 2 + xmlLen, Table = table,
-                CharsetName = OwnerColumn(meta, "CSID") ?? "",
-                NationalCharsetName = OwnerColumn(meta, "NCSID") ?? "",
+                CharsetName = NodeText(meta, "CSID") ?? "",
+                NationalCharsetName = NodeText(meta, "NCSID") ?? "",
             };
         }
         catch (XmlException) { return null; }
     }
 
-    private static string OwnerColumn(XmlNode n, string name) => n.SelectSingleNode(name)?.InnerText;
+    private static string NodeText(XmlNode n, string name) => n.SelectSingleNode(name)?.InnerText;
 
     /// <summary>LONG, LONG RAW and LOB columns are numbered after the regular columns.</summary>
     private static bool IsPseudoColumn(int type) =>
-        type is (int)OraType.Long or (int)OraType.LongRaw or (int)OraType.Clob or (int)OraType.Blob;
-    private static long Long(XmlNode n, string name) => long.TryParse(OwnerColumn(n, name)?.Trim(), out var v) ? v : 0;
-    private static long? LongOrNull(XmlNode n, string name) => long.TryParse(OwnerColumn(n, name)?.Trim(), out var v) ? v : null;
+        type is OraType.Long or OraType.LongRaw or OraType.Clob or OraType.Blob;
+    private static long Long(XmlNode n, string name) => long.TryParse(NodeText(n, name)?.Trim(), out var v) ? v : 0;
+    private static long? LongOrNull(XmlNode n, string name) => long.TryParse(NodeText(n, name)?.Trim(), out var v) ? v : null;
 
     private static long Num(OraRow row, int col) => (col >= 0 && !row.IsNull(col) ? OraNumber.ToInt64(row[col], -1) : -1);
 
