@@ -21,7 +21,7 @@ public sealed class BootObject
     public IReadOnlyList<string> ClusterKey { get; init; } = [];
 
     /// <summary>
-    /// Column order as Oracle stores fetched rows (§15.13.2): cluster-key columns in key order,
+    /// Column order as Oracle stores fetched rows: cluster-key columns in key order,
     /// then the rest in declared order.
     /// </summary>
     public string[] PhysicalOrder()

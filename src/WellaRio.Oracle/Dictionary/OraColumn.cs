@@ -1,3 +1,5 @@
+using WellaRio.Oracle.Types;
+
 namespace WellaRio.Oracle.Dictionary;
 
 public sealed class OraColumn
@@ -27,7 +29,7 @@ public sealed class OraColumn
     /// </summary>
     public Boolean Virtual => (Property & 0x8) != 0 || SegCol == 0;
     public Boolean Unused => (Property & 0x8000) != 0;
-    public Boolean National => CharsetForm == 2;
+    public Boolean National => CharsetForm == OraCharset.FormNChar;
 
     public String SqlType()
     {

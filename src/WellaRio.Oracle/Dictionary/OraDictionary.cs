@@ -305,12 +305,12 @@ public sealed class OraDictionary
         // Tables whose definition is gone but whose segment is still mapped: table objects
         // with a data object of their own that no cluster shares.
         var clusterDataObjs = new HashSet<uint>(Objects.Values
-            .Where(o => o.Type == 3 && o.DataObj != 0)
+            .Where(o => o.Type == ObjType.Cluster && o.DataObj != 0)
             .Select(o => o.DataObj));
         // Objects with Type 2 and a data object of their own get a table here only if TAB$ gave
         // none and no Type 3 object shares that data object.
         foreach (var obj in Objects.Values
-                     .Where(o => o.Type == 2 && o.DataObj != 0 && !_tablesByObj.ContainsKey(o.ObjNo)
+                     .Where(o => o.Type == ObjType.Table && o.DataObj != 0 && !_tablesByObj.ContainsKey(o.ObjNo)
                                  && !clusterDataObjs.Contains(o.DataObj))
                      .ToList())
         {
