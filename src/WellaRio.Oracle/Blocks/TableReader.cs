@@ -31,7 +31,7 @@ public sealed class TableReader
     /// <summary>
     /// Reset and refilled for every row before each onRow call.
     /// </summary>
-    private readonly OraRow _ow = new();          // scratch row — OnRow receivers must not retain it
+    private readonly OraRow _row = new();          // scratch row — OnRow receivers must not retain it
     private byte[] _scratch = [];
     /// <summary>
     /// Separate from _readBuf so following a chain does not overwrite the blocks still being
@@ -97,10 +97,10 @@ public sealed class TableReader
             bool deleted = (block[e] & 0x01) != 0;
             if (deleted ? filter == RowFilter.Live : filter == RowFilter.Deleted) continue;
 
-            _ow.Reset();
-            _ow.Dba = file.DbaOf(rel);
-            _ow.Slot = k;
-            _ow.FileIndex = fileIndex;
+            _row.Reset();
+            _row.Dba = file.DbaOf(rel);
+            _row.Slot = k;
+            _row.FileIndex = fileIndex;
 
             // The key columns start after the entry's 2-byte header and the leaf's DataSize bytes.
             int pos = e + 2 + leaf.DataSize;
@@ -112,7 +112,7 @@ public sealed class TableReader
                 int l = block[pos++];
                 // 0xFF marks a null column; 0xFE means the real length follows in the next two
                 // bytes.
-                if (l == 0xFF) { _ow.AppendNull(); continue; }
+                if (l == 0xFF) { _row.AppendNull(); continue; }
                 if (l == 0xFE)
                 {
                     if (pos + 2 > limit) { ok = false; break; }
@@ -120,21 +120,21 @@ public sealed class TableReader
                     pos += 2;
                 }
                 if (pos + l > limit) { ok = false; break; }
-                _ow.AppendValue(block.Slice(pos, l));
+                _row.AppendValue(block.Slice(pos, l));
                 pos += l;
             }
             if (!ok || !RowPiece.TryRead(block, be, pos, out var piece)) { stats.BadRows++; continue; }
 
             // Bit 0x10 is added to the piece's flags to mark the leaf entry as deleted.
-            _ow.Flags = (byte)(piece.Flags | (deleted ? RowFlag.Deleted : 0));
-            _ow.KeyColumns = _ow.Count;
+            _row.Flags = (byte)(piece.Flags | (deleted ? RowFlag.Deleted : 0));
+            _row.KeyColumns = _row.Count;
             // Columns beyond the leaf live in the overflow segment, so the chain is followed under
             // the overflow object id.
             var overflow = source with { DataObj = source.OverflowObj };
-            if (!FetchForward(block, be, piece, overflow, file)) _ow.Complete = false;
-            if (!_ow.Complete) stats.IncompleteRows++;
+            if (!FetchForward(block, be, piece, overflow, file)) _row.Complete = false;
+            if (!_row.Complete) stats.IncompleteRows++;
             if (deleted) stats.DeletedRows++; else stats.Rows++;
-            onRow(_ow);
+            onRow(_row);
         }
     }
 
@@ -168,11 +168,11 @@ public sealed class TableReader
             if (head.IsClusterKey) continue;     // cluster key pieces are not rows themselves
             if ((head.IsDeleted ? filter == RowFilter.Live : filter == RowFilter.Deleted)) continue;
 
-            _ow.Reset();
-            _ow.Flags = head.Flags;
-            _ow.Dba = dba;
-            _ow.Slot = slot - first;
-            _ow.FileIndex = fileIndex;
+            _row.Reset();
+            _row.Flags = head.Flags;
+            _row.Dba = dba;
+            _row.Slot = slot - first;
+            _row.FileIndex = fileIndex;
 
             // Continued piece with no columns of its own: the columns come from its chain.
             bool chainedOnly = source.ClusterTable > 0 && !head.IsFirst && head.ColumnCount == 0 && head.HasNext;
@@ -182,21 +182,21 @@ public sealed class TableReader
 
             if (db.Compressed)
             {
-                if (!head.ReadCompressed(block, be, db, _ow) || head.HasNext) { stats.BadRows++; continue; }
-                _ow.PrependFrom(db.ColumnOrder(block), 0);
+                if (!head.ReadCompressed(block, be, db, _row) || head.HasNext) { stats.BadRows++; continue; }
+                _row.PrependFrom(db.ColumnOrder(block), 0);
             }
             else
             {
                 // A chain failure with nothing read beyond the key columns and no next pointer
                 // counts as a bad row; otherwise the partial row is still delivered, marked
                 // incomplete.
-                if (!FetchForward(block, be, head, source, file, chainedOnly)) { if (_ow.Count == _ow.KeyColumns && !head.HasNext) { stats.BadRows++; continue; }
-                    _ow.Complete = false; }
+                if (!FetchForward(block, be, head, source, file, chainedOnly)) { if (_row.Count == _row.KeyColumns && !head.HasNext) { stats.BadRows++; continue; }
+                    _row.Complete = false; }
             }
 
-            if (!_ow.Complete) stats.IncompleteRows++;
+            if (!_row.Complete) stats.IncompleteRows++;
             if (head.IsDeleted) stats.DeletedRows++; else stats.Rows++;
-            onRow(_ow);
+            onRow(_row);
         }
     }
 
@@ -207,7 +207,7 @@ public sealed class TableReader
     private bool FetchForward(ReadOnlySpan<byte> block, bool be, RowPiece piece, RowSource source, OraDataFile headFile, bool chainedOnly = false)
     {
         // Follows the continuation pieces block by block; the number of hops is bounded for safety.
-        if (!piece.ReadColumns(block, be, _ow, preferContinuation: false)) return false;
+        if (!piece.ReadColumns(block, be, _row, preferContinuation: false)) return false;
 
         var next = piece;
         bool hadNext = (piece.Flags & RowFlag.NextContinues) != 0;
@@ -240,7 +240,7 @@ public sealed class TableReader
             if (chainedOnly) { if (!ReadKeyRow(buf, file.BigEndian, db, pc)) return false; chainedOnly = false; }
             // Continuation handling is asked for only when the previous piece said it continues
             // and this piece is flagged as continued.
-            if (!pc.ReadColumns(buf, file.BigEndian, _ow, preferContinuation: hadNext && (pc.Flags & RowFlag.PrevContinues) != 0)) return false;
+            if (!pc.ReadColumns(buf, file.BigEndian, _row, preferContinuation: hadNext && (pc.Flags & RowFlag.PrevContinues) != 0)) return false;
             hadNext = (pc.Flags & RowFlag.NextContinues) != 0;
 
             next = pc;
@@ -257,9 +257,9 @@ public sealed class TableReader
         if (piece.ClusterKeyIndex >= num) return false;
         int off = db.RowOffset(block, be, first + piece.ClusterKeyIndex);
         if (off < 0 || !RowPiece.TryRead(block, be, off, out var cluster) || !cluster.IsClusterKey) return false;
-        if (!cluster.ReadColumns(block, be, _ow, preferContinuation: false)) return false;
+        if (!cluster.ReadColumns(block, be, _row, preferContinuation: false)) return false;
         // Everything read so far is the key, so later columns follow the key columns.
-        _ow.KeyColumns = _ow.Count;
+        _row.KeyColumns = _row.Count;
         return true;
     }
 }
