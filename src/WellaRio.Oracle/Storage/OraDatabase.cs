@@ -66,7 +66,7 @@ public sealed class OraDatabase : IDisposable {
         if (unknown.Count > 0) {
             // Files with no readable header are grouped by folder, ignoring case; a file with no
             // folder falls into a shared fallback group.
-            foreach (var g in unknown.GroupBy(c => Path.GetDirectoryName(c.Path) ?? UiStrings.SuffixDatabasePart, StringComparer.OrdinalIgnoreCase)) {
+            foreach (var g in unknown.GroupBy(c => Path.GetDirectoryName(c.Path) ?? UiStrings.NoFolderGroupKey, StringComparer.OrdinalIgnoreCase)) {
                 // Bucket by the folder they came from rather than one bucket for everything.
                 var bucket = groups.Values
                     .Select(b => (Db: b, Match: b._files.Count(c => string.Equals(Path.GetDirectoryName(c.Path), g.Key, StringComparison.OrdinalIgnoreCase))))
@@ -75,7 +75,7 @@ public sealed class OraDatabase : IDisposable {
                     .Select(x => x.Db)
                     .FirstOrDefault();
                 if (bucket is null) {
-                    bucket = new OraDatabase { Name = Path.GetFileName(g.Key) is { Length: > 0 } n ? n : UiStrings.SuffixDatabase };
+                    bucket = new OraDatabase { Name = Path.GetFileName(g.Key) is { Length: > 0 } n ? n : UiStrings.DefaultDatabaseName };
                     // Folder-only groups get keys with DBID 0 and the top bit of con_id set, so
                     // they never collide with a real header stamp or with each other.
                     groups[(0, 0, 0x80000000u + (uint)groups.Count)] = bucket;

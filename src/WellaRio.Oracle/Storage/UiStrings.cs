@@ -10,7 +10,7 @@ public static class UiStrings
     /// <summary>Suffix of the seed PDB (CON_ID 2).</summary>
     public const string SuffixSeedPdb = " [PDB seed]";
     /// <summary>Group key of files without a folder.</summary>
-    public const string SuffixDatabasePart = "";
+    public const string NoFolderGroupKey = "";
     /// <summary>Name of a database that only a folder-less group makes up.</summary>
-    public const string SuffixDatabase = "Database";
+    public const string DefaultDatabaseName = "Database";
 }
