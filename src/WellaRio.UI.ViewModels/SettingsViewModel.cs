@@ -25,9 +25,9 @@ public sealed class SettingsViewModel : ObservableObject
         _s = app.Settings.Clone();
         SaveCommand = new RelayCommand(() => Save());
         ResetCommand = new RelayCommand(Reset);
-        BrowseOutput = new RelayCommand(() => BrowseFolder(L.SettingsResultBrowse, p => OutputDirectory = p, OutputDirectory));
-        BrowseWorkspace = new RelayCommand(() => BrowseFolder(L.SettingsRecoveryBrowse, p => WorkspaceDirectory = p, WorkspaceDirectory));
-        BrowseTemp = new RelayCommand(() => BrowseFolder(L.SettingsRecoveryBrowse, p => TemporaryDirectory = p, TemporaryDirectory));
+        BrowseOutput = new RelayCommand(() => BrowseFolder(SettingsStrings.SettingsResultBrowse, p => OutputDirectory = p, OutputDirectory));
+        BrowseWorkspace = new RelayCommand(() => BrowseFolder(SettingsStrings.SettingsRecoveryBrowse, p => WorkspaceDirectory = p, WorkspaceDirectory));
+        BrowseTemp = new RelayCommand(() => BrowseFolder(SettingsStrings.SettingsRecoveryBrowse, p => TemporaryDirectory = p, TemporaryDirectory));
         OpenLogsFolder = new RelayCommand(() => app.Ui.OpenFolder(app.Log.Folder));
         ViewLog = new RelayCommand(LoadLog);
         ExportLogs = new RelayCommand(Export);
@@ -38,16 +38,16 @@ public sealed class SettingsViewModel : ObservableObject
         LoadLog();
     }
 
-    public string Title => L.SettingsTitle;
-    public IReadOnlyList<string> Sections { get; } = new[] { L.SettingsSectionGeneral, L.SettingsSectionLogging, L.SettingsSectionUpdates, L.SettingsSectionLogs, L.SettingsSectionAbout, L.SettingsSectionActivation, "Diagnostics" };
-    private string _section = L.SettingsSectionGeneral;
+    public string Title => SettingsStrings.SettingsTitle;
+    public IReadOnlyList<string> Sections { get; } = new[] { SettingsStrings.SettingsSectionGeneral, SettingsStrings.SettingsSectionLogging, SettingsStrings.SettingsSectionUpdates, SettingsStrings.SettingsSectionLogs, SettingsStrings.SettingsSectionAbout, SettingsStrings.SettingsSectionActivation, "Diagnostics" };
+    private string _section = SettingsStrings.SettingsSectionGeneral;
     public string SelectedSection { get => _section; set => Set(ref _section, value); }
     public ObservableCollection<string> ValidationErrors { get; } = new();
     private string _status = string.Empty;
     public string Status { get => _status; private set => Set(ref _status, value); }
 
     // General
-    public IReadOnlyList<string> Languages { get; } = new[] { L.SettingsLanguageEnglish };
+    public IReadOnlyList<string> Languages { get; } = new[] { SettingsStrings.SettingsLanguageEnglish };
     public string Language { get => _s.General.Language; set { _s.General.Language = value; OnPropertyChanged(); } }
     public string OutputDirectory { get => _s.General.OutputDirectory; set { _s.General.OutputDirectory = value; OnPropertyChanged(); } }
     public string WorkspaceDirectory { get => _s.Recovery.WorkspaceDirectory; set { _s.Recovery.WorkspaceDirectory = value; OnPropertyChanged(); } }
@@ -60,14 +60,14 @@ public sealed class SettingsViewModel : ObservableObject
     /// The processor count is placed between the localized prefix and the closing parenthesis, e.g.
     /// 8 gives "...8)".
     /// </summary>
-    public string ProcessorInfo => L.SettingsProcessors + Environment.ProcessorCount + ")";
+    public string ProcessorInfo => SettingsStrings.SettingsProcessors + Environment.ProcessorCount + ")";
 
     // Logging
     public IReadOnlyList<LogLevel> LogLevels { get; } = Enum.GetValues<LogLevel>();
     public LogLevel LogLevel { get => _s.Logging.Level; set { _s.Logging.Level = value; OnPropertyChanged(); } }
     public string LogFolder => _app.Log.Folder;
     public IReadOnlyList<string> LogFiles => Logging.FileLogManager.LogFiles;
-    private string _selectedLog = L.SettingsLogCurrent;
+    private string _selectedLog = SettingsStrings.SettingsLogCurrent;
     /// <summary>
     /// Reloads the viewer only when the selection actually changes.
     /// </summary>
@@ -113,7 +113,7 @@ public sealed class SettingsViewModel : ObservableObject
         // Any validation error blocks saving entirely; nothing is written and false is returned.
         if (ValidationErrors.Count > 0)
         {
-            Status = L.SettingsInvalid;
+            Status = SettingsStrings.SettingsInvalid;
             return false;
         }
 
@@ -126,12 +126,12 @@ public sealed class SettingsViewModel : ObservableObject
         }
         catch (IOException error)
         {
-            _app.Report(new UserFacingError(L.ErrSettingsSaveTitle, L.ErrSettingsSaveSummary, L.ErrSettingsSaveAdvice, error.ToString()));
+            _app.Report(new UserFacingError(SettingsStrings.ErrSettingsSaveTitle, SettingsStrings.ErrSettingsSaveSummary, SettingsStrings.ErrSettingsSaveAdvice, error.ToString()));
             return false;
         }
         catch (UnauthorizedAccessException error)
         {
-            _app.Report(new UserFacingError(L.ErrSettingsSaveTitle, L.ErrSettingsSaveSummary, L.ErrSettingsSaveAdvice, error.ToString()));
+            _app.Report(new UserFacingError(SettingsStrings.ErrSettingsSaveTitle, SettingsStrings.ErrSettingsSaveSummary, SettingsStrings.ErrSettingsSaveAdvice, error.ToString()));
             return false;
         }
 
@@ -141,14 +141,14 @@ public sealed class SettingsViewModel : ObservableObject
         // Applied here because the logger holds its own minimum level; saving alone would not
         // change what gets logged.
         _app.Log.MinimumLevel = _s.Logging.Level;
-        _app.Log.Info(LogChannel.Application, L.SettingsSaved);
-        Status = L.SettingsSaved;
+        _app.Log.Info(LogChannel.Application, SettingsStrings.SettingsSaved);
+        Status = SettingsStrings.SettingsSaved;
         return true;
     }
 
     private void Reset()
     {
-        if (!_app.Ui.Confirm(L.SettingsResetTitle, L.SettingsResetConfirm))
+        if (!_app.Ui.Confirm(SettingsStrings.SettingsResetTitle, SettingsStrings.SettingsResetConfirm))
         {
             return;
         }
@@ -163,7 +163,7 @@ public sealed class SettingsViewModel : ObservableObject
             OnPropertyChanged(property);
         }
 
-        Status = L.SettingsResetDone;
+        Status = SettingsStrings.SettingsResetDone;
     }
 
     private void BrowseFolder(string title, Action<string> assign, string current)
@@ -186,7 +186,7 @@ public sealed class SettingsViewModel : ObservableObject
     {
         // Suggested name carries today's date, e.g. ASORACONVERTER_LOGS_20240315.log for 15 March
         // 2024.
-        var destination = _app.Ui.PickSaveFile(L.SettingsLogExport, $"ASORACONVERTER_LOGS_{DateTime.Now:yyyyMMdd}.log", "Log|*.log");
+        var destination = _app.Ui.PickSaveFile(SettingsStrings.SettingsLogExport, $"ASORACONVERTER_LOGS_{DateTime.Now:yyyyMMdd}.log", "Log|*.log");
         if (destination is null)
         {
             return;
@@ -195,21 +195,21 @@ public sealed class SettingsViewModel : ObservableObject
         try
         {
             _app.Log.Export(destination);
-            Status = L.SettingsLogExportDone + destination;
+            Status = SettingsStrings.SettingsLogExportDone + destination;
         }
         catch (IOException error)
         {
-            _app.Report(new UserFacingError(L.ErrLogExportTitle, L.ErrLogExportSummary, L.ErrLogExportAdvice, error.ToString()));
+            _app.Report(new UserFacingError(SettingsStrings.ErrLogExportTitle, SettingsStrings.ErrLogExportSummary, SettingsStrings.ErrLogExportAdvice, error.ToString()));
         }
         catch (UnauthorizedAccessException error)
         {
-            _app.Report(new UserFacingError(L.ErrLogExportTitle, L.ErrLogExportSummary, L.ErrLogExportAdvice, error.ToString()));
+            _app.Report(new UserFacingError(SettingsStrings.ErrLogExportTitle, SettingsStrings.ErrLogExportSummary, SettingsStrings.ErrLogExportAdvice, error.ToString()));
         }
     }
 
     private void Clear()
     {
-        if (!_app.Ui.Confirm(L.SettingsLogClear, L.SettingsLogClearConfirm))
+        if (!_app.Ui.Confirm(SettingsStrings.SettingsLogClear, SettingsStrings.SettingsLogClearConfirm))
         {
             return;
         }
@@ -224,7 +224,7 @@ public sealed class SettingsViewModel : ObservableObject
 
     private async Task CheckAsync()
     {
-        UpdateStatus = L.SettingsUpdateChecking;
+        UpdateStatus = SettingsStrings.SettingsUpdateChecking;
         // The check is cancelled after 20 seconds through this token.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         // Uses the URL in the working copy, so an unsaved edit to UpdateUrl is what gets checked.
@@ -232,8 +232,8 @@ public sealed class SettingsViewModel : ObservableObject
         // A reported problem takes precedence over the version result. Release notes, when
         // present, start on a new line after the version.
         UpdateStatus = result.Problem ?? (result.UpdateAvailable
-            ? L.SettingsUpdateAvailablePrefix + result.Latest!.LatestVersion + ". " + (string.IsNullOrWhiteSpace(result.Latest.ReleaseNotes) ? string.Empty : "\r\n" + result.Latest.ReleaseNotes)
-            : L.SettingsUpdateAlready + result.InstalledVersion + ".");
+            ? SettingsStrings.SettingsUpdateAvailablePrefix + result.Latest!.LatestVersion + ". " + (string.IsNullOrWhiteSpace(result.Latest.ReleaseNotes) ? string.Empty : "\r\n" + result.Latest.ReleaseNotes)
+            : SettingsStrings.SettingsUpdateAlready + result.InstalledVersion + ".");
     }
 }
 

@@ -142,16 +142,16 @@ public sealed class WorkPagesTests
         Assert.Equal(LogLevel.Debug, host.App.Log.MinimumLevel);
 
         settings.ResetCommand.Execute(null);
-        Assert.Contains($"confirm:{L.SettingsResetTitle}|{L.SettingsResetConfirm}", host.Ui.Calls);
+        Assert.Contains($"confirm:{SettingsStrings.SettingsResetTitle}|{SettingsStrings.SettingsResetConfirm}", host.Ui.Calls);
         Assert.Equal(AppSettings.CreateDefault(host.App.Paths).General.OutputDirectory, settings.OutputDirectory);
 
         settings.ViewLog.Execute(null);
-        Assert.Contains(L.SettingsSaved, settings.LogText);
+        Assert.Contains(SettingsStrings.SettingsSaved, settings.LogText);
         host.Ui.SaveAnswer = host.Root.File("exported.log");
         settings.ExportLogs.Execute(null);
-        Assert.Contains(L.SettingsSaved, File.ReadAllText(host.Ui.SaveAnswer));
+        Assert.Contains(SettingsStrings.SettingsSaved, File.ReadAllText(host.Ui.SaveAnswer));
         settings.ClearLogs.Execute(null);
-        Assert.Contains($"confirm:{L.SettingsLogClear}|{L.SettingsLogClearConfirm}", host.Ui.Calls);
+        Assert.Contains($"confirm:{SettingsStrings.SettingsLogClear}|{SettingsStrings.SettingsLogClearConfirm}", host.Ui.Calls);
         Assert.Equal("0 log files cleared.", settings.Status);
     }
 
@@ -222,7 +222,7 @@ public sealed class WorkPagesTests
         await settings.CheckUpdates.ExecuteAsync();
 
         Assert.Equal(newer, host.Shell.HasUpdateNotice);
-        Assert.StartsWith(newer ? L.SettingsUpdateAvailablePrefix + offered : L.SettingsUpdateAlready + Branding.Version, settings.UpdateStatus);
+        Assert.StartsWith(newer ? SettingsStrings.SettingsUpdateAvailablePrefix + offered : SettingsStrings.SettingsUpdateAlready + Branding.Version, settings.UpdateStatus);
     }
 
     [Fact]

@@ -3,7 +3,7 @@ using WellaRio.Logging;
 namespace WellaRio.UI.ViewModels;
 
 /// <summary>The words of the Settings page.</summary>
-public static class L
+public static class SettingsStrings
 {
     public const string SettingsTitle = "Settings";
     public const string SettingsSectionGeneral = "General";
