@@ -12,7 +12,7 @@ public sealed class JobsViewModel : ObservableObject
     private readonly AppServices _app;
     private readonly Dictionary<Job, JobRow> _rows = new();
     private JobRow? _selected;
-    private string _log = Texte.Leer;
+    private string _log = JobsReportsLicenseStrings.Empty;
 
     public JobsViewModel(AppServices app)
     {
@@ -48,7 +48,7 @@ public sealed class JobsViewModel : ObservableObject
         };
     }
 
-    public string Title => Texte.Aufträge;
+    public string Title => JobsReportsLicenseStrings.JobsTitle;
 
     public ObservableCollection<JobRow> Rows { get; } = new();
 
@@ -82,7 +82,7 @@ public sealed class JobsViewModel : ObservableObject
         {
             var job = Selected?.Job;
             return job is { Warnings.Count: > 0 }
-                ? $"{job.Warnings.Count}{Texte.AufträgeWarnungenZusatz}"
+                ? $"{job.Warnings.Count}{JobsReportsLicenseStrings.JobsWarningsSuffix}"
                 : string.Empty;
         }
     }
@@ -107,7 +107,7 @@ public sealed class JobsViewModel : ObservableObject
         // Meldungen sammeln sich; nur die letzten anzeigen, der Rest liegt im Protokoll.
         Log = lines.Count <= 2000
             ? string.Join(Environment.NewLine, lines)
-            : $"{Texte.AufträgeÄltereEinträgeAbgeschnittenPräfix}{lines.Count - 2000}{Texte.AufträgeÄltereEinträgeAbgeschnittenMitte}{_selected!.Job.LogPath}{Environment.NewLine}"
+            : $"{JobsReportsLicenseStrings.JobsLogCutPrefix}{lines.Count - 2000}{JobsReportsLicenseStrings.JobsLogCutMiddle}{_selected!.Job.LogPath}{Environment.NewLine}"
                 + string.Join(Environment.NewLine, lines.Skip(lines.Count - 2000));
 
         // Warnings and the command states depend on the selected job, so they are refreshed

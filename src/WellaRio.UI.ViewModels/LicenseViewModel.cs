@@ -10,9 +10,9 @@ namespace WellaRio.UI.ViewModels;
 public sealed class LicenseViewModel : ObservableObject
 {
     private readonly AppServices _app;
-    private string _keyText = Texte.ErstellTextLeer;
-    private string _purchaseCode = Texte.ErstellTextLeer;
-    private string _message = Texte.ErstellTextLeer;
+    private string _keyText = JobsReportsLicenseStrings.Empty;
+    private string _purchaseCode = JobsReportsLicenseStrings.Empty;
+    private string _message = JobsReportsLicenseStrings.Empty;
 
     public LicenseViewModel(AppServices app)
     {
@@ -22,12 +22,12 @@ public sealed class LicenseViewModel : ObservableObject
         ActivateCommand = new RelayCommand(() => Activate(), () => !string.IsNullOrWhiteSpace(KeyText));
         OnlineCommand = new AsyncRelayCommand(ActivateOnlineAsync,
             () => OnlineAvailable && !string.IsNullOrWhiteSpace(PurchaseCode));
-        RenewCommand = new RelayCommand(() => _app.Ui.OpenUrl(Texte.CreditsVerlängernUrl));
-        BuyCommand = new RelayCommand(() => _app.Ui.OpenUrl(Texte.CreditsProkaufenUrl));
+        RenewCommand = new RelayCommand(() => _app.Ui.OpenUrl(JobsReportsLicenseStrings.RenewUrl));
+        BuyCommand = new RelayCommand(() => _app.Ui.OpenUrl(JobsReportsLicenseStrings.PurchaseUrl));
         CopyMachineIdCommand = new RelayCommand(() =>
         {
             _app.Ui.CopyText(LicenseStatus.MachineId);
-            Message = Texte.KennungKopiert;
+            Message = JobsReportsLicenseStrings.MachineIdCopied;
         });
         RemoveCommand = new AsyncRelayCommand(RemoveAsync,
             () => LicenseStatus.IsLicensed || LicenseStatus.State == LicenseState.Expired ||
@@ -41,26 +41,26 @@ public sealed class LicenseViewModel : ObservableObject
     public string ProductName => LicenseStatus.ProductName;
     public string EditionText => LicenseStatus.Edition switch
     {
-        Edition.Pro or Edition.Enterprise => Texte.Vollversion,
-        Edition.Trial => Texte.Testversion,
-        _ => Texte.KeineEdition,
+        Edition.Pro or Edition.Enterprise => JobsReportsLicenseStrings.EditionFull,
+        Edition.Trial => JobsReportsLicenseStrings.EditionTrial,
+        _ => JobsReportsLicenseStrings.EditionNone,
     };
     public string LicensedTo => LicenseStatus.LicensedTo is { } to
         ? LicenseStatus.Company is { Length: > 0 } c && c != to ? $"{to} — {c}" : to
-        : Texte.Bindestrich;
-    public string Expires => LicenseStatus.Expires?.ToString("yyyy-MM-dd") ?? Texte.Bindestrich;
+        : JobsReportsLicenseStrings.Hyphen;
+    public string Expires => LicenseStatus.Expires?.ToString("yyyy-MM-dd") ?? JobsReportsLicenseStrings.Hyphen;
     public string DaysLeft => LicenseStatus.DaysLeft is { } d
-        ? d < 0 ? $"{Texte.LizenzAbgelaufenVor}{-d}{Texte.ZeitatomOhneSekundenGeviertstrich}" : $"{d}{Texte.ZeitatomOhneSekundenTageverbleibend}"
-        : Texte.Bindestrich;
+        ? d < 0 ? $"{JobsReportsLicenseStrings.LicenseExpiredPrefix}{-d}{JobsReportsLicenseStrings.LicenseDaysAgoSuffix}" : $"{d}{JobsReportsLicenseStrings.LicenseDaysLeftSuffix}"
+        : JobsReportsLicenseStrings.Hyphen;
     public string MachineId => LicenseStatus.MachineId;
-    public string LicenseId => LicenseStatus.LicenseId ?? Texte.Bindestrich;
+    public string LicenseId => LicenseStatus.LicenseId ?? JobsReportsLicenseStrings.Hyphen;
 
     /// <summary>Auslastung der Lizenz.</summary>
     public string Usage => LicenseStatus.Edition switch
     {
-        Edition.Trial => Texte.LizenzSchutzzeitraum,
-        Edition.Pro or Edition.Enterprise => $"{Texte.LizenzBisZuMaschinenBegrenztPräfix}{LicenseStatus.AllowedMachines}{Texte.LizenzBegünstigungUnklarSuffix}",
-        _ => Texte.LizenzKeineNutzungFreigefahren,
+        Edition.Trial => JobsReportsLicenseStrings.LicenseUsageTrial,
+        Edition.Pro or Edition.Enterprise => $"{JobsReportsLicenseStrings.LicenseUsageMachinesPrefix}{LicenseStatus.AllowedMachines}{JobsReportsLicenseStrings.LicenseUsageMachinesSuffix}",
+        _ => JobsReportsLicenseStrings.LicenseUsageNone,
     };
 
     public string StatusMessage => LicenseStatus.Message;
@@ -71,8 +71,8 @@ public sealed class LicenseViewModel : ObservableObject
 
     /// <summary>Hinweis am primären Eingabefeld, ob die Online-Aktivierung verfügbar ist.</summary>
     public string OnlineHint => OnlineAvailable
-        ? Texte.LizenzTooltipVollversionNummerOnlinePrüfen
-        : Texte.LizenzOfflinePrüfungSratenicht;
+        ? JobsReportsLicenseStrings.LicenseOnlineHint
+        : JobsReportsLicenseStrings.LicenseOfflineHint;
     public string KeyText
     {
         get => _keyText;
@@ -120,12 +120,12 @@ public sealed class LicenseViewModel : ObservableObject
         if (error is not null)
         {
             Message = error;
-            _app.Log.Write(LogChannel.App, LogLevel.Warning, Texte.AktivierungAbgelehnt + error);
+            _app.Log.Write(LogChannel.App, LogLevel.Warning, JobsReportsLicenseStrings.ActivationRefused + error);
             return;
         }
 
         // The key field is cleared only on success, so a rejected key stays for correction.
-        KeyText = Texte.ErstellTextLeer;
+        KeyText = JobsReportsLicenseStrings.Empty;
         if (purchaseCode is not null)
         {
             // The purchase code is stored only after successful activation, so a later removal can
@@ -137,9 +137,9 @@ public sealed class LicenseViewModel : ObservableObject
         // from it.
         _app.RefreshLicense();
 
-        Message = $"{Texte.LizenzAktiviert}{LicenseStatus.ProductName}{Texte.LizenzFür}{LicenseStatus.LicensedTo}{Texte.LizenzGiltBisPräfix}{Expires}.";
+        Message = $"{JobsReportsLicenseStrings.LicenseActivated}{LicenseStatus.ProductName}{JobsReportsLicenseStrings.LicenseFor}{LicenseStatus.LicensedTo}{JobsReportsLicenseStrings.LicenseValidUntilPrefix}{Expires}.";
         _app.Log.Write(LogChannel.App, LogLevel.Info,
-            $"{Texte.LizenzAktiviert}{LicenseStatus.LicenseId}, {EditionText}{Texte.LizenzGiltBisPräfix}{Expires}.");
+            $"{JobsReportsLicenseStrings.LicenseActivated}{LicenseStatus.LicenseId}, {EditionText}{JobsReportsLicenseStrings.LicenseValidUntilPrefix}{Expires}.");
     }
 
     /// <summary>Online-Aktivierung: Kaufcode an den Online-Dienst,
@@ -147,7 +147,7 @@ public sealed class LicenseViewModel : ObservableObject
     /// Einspielen.</summary>
     private async Task ActivateOnlineAsync()
     {
-        Message = Texte.LizenzWirdGeprüft;
+        Message = JobsReportsLicenseStrings.LicenseChecking;
         // The service call is given 45 seconds; the disposal at method end releases the timer.
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(45));
         // Trimmed so pasted codes with surrounding spaces still match; the same trimmed value is
@@ -163,7 +163,7 @@ public sealed class LicenseViewModel : ObservableObject
             // otherwise it stays for another try.
             if (LicenseStatus.IsLicensed)
             {
-                PurchaseCode = Texte.ErstellTextLeer;
+                PurchaseCode = JobsReportsLicenseStrings.Empty;
             }
         }
         else
@@ -177,7 +177,7 @@ public sealed class LicenseViewModel : ObservableObject
     /// vorher beim Online-Dienst abgemeldet.</summary>
     private async Task RemoveAsync()
     {
-        if (!_app.Ui.Confirm(Texte.LizenzLizenzEntfernen, Texte.LizenzzenEntfernen))
+        if (!_app.Ui.Confirm(JobsReportsLicenseStrings.LicenseRemoveTitle, JobsReportsLicenseStrings.LicenseRemoveConfirm))
         {
             return;
         }
@@ -199,7 +199,7 @@ public sealed class LicenseViewModel : ObservableObject
         _app.RefreshLicense();
         // The message tells whether the online sign-off succeeded, as the local removal always
         // happens.
-        Message = removed ? Texte.LizenzLizenzEntfernt : Texte.LizenzOnlineDasNachdemLokalEntfernt;
+        Message = removed ? JobsReportsLicenseStrings.LicenseRemoved : JobsReportsLicenseStrings.LicenseRemovedLocallyOnly;
     }
 
     private void OnLicenseChanged()

@@ -12,7 +12,7 @@ public sealed class ReportsViewModel : ObservableObject
 {
     private readonly AppServices _app;
     private string _outputFolder;
-    private string _status = Texte.ErstellTextLeer;
+    private string _status = JobsReportsLicenseStrings.Empty;
     /// <summary>
     /// Always read through the workspace, so the fields below follow whichever case the workspace
     /// currently holds.
@@ -38,7 +38,7 @@ public sealed class ReportsViewModel : ObservableObject
         app.Workspace.Changed += () => _app.Dispatch.Invoke(Refresh);
     }
 
-    public string Title => Texte.ReporteTitel;
+    public string Title => JobsReportsLicenseStrings.ReportsTitle;
 
     // ------------------------------------------------------------------ Kunde
 
@@ -129,7 +129,7 @@ public sealed class ReportsViewModel : ObservableObject
     }
 
     /// <summary>Zur Anzeige: ohne aktive Datenbank ist ein Bericht nicht möglich.</summary>
-    public string Database => _app.Workspace.Current?.Name ?? Texte.LeerGeviertstrich;
+    public string Database => _app.Workspace.Current?.Name ?? JobsReportsLicenseStrings.EmDash;
 
     /// <summary>Gerade geschriebene Berichte – zum Öffnen.</summary>
     public ObservableCollection<string> Written { get; } = new();
@@ -146,7 +146,7 @@ public sealed class ReportsViewModel : ObservableObject
 
     private void Browse()
     {
-        var folder = _app.Ui.PickFolder(Texte.OrdnerEineBerichtsausgabeWählen, OutputFolder);
+        var folder = _app.Ui.PickFolder(JobsReportsLicenseStrings.ReportsChooseFolder, OutputFolder);
         if (folder is not null)
         {
             OutputFolder = folder;
@@ -185,9 +185,9 @@ public sealed class ReportsViewModel : ObservableObject
             // The timestamp to the second keeps repeated runs from overwriting each other, e.g.
             // 20240131_154502; two runs within the same second share a name. The database name is
             // sanitised because it becomes part of the file name.
-            var baseName = $"{Texte.ErstellBerichtsdateiPräfix}{PathSafety.SanitizeFileName(session.Name, Texte.Datenbank)}{Texte.ErstellStammVersion}{DateTime.Now:yyyyMMdd_HHmmss}";
-            var html = Path.Combine(OutputFolder, baseName + Texte.ErstellHtmlErweiterung);
-            var pdf = Path.Combine(OutputFolder, baseName + Texte.ErstellPdfErweiterung);
+            var baseName = $"{JobsReportsLicenseStrings.ReportFilePrefix}{PathSafety.SanitizeFileName(session.Name, JobsReportsLicenseStrings.ReportDefaultName)}{JobsReportsLicenseStrings.ReportFileSeparator}{DateTime.Now:yyyyMMdd_HHmmss}";
+            var html = Path.Combine(OutputFolder, baseName + JobsReportsLicenseStrings.HtmlExtension);
+            var pdf = Path.Combine(OutputFolder, baseName + JobsReportsLicenseStrings.PdfExtension);
 
             HtmlReportWriter.Save(document, html);
             // HTML is written first; if the PDF step throws, the HTML file remains on disk but is
@@ -197,12 +197,12 @@ public sealed class ReportsViewModel : ObservableObject
             Written.Insert(0, pdf);
             // Inserted after the PDF so the HTML ends up on top of the list.
             Written.Insert(0, html);
-            Status = Texte.ErstellBerichtErstellt;
+            Status = JobsReportsLicenseStrings.ReportWritten;
             return html;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
-            Status = Texte.ErstellBerichtNichtAngelegtPräfix + ex.Message;
+            Status = JobsReportsLicenseStrings.ReportNotWrittenPrefix + ex.Message;
             return null;
         }
     }
