@@ -52,7 +52,7 @@ public sealed class DashboardViewModel : ObservableObject
 
     public string Files => Session is { IsDump: false }
         ? $"{Session.Db.Files.Count:N0}{IO.OraStrings.DataFile}"
-        : Session is null ? NotAvailable : IO.OraStrings.Untreated;
+        : Session is null ? NotAvailable : IO.OraStrings.DumpFiles;
 
     public string Size => Session is null ? NotAvailable : ByteSize.Format(Session.TotalBytes);
 
@@ -69,7 +69,7 @@ public sealed class DashboardViewModel : ObservableObject
     public string Tables => HasSession ? Session!.Tables.Count.ToString("N0") : NotAvailable;
 
     public string DictionaryState => HasSession
-        ? (Session!.HasDictionary ? IO.OraStrings.CoherenceChecked : IO.OraStrings.Absent)
+        ? (Session!.HasDictionary ? IO.OraStrings.Present : IO.OraStrings.Absent)
         : NotAvailable;
 
     public string DamagedBlocks
@@ -84,7 +84,7 @@ public sealed class DashboardViewModel : ObservableObject
             // Math.Max guards an empty block count; e.g. 12 damaged of 4,800 blocks gives "0.25".
             return damaged == 0
                 ? IO.OraStrings.NoAnomaly
-                : $"{damaged:N0}{IO.OraStrings.Paren}{100.0 * damaged / Math.Max(1, total):0.##}{IO.OraStrings.OfBlocks}";
+                : $"{damaged:N0}{IO.OraStrings.OpenParen}{100.0 * damaged / Math.Max(1, total):0.##}{IO.OraStrings.OfBlocks}";
         }
     }
 
@@ -92,7 +92,7 @@ public sealed class DashboardViewModel : ObservableObject
 
     public string State => Session is null
         ? IO.OraStrings.NotConfigured
-        : (HasSession ? IO.OraStrings.ReadyToExport : IO.OraStrings.Safe);
+        : (HasSession ? IO.OraStrings.ReadyToExport : IO.OraStrings.NotScanned);
 
     public string CurrentJob { get; private set; } = IO.OraStrings.None;
     public double JobProgress { get; private set; }
@@ -121,9 +121,9 @@ public sealed class DashboardViewModel : ObservableObject
             license.Message.Length > 0 ? license.Message : license.StateText));
 
         SystemStatus.Add(new StatusCheck(IO.OraStrings.Memory, CheckState.Info,
-            $"{ByteSize.Format(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes)}{IO.OraStrings.DisponiblesSlashP}{Environment.ProcessorCount}{IO.OraStrings.WorkersLocalCores}"));
+            $"{ByteSize.Format(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes)}{IO.OraStrings.AvailableSlash}{Environment.ProcessorCount}{IO.OraStrings.ProcessorCores}"));
         SystemStatus.Add(new StatusCheck(IO.OraStrings.PrivateMode, CheckState.Ok,
-            IO.OraStrings.ActifNotesSurThePCNothingSent));
+            IO.OraStrings.PrivateModeOn));
 
         RefreshJobs();
     }
@@ -143,7 +143,7 @@ public sealed class DashboardViewModel : ObservableObject
             // Less than 1 GiB (1,073,741,824 bytes) free on the folder's drive is a warning, not a
             // failure.
             return new StatusCheck(label, free < 1024L * 1024 * 1024 ? CheckState.Warning : CheckState.Ok,
-                $"{directory}{IO.OraStrings.SLibresSlash}{ByteSize.Format(free)}{IO.OraStrings.Free}");
+                $"{directory}{IO.OraStrings.FreeSpaceSeparator}{ByteSize.Format(free)}{IO.OraStrings.Free}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {

@@ -40,10 +40,10 @@ public sealed class ExportOptionsViewModel : ObservableObject
         _app = app;
         _formats =
         [
-            new(ExportFormat.Csv, IO.OraStrings.CSV, IO.OraStrings.UnFichierParTableAvecEntetesEtDelimiteurs),
-            new(ExportFormat.Json, IO.OraStrings.LinesNDJSON, IO.OraStrings.OneJSONObjectPerLineSDataframeable),
+            new(ExportFormat.Csv, IO.OraStrings.CSV, IO.OraStrings.CsvDescription),
+            new(ExportFormat.Json, IO.OraStrings.LinesNDJSON, IO.OraStrings.JsonDescription),
             new(ExportFormat.Parquet, IO.OraStrings.Parquet, IO.OraStrings.AnalyticColumnStoreWithRichTypes),
-            new(ExportFormat.DirectLoad, IO.OraStrings.DirectLoad, IO.OraStrings.DirectPathInThePDBViaTheOracle)
+            new(ExportFormat.DirectLoad, IO.OraStrings.DirectLoad, IO.OraStrings.DirectLoadDescription)
         ];
         // Indexes follow the order of _formats; any default without its own case, including direct
         // load, falls back to CSV.
@@ -149,7 +149,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
             ConnectionStatus = invalid;
             return;
         }
-        ConnectionStatus = IO.OraStrings.Test;
+        ConnectionStatus = IO.OraStrings.TestingConnection;
         try
         {
             // The connection probe runs on a worker thread to keep the UI responsive; only the
@@ -187,7 +187,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
         // Each refusal shows its reason and returns null, so no job is queued on any failed check.
         if (items.Count == 0)
         {
-            _app.Ui.ShowInfo(IO.OraStrings.Nothing, IO.OraStrings.SelectAnItemFirst);
+            _app.Ui.ShowInfo(IO.OraStrings.NothingSelected, IO.OraStrings.SelectAnItemFirst);
             return null;
         }
         if (!_app.Require(Feature.SaveRecoveredData) || !_app.RequireSize(session.TotalBytes))
@@ -219,7 +219,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
         // Each run writes to a fresh subfolder named from the sanitised session name and the local
         // time, so repeated exports do not overwrite each other.
         string folder = Path.Combine(Folder,
-            $"{PathSafety.SanitizeFileName(session.Name, IO.OraStrings.DefaultFileName)}{IO.OraStrings.SExportSlash}{DateTime.Now.ToString(IO.OraStrings.DdMmYyyyHhmmss)}");
+            $"{PathSafety.SanitizeFileName(session.Name, IO.OraStrings.DefaultFileName)}{IO.OraStrings.ExportFolderInfix}{DateTime.Now.ToString(IO.OraStrings.ExportTimestampFormat)}");
 
         var request = new ExportRequest
         {
@@ -242,7 +242,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
                 }
                 : null
         };
-        return _app.Jobs.Enqueue($"{IO.OraStrings.Export}{what}{IO.OraStrings.Paren}{Format.Title}{IO.OraStrings.Paren2}",
+        return _app.Jobs.Enqueue($"{IO.OraStrings.Export}{what}{IO.OraStrings.OpenParen}{Format.Title}{IO.OraStrings.CloseParen}",
             session.Name, ctx => ExportService.Run(request, ctx), folder);
     }
 

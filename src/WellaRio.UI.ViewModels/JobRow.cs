@@ -29,7 +29,7 @@ public sealed class JobRow : ObservableObject
 
     public string Message => Job.Message;
     public string Elapsed => Job.Started is null ? string.Empty : Job.Elapsed.ToString(@"hh\:mm\:ss");
-    public string Started => Job.Started?.ToString(IO.OraStrings.HhmmssTruss) ?? string.Empty;
+    public string Started => Job.Started?.ToString(IO.OraStrings.TimeOfDayFormat) ?? string.Empty;
 
     /// <summary>0 ok, 1 problem, 2 needing attention, 3 neutral.</summary>
     public int Severity => Job.Status switch
