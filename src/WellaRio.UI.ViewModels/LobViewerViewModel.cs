@@ -33,7 +33,7 @@ public sealed class LobViewerViewModel : ObservableObject
         SaveCommand = new RelayCommand(() => Save(view.Bytes, view.Extension, Strings.BlobSaveTitle));
         // This stays disabled while Unpacked is null, which is what keeps the null-forgiving
         // access from being reached.
-        SaveUnpackedCommand = new RelayCommand(() => Save(view.Unpacked!, view.UnpackedExtension, Strings.Unpacked), () => view.Unpacked != null);
+        SaveUnpackedCommand = new RelayCommand(() => Save(view.Unpacked!, view.UnpackedExtension, Strings.UnpackedSaveTitle), () => view.Unpacked != null);
         CopyCommand = new RelayCommand(() => app.Ui.CopyText(view.Text ?? ""), () => !string.IsNullOrEmpty(view.Text));
     }
 

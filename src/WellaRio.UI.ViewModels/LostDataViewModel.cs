@@ -139,7 +139,7 @@ public sealed class LostDataViewModel : ObservableObject
         OnPropertyChanged(nameof(NoDatabase));
         // Dumps get their own message even though fresh is null for them, so the user is not told
         // to open a database.
-        Status = app.Workspace.Current is { IsDump: true } ? Strings.LostDumpUnsupported : fresh == null ? Strings.OpenDatabase : Strings.LostNotSearched;
+        Status = app.Workspace.Current is { IsDump: true } ? Strings.LostDumpUnsupported : fresh == null ? Strings.LostNoDatabase : Strings.LostNotSearched;
         SearchCommand.Refresh();
         ExportCommand.Refresh();
     }
@@ -224,7 +224,7 @@ public sealed class LostDataViewModel : ObservableObject
             return;
         }
         var cts = previewCts = new CancellationTokenSource();
-        PreviewStatus = Strings.HtmlRendering;
+        PreviewStatus = Strings.LostPreviewLoading;
         try
         {
             // Same decoder the normal table preview uses — but against the row sources the

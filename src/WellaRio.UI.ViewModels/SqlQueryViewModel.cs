@@ -217,7 +217,7 @@ public sealed class SqlQueryViewModel : ObservableObject
         // A target folder that clashes with the session's source paths is refused, and the reason
         // is shown instead of writing.
         string? blocked = PathSafety.ValidateOutputFolder(Path.GetDirectoryName(target) ?? "", session.SourcePaths);
-        if (blocked is not null) { app.Ui.ShowInfo(Strings.NotExported, blocked); return; }
+        if (blocked is not null) { app.Ui.ShowInfo(Strings.NotSaved, blocked); return; }
 
         try
         {

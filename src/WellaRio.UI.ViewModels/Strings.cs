@@ -28,7 +28,7 @@ public static class Strings
     public const string TablesTitle = "Tables";
     public const string NavJobs = Loc.Navigation.Jobs;
     public const string ConnectFirst = "Open a database first (Open database).";
-    public const string RowsAreCounted = "All rows";
+    public const string RowsAll = "All rows";
     public const string RowsCurrent = "Current rows only";
     public const string RowsDeleted = "Deleted rows only";
     public const string PreviewTitle = "Preview";
@@ -59,10 +59,10 @@ public static class Strings
     public const string KindDropped = "Dropped";
     public const string KindHeap = "Table";
 
-    public static string TableNoteFibers() => "Segment, header lost";
-    public static string TableNoteSegment() => "Partition";
+    public static string TableNoteHeaderLost() => "Segment, header lost";
+    public static string TableNotePartition() => "Partition";
     public static string TableNotePartOfTable() => "Part of a table";
-    public static string TableNoteSegmentLabel(string label) => $" ({label})";
+    public static string TableNotePartLabel(string label) => $" ({label})";
 
     public static string SelectionObjects(bool one) => one ? "table" : "tables";
     public static string PreviewFirstRows(int rows) => $"Preview (first {rows:N0} rows)";
@@ -86,7 +86,7 @@ public static class Strings
     public const string LobFileFallback = "lob";
     public const string LobRow = "row";
     public const string BlobSaveTitle = "Save the LOB";
-    public const string Unpacked = "Save the unpacked content";
+    public const string UnpackedSaveTitle = "Save the unpacked content";
     public const string LobSaveFailed = "The file could not be written: ";
 
     public static string LobOpened(int row, string column) => $"Row {row:N0}, {column}: LOB opened.";
@@ -94,7 +94,7 @@ public static class Strings
     // ----- Lost data
 
     public const string LostData = "Lost data";
-    public const string OpenDatabase = "Open a database first.";
+    public const string LostNoDatabase = "Open a database first.";
     public const string LostDumpUnsupported = "A dump holds no truncated or dropped tables: the search works on data files.";
     public const string LostNotSearched = "Press Search to look for truncated and dropped tables.";
     public const string LostSearching = "Searching the data files…";
@@ -108,7 +108,7 @@ public static class Strings
     public const string LostEvidenceId = "Same segment (object number)";
     public const string LostEvidenceProbe = "Structure only";
     public const string LostEvidenceName = "Dictionary record";
-    public const string HtmlRendering = "Loading the preview…";
+    public const string LostPreviewLoading = "Loading the preview…";
     public const string NRows = "{0:N0} rows.";
     public const string NRowsTruncated = "First {0:N0} rows.";
 
@@ -127,6 +127,6 @@ public static class Strings
     public const string SaveCsvFailed = "The CSV file could not be written: ";
     public const string CsvFilter = "CSV file (*.csv)|*.csv";
     public const string CsvDefaultName = "query.csv";
-    public const string NotExported = "Not saved";
+    public const string NotSaved = "Not saved";
     public const string Saved = "{0:N0} rows saved to {1}.";
 }

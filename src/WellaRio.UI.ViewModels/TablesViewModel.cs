@@ -40,7 +40,7 @@ public sealed class TablesViewModel : ObservableObject
     public ObservableCollection<TableRow> Tables { get; } = [];
     public IReadOnlyList<RowsChoice> RowChoices { get; } =
     [
-        new(RowFilter.All, Strings.RowsAreCounted),
+        new(RowFilter.All, Strings.RowsAll),
         new(RowFilter.Live, Strings.RowsCurrent),
         new(RowFilter.Deleted, Strings.RowsDeleted),
     ];
@@ -230,13 +230,13 @@ public sealed class TablesViewModel : ObservableObject
                 // The note reflects the first matching condition in this order, so a stream with a
                 // lost header is marked that way even if it also belongs to a partition or part.
                 var note = stream is null ? null
-                    : stream.HeaderLost ? Strings.TableNoteFibers()
-                    : stream.Partition is not null ? Strings.TableNoteSegment()
+                    : stream.HeaderLost ? Strings.TableNoteHeaderLost()
+                    : stream.Partition is not null ? Strings.TableNotePartition()
                     : stream.Part > 0 ? Strings.TableNotePartOfTable()
                     : Strings.Plain;
                 all.Add(new TableRow(
                     table, session.BlocksOf(table), blockSize,
-                    OnCheckedChanged, note, stream?.PartLabel is { } label ? Strings.TableNoteSegmentLabel(label) : null));
+                    OnCheckedChanged, note, stream?.PartLabel is { } label ? Strings.TableNotePartLabel(label) : null));
             }
 
             var byOwner = all.GroupBy(t => t.Owner)
