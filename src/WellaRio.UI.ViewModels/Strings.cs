@@ -54,7 +54,7 @@ public static class Strings
     public const string KindDefinitionLost = "Definition lost";
     public const string KindRecyclebin = "Recycle bin";
     public const string KindIot = "Index-organized";
-    public const string KindSegment = "Clustered";
+    public const string KindClustered = "Clustered";
     public const string KindPartitioned = "Partitioned ({0})";
     public const string KindDropped = "Dropped";
     public const string KindHeap = "Table";

@@ -1,7 +1,6 @@
 using WellaRio.Oracle.Blocks;
 using WellaRio.Oracle.Dictionary;
 using WellaRio.Utilities;
-using App = WellaRio.UI.ViewModels;
 
 namespace WellaRio.UI.ViewModels;
 
@@ -51,13 +50,13 @@ public sealed class TableRow : ObservableObject
     /// dropped partitioned table reads as partitioned.
     /// </summary>
     public string Kind => kindLabel ??
-        (Table.DefinitionLost ? App.Strings.KindDefinitionLost
-         : Table.OriginalName is not null ? App.Strings.KindRecyclebin
-         : Table.IsIot ? App.Strings.KindIot
-         : Table.IsClustered ? App.Strings.KindSegment
-         : Table.Partitions.Count > 0 ? App.Strings.Fmt(App.Strings.KindPartitioned, Table.Partitions.Count)
-         : Table.Dropped ? App.Strings.KindDropped
-         : App.Strings.KindHeap);
+        (Table.DefinitionLost ? Strings.KindDefinitionLost
+         : Table.OriginalName is not null ? Strings.KindRecyclebin
+         : Table.IsIot ? Strings.KindIot
+         : Table.IsClustered ? Strings.KindClustered
+         : Table.Partitions.Count > 0 ? Strings.Fmt(Strings.KindPartitioned, Table.Partitions.Count)
+         : Table.Dropped ? Strings.KindDropped
+         : Strings.KindHeap);
 
     /// <summary>Setting it notifies the owner when the value changes.</summary>
     public bool IsChecked
