@@ -106,7 +106,7 @@ public static class ExportService
                 try
                 {
                     using var writer = new BridgeWriter(target);
-                    result = exporter!.ExportTo(item.Table, writer, item.Filter, job.Token, item.Sources);
+                    result = exporter.ExportTo(item.Table, writer, item.Filter, job.Token, item.Sources);
                     result.RejectedRows = writer.RejectedRows;
                     result.LoadProblems.AddRange(writer.Problems);
                 }
@@ -116,7 +116,7 @@ public static class ExportService
                 }
             }
             else
-                result = exporter!.Export(item.Table, request.Format, request.Folder,
+                result = exporter.Export(item.Table, request.Format, request.Folder,
                     item.Filter, job.Token, item.Sources, item.NameSuffix,
                     request.TargetOwner);
             outcome.Tables.Add((item, result));

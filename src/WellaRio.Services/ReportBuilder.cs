@@ -32,12 +32,12 @@ public static class ReportBuilder
         var doc = new ReportDocument { Title = "WellaRio Recovery Report", Case = caseInfo };
         var files = session.FileConditions();
         // Sums are taken as long so that many large files cannot overflow int.
-        long blocks = files.Sum(f => (long)f.Blocks);
-        long damaged = files.Sum(f => (long)f.Damaged);
-        long recoverable = files.Sum(f => (long)f.Good);
+        long blocks = files.Sum(f => f.Blocks);
+        long damaged = files.Sum(f => f.Damaged);
+        long recoverable = files.Sum(f => f.Good);
         // Lost bytes are computed per file because block size can differ between files; 10 damaged
         // blocks of 8192 bytes add 81,920.
-        long lost = files.Sum(f => (long)f.Damaged * f.BlockSize);
+        long lost = files.Sum(f => f.Damaged * f.BlockSize);
 
         // Math.Max(1, blocks) keeps the percentage defined when no blocks were scanned; damaged is
         // then 0 and this branch is not taken anyway.
@@ -89,8 +89,8 @@ public static class ReportBuilder
         var doc = new ReportDocument { Title = "WellaRio Case Report", Case = caseInfo };
 
         var files = session.FileConditions();
-        long blocks = files.Sum(f => (long)f.Blocks);
-        long damaged = files.Sum(f => (long)f.Damaged);
+        long blocks = files.Sum(f => f.Blocks);
+        long damaged = files.Sum(f => f.Damaged);
         var completed = jobs.Where(j => j.Status.IsFinished()).ToList();
 
         // The summary is assembled from three independent sentences: tables, block health and
