@@ -102,7 +102,7 @@ public sealed class TableExporter(OraDatabase db, OraDictionary dict)
         var baseName = SafeName(table.DisplayName) + nameSuffix;
         // This throws before the try block, so it reaches the caller instead of becoming the
         // result's Error field.
-        if (format == ExportFormat.DirectLoad) throw new NotSupportedException("Direct-load export writes its own datafiles: use DirectLoadExporter (§15.5.4).");
+        if (format == ExportFormat.DirectLoad) throw new NotSupportedException("Direct-load export writes its own datafiles: use DirectLoadExporter.");
         var ext = format switch { ExportFormat.Csv => ".csv", ExportFormat.SqlInsert => ".sql", ExportFormat.Json => ".ndjson", ExportFormat.Parquet => ".parquet", _ => ".dat" };
         var outputFile = Path.Combine(dir, baseName + ext);
         var lobs = new LobOptions
