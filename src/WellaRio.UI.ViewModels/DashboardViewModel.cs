@@ -30,7 +30,7 @@ public sealed class DashboardViewModel : ObservableObject
         RunChecks();
     }
 
-    public string Title => IO.OraStrings.Dashboard;
+    public string Title => DashboardExportStrings.Dashboard;
     public Action<string>? Navigate { get; set; }
     public RelayCommand RefreshCommand => _refresh;
     public RelayCommand OpenCommand => _open;
@@ -48,11 +48,11 @@ public sealed class DashboardViewModel : ObservableObject
     /// </summary>
     private bool HasSession => Session is not null && Session.State != SessionState.Closed;
 
-    public string Database => Session?.Name ?? IO.OraStrings.NoDatabase;
+    public string Database => Session?.Name ?? DashboardExportStrings.NoDatabase;
 
     public string Files => Session is { IsDump: false }
-        ? $"{Session.Db.Files.Count:N0}{IO.OraStrings.DataFile}"
-        : Session is null ? NotAvailable : IO.OraStrings.DumpFiles;
+        ? $"{Session.Db.Files.Count:N0}{DashboardExportStrings.DataFile}"
+        : Session is null ? NotAvailable : DashboardExportStrings.DumpFiles;
 
     public string Size => Session is null ? NotAvailable : ByteSize.Format(Session.TotalBytes);
 
@@ -62,14 +62,14 @@ public sealed class DashboardViewModel : ObservableObject
     /// </summary>
     public string Version => Session is not { IsDump: true }
         ? Session?.Db.Files.Select(f => f.Header?.Version).FirstOrDefault(v => v is not null) ?? NotAvailable
-        : IO.OraStrings.OracleDump;
+        : DashboardExportStrings.OracleDump;
 
     public string Charset => Session?.CharsetName is { Length: > 0 } c ? c : NotAvailable;
 
     public string Tables => HasSession ? Session!.Tables.Count.ToString("N0") : NotAvailable;
 
     public string DictionaryState => HasSession
-        ? (Session!.HasDictionary ? IO.OraStrings.Present : IO.OraStrings.Absent)
+        ? (Session!.HasDictionary ? DashboardExportStrings.Present : DashboardExportStrings.Absent)
         : NotAvailable;
 
     public string DamagedBlocks
@@ -83,18 +83,18 @@ public sealed class DashboardViewModel : ObservableObject
             var total = conditions.Sum(f => f.Blocks);
             // Math.Max guards an empty block count; e.g. 12 damaged of 4,800 blocks gives "0.25".
             return damaged == 0
-                ? IO.OraStrings.NoAnomaly
-                : $"{damaged:N0}{IO.OraStrings.OpenParen}{100.0 * damaged / Math.Max(1, total):0.##}{IO.OraStrings.OfBlocks}";
+                ? DashboardExportStrings.NoAnomaly
+                : $"{damaged:N0}{DashboardExportStrings.OpenParen}{100.0 * damaged / Math.Max(1, total):0.##}{DashboardExportStrings.OfBlocks}";
         }
     }
 
     public bool HasDamage => HasSession && Session!.FileConditions().Any(f => f.Damaged > 0);
 
     public string State => Session is null
-        ? IO.OraStrings.NotConfigured
-        : (HasSession ? IO.OraStrings.ReadyToExport : IO.OraStrings.NotScanned);
+        ? DashboardExportStrings.NotConfigured
+        : (HasSession ? DashboardExportStrings.ReadyToExport : DashboardExportStrings.NotScanned);
 
-    public string CurrentJob { get; private set; } = IO.OraStrings.None;
+    public string CurrentJob { get; private set; } = DashboardExportStrings.None;
     public double JobProgress { get; private set; }
     public bool HasJob { get; private set; }
 
@@ -112,18 +112,18 @@ public sealed class DashboardViewModel : ObservableObject
         // Checks are rebuilt from scratch on each run, so a repeated refresh never duplicates
         // rows.
         SystemStatus.Clear();
-        SystemStatus.Add(Check(IO.OraStrings.OutputFolder, _app.Settings.General.OutputDirectory));
-        SystemStatus.Add(Check(IO.OraStrings.Workspace, _app.Settings.Recovery.WorkspaceDirectory));
+        SystemStatus.Add(Check(DashboardExportStrings.OutputFolder, _app.Settings.General.OutputDirectory));
+        SystemStatus.Add(Check(DashboardExportStrings.Workspace, _app.Settings.Recovery.WorkspaceDirectory));
 
         var license = _app.LicenseStatus;
-        SystemStatus.Add(new StatusCheck(IO.OraStrings.License,
+        SystemStatus.Add(new StatusCheck(DashboardExportStrings.License,
             license.IsLicensed ? CheckState.Ok : CheckState.Info,
             license.Message.Length > 0 ? license.Message : license.StateText));
 
-        SystemStatus.Add(new StatusCheck(IO.OraStrings.Memory, CheckState.Info,
-            $"{ByteSize.Format(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes)}{IO.OraStrings.AvailableSlash}{Environment.ProcessorCount}{IO.OraStrings.ProcessorCores}"));
-        SystemStatus.Add(new StatusCheck(IO.OraStrings.PrivateMode, CheckState.Ok,
-            IO.OraStrings.PrivateModeOn));
+        SystemStatus.Add(new StatusCheck(DashboardExportStrings.Memory, CheckState.Info,
+            $"{ByteSize.Format(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes)}{DashboardExportStrings.AvailableSlash}{Environment.ProcessorCount}{DashboardExportStrings.ProcessorCores}"));
+        SystemStatus.Add(new StatusCheck(DashboardExportStrings.PrivateMode, CheckState.Ok,
+            DashboardExportStrings.PrivateModeOn));
 
         RefreshJobs();
     }
@@ -133,7 +133,7 @@ public sealed class DashboardViewModel : ObservableObject
         try
         {
             if (string.IsNullOrWhiteSpace(directory))
-                return new StatusCheck(label, CheckState.Problem, IO.OraStrings.Unset);
+                return new StatusCheck(label, CheckState.Problem, DashboardExportStrings.Unset);
 
             // Creating the folder first lets the free-space probe and the error path both report
             // on a real directory, and a folder that cannot be created shows as Problem.
@@ -143,7 +143,7 @@ public sealed class DashboardViewModel : ObservableObject
             // Less than 1 GiB (1,073,741,824 bytes) free on the folder's drive is a warning, not a
             // failure.
             return new StatusCheck(label, free < 1024L * 1024 * 1024 ? CheckState.Warning : CheckState.Ok,
-                $"{directory}{IO.OraStrings.FreeSpaceSeparator}{ByteSize.Format(free)}{IO.OraStrings.Free}");
+                $"{directory}{DashboardExportStrings.FreeSpaceSeparator}{ByteSize.Format(free)}{DashboardExportStrings.Free}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
@@ -158,7 +158,7 @@ public sealed class DashboardViewModel : ObservableObject
         // here.
         var current = all.LastOrDefault(j => !j.Status.IsFinished());
         HasJob = current is not null;
-        CurrentJob = current is null ? IO.OraStrings.None : $"{current.Title}{IO.OraStrings.Separator}{current.Message}";
+        CurrentJob = current is null ? DashboardExportStrings.None : $"{current.Title}{DashboardExportStrings.Separator}{current.Message}";
         JobProgress = current is null ? 0 : Math.Max(0, current.Progress) * 100;
         OnPropertyChanged(nameof(HasJob));
         OnPropertyChanged(nameof(CurrentJob));

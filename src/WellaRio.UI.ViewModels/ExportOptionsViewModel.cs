@@ -40,10 +40,10 @@ public sealed class ExportOptionsViewModel : ObservableObject
         _app = app;
         _formats =
         [
-            new(ExportFormat.Csv, IO.OraStrings.CSV, IO.OraStrings.CsvDescription),
-            new(ExportFormat.Json, IO.OraStrings.LinesNDJSON, IO.OraStrings.JsonDescription),
-            new(ExportFormat.Parquet, IO.OraStrings.Parquet, IO.OraStrings.AnalyticColumnStoreWithRichTypes),
-            new(ExportFormat.DirectLoad, IO.OraStrings.DirectLoad, IO.OraStrings.DirectLoadDescription)
+            new(ExportFormat.Csv, DashboardExportStrings.CSV, DashboardExportStrings.CsvDescription),
+            new(ExportFormat.Json, DashboardExportStrings.LinesNDJSON, DashboardExportStrings.JsonDescription),
+            new(ExportFormat.Parquet, DashboardExportStrings.Parquet, DashboardExportStrings.AnalyticColumnStoreWithRichTypes),
+            new(ExportFormat.DirectLoad, DashboardExportStrings.DirectLoad, DashboardExportStrings.DirectLoadDescription)
         ];
         // Indexes follow the order of _formats; any default without its own case, including direct
         // load, falls back to CSV.
@@ -149,19 +149,19 @@ public sealed class ExportOptionsViewModel : ObservableObject
             ConnectionStatus = invalid;
             return;
         }
-        ConnectionStatus = IO.OraStrings.TestingConnection;
+        ConnectionStatus = DashboardExportStrings.TestingConnection;
         try
         {
             // The connection probe runs on a worker thread to keep the UI responsive; only the
             // listed network and driver errors become a "refused" status, others propagate.
             string result = await Task.Run(_target.Test);
-            ConnectionStatus = $"{IO.OraStrings.Connected}{result}";
+            ConnectionStatus = $"{DashboardExportStrings.Connected}{result}";
         }
         catch (Exception ex) when (ex is global::Oracle.ManagedDataAccess.Client.OracleException
                                       or InvalidOperationException or IOException or System.Net.Sockets.SocketException
                                       or TimeoutException)
         {
-            ConnectionStatus = $"{IO.OraStrings.Refused}{ex.Message.Trim()}";
+            ConnectionStatus = $"{DashboardExportStrings.Refused}{ex.Message.Trim()}";
         }
     }
 
@@ -187,7 +187,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
         // Each refusal shows its reason and returns null, so no job is queued on any failed check.
         if (items.Count == 0)
         {
-            _app.Ui.ShowInfo(IO.OraStrings.NothingSelected, IO.OraStrings.SelectAnItemFirst);
+            _app.Ui.ShowInfo(DashboardExportStrings.NothingSelected, DashboardExportStrings.SelectAnItemFirst);
             return null;
         }
         if (!_app.Require(Feature.SaveRecoveredData) || !_app.RequireSize(session.TotalBytes))
@@ -198,7 +198,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
         string? unsafeFolder = PathSafety.ValidateOutputFolder(Folder, session.SourcePaths);
         if (unsafeFolder is not null)
         {
-            _app.Ui.ShowInfo(IO.OraStrings.OutputFolder, unsafeFolder);
+            _app.Ui.ShowInfo(DashboardExportStrings.OutputFolder, unsafeFolder);
             return null;
         }
 
@@ -207,7 +207,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
             string? invalid = _target.Validate();
             if (invalid is not null)
             {
-                _app.Ui.ShowInfo(IO.OraStrings.DirectLoadTarget, invalid);
+                _app.Ui.ShowInfo(DashboardExportStrings.DirectLoadTarget, invalid);
                 return null;
             }
         }
@@ -219,7 +219,7 @@ public sealed class ExportOptionsViewModel : ObservableObject
         // Each run writes to a fresh subfolder named from the sanitised session name and the local
         // time, so repeated exports do not overwrite each other.
         string folder = Path.Combine(Folder,
-            $"{PathSafety.SanitizeFileName(session.Name, IO.OraStrings.DefaultFileName)}{IO.OraStrings.ExportFolderInfix}{DateTime.Now.ToString(IO.OraStrings.ExportTimestampFormat)}");
+            $"{PathSafety.SanitizeFileName(session.Name, DashboardExportStrings.DefaultFileName)}{DashboardExportStrings.ExportFolderInfix}{DateTime.Now.ToString(DashboardExportStrings.ExportTimestampFormat)}");
 
         var request = new ExportRequest
         {
@@ -242,13 +242,13 @@ public sealed class ExportOptionsViewModel : ObservableObject
                 }
                 : null
         };
-        return _app.Jobs.Enqueue($"{IO.OraStrings.Export}{what}{IO.OraStrings.OpenParen}{Format.Title}{IO.OraStrings.CloseParen}",
+        return _app.Jobs.Enqueue($"{DashboardExportStrings.Export}{what}{DashboardExportStrings.OpenParen}{Format.Title}{DashboardExportStrings.CloseParen}",
             session.Name, ctx => ExportService.Run(request, ctx), folder);
     }
 
     private void Browse()
     {
-        string? selected = _app.Ui.PickFolder(IO.OraStrings.ChooseOutputFolder, Folder);
+        string? selected = _app.Ui.PickFolder(DashboardExportStrings.ChooseOutputFolder, Folder);
         if (selected is not null)
             Folder = selected;
     }

@@ -13,7 +13,7 @@ public sealed class JobRow : ObservableObject
     public string Id => Job.Id;
     public string Operation => Job.Title;
     public string Source => Job.Source;
-    public string StatusText => Job.Status == JobStatus.Cancelled ? IO.OraStrings.Cancelled : Job.Status.Display();
+    public string StatusText => Job.Status == JobStatus.Cancelled ? DashboardExportStrings.Cancelled : Job.Status.Display();
 
     /// <summary>
     /// Finished jobs show full; a negative Progress is clamped to 0 and drawn as indeterminate
@@ -29,7 +29,7 @@ public sealed class JobRow : ObservableObject
 
     public string Message => Job.Message;
     public string Elapsed => Job.Started is null ? string.Empty : Job.Elapsed.ToString(@"hh\:mm\:ss");
-    public string Started => Job.Started?.ToString(IO.OraStrings.TimeOfDayFormat) ?? string.Empty;
+    public string Started => Job.Started?.ToString(DashboardExportStrings.TimeOfDayFormat) ?? string.Empty;
 
     /// <summary>0 ok, 1 problem, 2 needing attention, 3 neutral.</summary>
     public int Severity => Job.Status switch

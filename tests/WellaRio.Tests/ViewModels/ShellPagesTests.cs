@@ -1,6 +1,5 @@
 using WellaRio.Core.Jobs;
 using WellaRio.UI.ViewModels;
-using WellaRio.UI.ViewModels.IO;
 using Xunit;
 using S = WellaRio.UI.ViewModels.Strings;
 using F = WellaRio.Tests.TestData.OracleTestFiles;
@@ -45,8 +44,8 @@ public sealed class ShellPagesTests
         Assert.True(dashboard.HasDamage);
         Assert.Contains(nameof(dashboard.HasDamage), announced);
         Assert.StartsWith("1 (", dashboard.DamagedBlocks);
-        Assert.Contains(dashboard.SystemStatus, c => c.Name == OraStrings.License && c.State == CheckState.Info);
-        Assert.Contains(dashboard.SystemStatus, c => c.Name == OraStrings.OutputFolder && c.State != CheckState.Problem);
+        Assert.Contains(dashboard.SystemStatus, c => c.Name == DashboardExportStrings.License && c.State == CheckState.Info);
+        Assert.Contains(dashboard.SystemStatus, c => c.Name == DashboardExportStrings.OutputFolder && c.State != CheckState.Problem);
     }
 
     private static async Task<(TablesViewModel Tables, TableRow Emp)> EmpAsync(ViewModelHost host, int rowsChoice = 0)

@@ -6,7 +6,6 @@ using WellaRio.License;
 using WellaRio.Oracle.Recovery;
 using WellaRio.Services;
 using WellaRio.UI.ViewModels;
-using WellaRio.UI.ViewModels.IO;
 using Xunit;
 using F = WellaRio.Tests.TestData.OracleTestFiles;
 
@@ -99,7 +98,7 @@ public sealed class WorkPagesTests
         jobs.CancelCommand.Execute(null);
         await host.App.Jobs.WhenIdle();
         Assert.Equal(JobStatus.Cancelled, waiting.Status);
-        Assert.Equal(OraStrings.Cancelled, jobs.Rows[0].StatusText);
+        Assert.Equal(DashboardExportStrings.Cancelled, jobs.Rows[0].StatusText);
     }
 
     [Fact]

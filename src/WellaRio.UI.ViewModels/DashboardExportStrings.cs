@@ -1,7 +1,7 @@
-namespace WellaRio.UI.ViewModels.IO;
+namespace WellaRio.UI.ViewModels;
 
 /// <summary>The words of the Dashboard, the job rows and the export options.</summary>
-public static class OraStrings
+public static class DashboardExportStrings
 {
     // ----- Dashboard
 
