@@ -362,7 +362,7 @@ public sealed class SqlQuery
                 {
                     string? v = a.Get(row, 0);
                     int? l = Compare(v, lo.Get(row, 0), a.Numeric || lo.Numeric), h = Compare(v, hi.Get(row, 0), a.Numeric || hi.Numeric);
-                    bool? inside = (l is int x ? x >= 0 : (bool?)null) & (h is int y ? y <= 0 : (bool?)null);
+                    bool? inside = (l is int x ? x >= 0 : null) & (h is int y ? y <= 0 : null);
                     return not ? !inside : inside;
                 };
             }

@@ -217,7 +217,7 @@ namespace WellaRio.Oracle.Recovery
         {
             var table = new OraTable
             {
-                ObjNo = -(long)sample.DataObj,
+                ObjNo = -sample.DataObj,
                 DataObj = sample.DataObj,
                 Owner = owner,
                 Name = OraCharset.UnrecoverablePrefix + sample.DataObj,

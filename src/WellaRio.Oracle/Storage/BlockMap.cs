@@ -36,7 +36,7 @@ public sealed class BlockMap
     public IReadOnlyList<BlockRun> BlocksOfType(byte type) =>
         blocksByType.TryGetValue(type, out var runs) ? runs : Array.Empty<BlockRun>();
 
-    public long BlockCount(uint objd) => TableBlocks(objd).Sum(r => (long)r.Count);
+    public long BlockCount(uint objd) => TableBlocks(objd).Sum(r => r.Count);
 
     /// <summary>
     /// Adds a block to a table's runs; a block that directly follows the last run in the same file
