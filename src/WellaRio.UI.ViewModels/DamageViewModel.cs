@@ -94,7 +94,7 @@ public sealed class DamageViewModel : ObservableObject
         var good = conditions.Sum(c => c.Good);
         // Cast to long before multiplying so a large block count times block size cannot overflow
         // int; e.g. 300,000 blocks of 8,192 bytes is 2,457,600,000 bytes.
-        var damagedBytes = conditions.Sum(c => c.Damaged * (long)c.BlockSize);
+        var damagedBytes = conditions.Sum(c => c.Damaged * c.BlockSize);
         TotalGood = good.ToString("N0");
         TotalDamaged = damaged.ToString("N0");
         // An empty source has zero blocks, so the share stays blank instead of dividing by zero.
@@ -165,7 +165,7 @@ public sealed class DamageViewModel : ObservableObject
             Runs.Add(new DamageRunRow(
                 $"{r.Start:N0} – {r.Start + r.Count - 1:N0}",
                 r.Count.ToString("N0"),
-                ByteSize.Format(r.Count * (long)size) + " from byte " + ByteSize.Format(r.Start * (long)size),
+                ByteSize.Format(r.Count * size) + " from byte " + ByteSize.Format(r.Start * size),
                 State(r.State)));
     }
 

@@ -19,7 +19,7 @@ public sealed class LostDataRow : ObservableObject
         Kind = kind;
         // Size is blocks times block size in long arithmetic, so 300000 blocks of 8192 bytes gives
         // 2457600000 without int overflow.
-        Size = ByteSize.Format((long)data.Blocks * blockSize);
+        Size = ByteSize.Format(data.Blocks * blockSize);
     }
 
     public LostData Data { get; }

@@ -417,7 +417,7 @@ public sealed class TablesViewModel : ObservableObject
         {
             RowFilter.Live => (Strings.CurrentSuffix, Strings.CurrentLabel),
             RowFilter.Deleted => (Strings.DeletedSuffix, Strings.DeletedLabel),
-            _ => ((string?)null, Strings.Plain),
+            _ => (null, Strings.Plain),
         };
 
         // Every checked row is exported, including rows hidden by the current owner or search
